@@ -1,0 +1,5 @@
+namespace WpfDash;
+
+public sealed partial class DashRenderer : IDisposable
+{
+}

@@ -1,0 +1,12 @@
+namespace IrSdk
+{
+    /// <summary>BroadcastMsg ReplaySearch — arama modları</summary>
+    public enum ReplaySearchMode
+    {
+        ToStart, ToEnd,
+        PrevSession, NextSession,
+        PrevLap, NextLap,
+        PrevFrame, NextFrame,
+        PrevIncident, NextIncident,
+    }
+}
