@@ -157,7 +157,7 @@ public sealed class DemoTelemetrySource : ITelemetrySource
 
         for (int i = 0; i < 4; i++)
         {
-            bool fronts = i == 0 || i == 2;
+            bool fronts = i == 0 || i == 1;
             s.Tires[i] = new TelemetrySnapshot.TireInfo
             {
                 ColdPressure = 165,

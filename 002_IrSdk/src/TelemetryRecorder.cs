@@ -44,8 +44,8 @@ namespace IrSdk
         {
             var w = _writer; if (w == null) return;
             // Writes are throttled on SessionTime rather than wall clock, keeping at least 1/15 s
-            // (about 67 ms) between frames.
-            if (_lastWrite >= 0 && s.SessionTime - _lastWrite < 1.0 / RecordHz) return;
+            // (about 67 ms) between frames; a step back in time (new session, looping replay) writes at once.
+            if (_lastWrite >= 0 && s.SessionTime >= _lastWrite && s.SessionTime - _lastWrite < 1.0 / RecordHz) return;
             _lastWrite = s.SessionTime;
             // A failed write drops that frame and is not counted in FrameCount.
             try { w.WriteLine(JsonSerializer.Serialize(s)); FrameCount++; }
