@@ -212,6 +212,10 @@ public sealed partial class AudioControl
         [PreserveSig] int SetEndpointVisibility(string deviceId, bool visible);
     }
 
+    // The COM class behind IPolicyConfig.
+    [ComImport, Guid("870af99c-171d-4f9e-af0d-e63df40c2bc9")]
+    private class PolicyConfigClient { }
+
 
     private readonly Dictionary<uint, string> _procNames = new();
 

@@ -9,7 +9,7 @@ public sealed class ChatSettings
 {
     private static readonly JsonSerializerOptions Opts = new() { WriteIndented = true };
 
-    private static string Dir => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), AppPaths.Brand);
+    internal static string Dir => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), AppPaths.Brand);
     private static string PathFile => Path.Combine(Dir, "driver-chat.json");
 
     public string DisplayName { get; set; } = Environment.UserName;

@@ -88,7 +88,7 @@ public sealed partial class DashRenderer : IDisposable
     private float _curBlink = 7350f;
     private bool _curRpmFlash = true;
 
-    private readonly List<(float x, float y, float w, float h, string name)> _fdZones = new();
+    private readonly List<(float x, float y, float w, float h, string key)> _fdZones = new();
     public readonly List<Rect> FloDeeRects = new();
 
     private readonly List<(float x, float y, float w, float h, int act)> _npZones = new();
@@ -100,13 +100,13 @@ public sealed partial class DashRenderer : IDisposable
 
     private readonly List<(float x, float y, float w, float h, string action)> _notesZones = new();
     public readonly List<Rect> NotesRects = new();
-    private readonly Dictionary<string, (ID2D1Bitmap bmp, int ticks)> _portalBitmaps =
+    private readonly Dictionary<string, (ID2D1Bitmap Bitmap, int Version)> _portalBitmaps =
         new(StringComparer.OrdinalIgnoreCase);
-    public readonly Dictionary<Widget, (float x, float y, float w, float h,
-        float pinned, float rotPx, float roundPx, float flag)> PortalImageRects = new();
+    public readonly Dictionary<Widget, (float X, float Y, float W, float H,
+        float U0, float V0, float U1, float V1)> PortalImageRects = new();
     public readonly List<(float x, float y)> MaskDrawPts = new();
 
-    private readonly Dictionary<int, (float x400Horizontal, double robotT, float onscreenBridge)> _radarHist = new();
+    private readonly Dictionary<int, (float M, double Nt, float Rate)> _radarHist = new();
 
     private int _ppLastLap = -1;
     private float _ppLapStartFuel = -1f;
@@ -118,9 +118,9 @@ public sealed partial class DashRenderer : IDisposable
     private readonly Dictionary<IDWriteTextLayout, ID2D1PathGeometry> _outlines = new();
     private readonly Dictionary<int, ID2D1LinearGradientBrush> _textGrads = new();
 
-    private readonly Dictionary<string, (ID2D1Bitmap bmp, long ticks)> _webcamBitmaps =
+    private readonly Dictionary<string, (ID2D1Bitmap Bitmap, long Version)> _webcamBitmaps =
         new(StringComparer.OrdinalIgnoreCase);
-    private readonly List<(float x, float y, float w, float h, Widget widget, int act)> _webcamZones = new();
+    private readonly List<(float X, float Y, float W, float H, Widget Wd, int Feed)> _webcamZones = new();
     public readonly List<Rect> WebcamRects = new();
 
     public DashRenderer(ID2D1RenderTarget rt, IDWriteFactory dwrite)
@@ -375,6 +375,12 @@ public sealed partial class DashRenderer : IDisposable
     {
         _rt.FillRoundedRectangle(new RoundedRectangle(new System.Drawing.RectangleF(x, y, w, h), r, r), Brush(color, a));
     }
+
+    private void Fill(float x, float y, float w, float h, uint color) => _rt.FillRectangle(new Rect(x, y, w, h), Brush(color));
+
+    // the float is the alpha, as with FillRounded
+    private void Line(float x0, float y0, float x1, float y1, uint color, float a) =>
+        _rt.DrawLine(new System.Numerics.Vector2(x0, y0), new System.Numerics.Vector2(x1, y1), Brush(color, a), 1.5f);
 
     private void Arc(System.Numerics.Vector2 center, float radius, float a0, float a1, float strokeWidth, uint color)
     {

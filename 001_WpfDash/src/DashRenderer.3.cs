@@ -133,10 +133,13 @@ public sealed partial class DashRenderer : IDisposable
         WebcamFeed.Sweep();
         _webcamZones.Clear();
         WebcamRects.Clear();
-        var sw0 = Stopwatch.GetTimestamp();
+        _mediaZones.Clear();
+        _towerCars = null;
+        _pitOffX = _pitOffY = _setupOffX = _setupOffY = _tmapOffX = _tmapOffY = _towerOffX = _towerOffY = -9999f;
+        var sw0 = System.Diagnostics.Stopwatch.GetTimestamp();
         foreach (var w in layout.Widgets)
         {
-            var t0 = Stopwatch.GetTimestamp();
+            var t0 = System.Diagnostics.Stopwatch.GetTimestamp();
             var x = (float)w.X; var y = (float)w.Y; var cw = (float)w.Width; var ch = (float)w.Height;
             var (dw, dh) = DesignSize(w.Type);
             if (w.Type is WidgetType.SteeringWheel or WidgetType.WindowPortal or WidgetType.Passthrough or WidgetType.Webcam)
@@ -212,8 +215,11 @@ public sealed partial class DashRenderer : IDisposable
                     case WidgetType.Differential:
                         if (_lastDiff is { } dd) DrawDifferential(0, 0, dw, dh, dd, tel);
                         break;
-                    case WidgetType.DeltaGraph: break;
-                    case WidgetType.GapGraph: break;
+                    case WidgetType.DeltaGraph: DrawDelta(0, 0, dw, dh, tel); break;
+                    case WidgetType.GapGraph:
+                        Panel(0, 0, dw, dh, _lastDiff is { } gd ? "Gap · vs " + gd.OpponentName : "Gap");
+                        if (_lastDiff is { } gh) DrawGapGraph(14, 34, dw - 28, dh - 48, gh.GapHistory);
+                        break;
                     case WidgetType.TireWearTrends: DrawTireWearTrends(0, 0, dw, dh, tel, meta); break;
                     case WidgetType.FuelConsumption: DrawFuelConsumption(0, 0, dw, dh, tel, meta); break;
                     case WidgetType.SetupComparison:
@@ -301,10 +307,10 @@ public sealed partial class DashRenderer : IDisposable
             _curTextOutline = false;
             _curOutlineCol = 0;
             _curOutlineW = 0.08f;
-            var ms = (Stopwatch.GetTimestamp() - t0) * 1000.0 / Stopwatch.Frequency;
+            var ms = (System.Diagnostics.Stopwatch.GetTimestamp() - t0) * 1000.0 / System.Diagnostics.Stopwatch.Frequency;
             _renderMs[w] = _renderMs.TryGetValue(w, out var prev) ? prev * 0.9 + ms * 0.1 : ms;
         }
-        var frameMs = (Stopwatch.GetTimestamp() - sw0) * 1000.0 / Stopwatch.Frequency;
+        var frameMs = (System.Diagnostics.Stopwatch.GetTimestamp() - sw0) * 1000.0 / System.Diagnostics.Stopwatch.Frequency;
         FrameRenderMs = FrameRenderMs > 0 ? FrameRenderMs * 0.9 + frameMs * 0.1 : frameMs;
         PerfLog.Frame(this, _renderMs.Select(kv => (kv.Key, kv.Value)));
     }
@@ -358,7 +364,7 @@ public sealed partial class DashRenderer : IDisposable
         {
             var y0 = y + 40 + i * rh;
             Text(rows[i].Item1, x + 14, y0, w / 2 - 20, rh, 14, rows[i].Item3, FontWeight.Normal, TextAlignment.Leading);
-            Text(rows[i].Item2, x + w - 14, y0, w / 2 - 28, rh, 14, rows[i].Item3, FontWeight.SemiBold, TextAlignment.Trailing);
+            Text(rows[i].Item2, x + w / 2 + 14, y0, w / 2 - 28, rh, 14, rows[i].Item3, FontWeight.SemiBold, TextAlignment.Trailing);
         }
     }
 

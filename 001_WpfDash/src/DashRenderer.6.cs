@@ -81,7 +81,7 @@ public sealed partial class DashRenderer : IDisposable
                 var ny = 4f;
                 var toast = new RoundedRectangle(new RectangleF(nx, ny, nw, nh), 6f, 6f);
                 _rt.FillRoundedRectangle(toast, Brush(ColWarn, 0.9f));
-                Text(StaleNotice, nx, ny, nw, nh, 14, 0, FontWeight.SemiBold, TextAlignment.Center, wrap: false);
+                Text(StaleNotice, nx, ny, nw, nh, 14, 0, FontWeight.SemiBold, TextAlignment.Center);
             }
 
             if (CursorPos is { } cp)
@@ -205,7 +205,7 @@ public sealed partial class DashRenderer : IDisposable
         _rt.DrawRoundedRectangle(panel, Brush(ColAccent, 0.85f), 1.6f);
 
         var name = (wt.Label ?? wt.Type.ToString()).ToUpperInvariant();
-        Text(name, px + 12, py + 5, PropsW - 50, 22, 14, ColAccent, FontWeight.Bold, wrap: false);
+        Text(name, px + 12, py + 5, PropsW - 50, 22, 14, ColAccent, FontWeight.Bold);
         // Close button (top-right) so the Dev Settings panel is dismissible even if it opened off-screen.
         var closeR = new RectangleF(px + PropsW - MenuItemH, py + 5, 22, 20);
         _rt.FillRoundedRectangle(new RoundedRectangle(closeR, 3f, 3f), Brush(ColBad, 0.85f));
@@ -232,14 +232,14 @@ public sealed partial class DashRenderer : IDisposable
         _rt.DrawRoundedRectangle(cb, Brush(ColLine), 1f);
         if (cbOn)
             Text("✓", px + 14, py + 188, 18, 18, 13, 0x000000, FontWeight.Bold, TextAlignment.Center, false);
-        Text("No background", px + 40, py + 187, 200, 20, 12, ColText, FontWeight.Normal, wrap: false);
+        Text("No background", px + 40, py + 187, 200, 20, 12, ColText, FontWeight.Normal);
     }
 
     private void DrawPropsSlider(float px, float cy, string label, float v01)
     {
         var x0 = TrackX0(px);
         var x1 = TrackX1(px);
-        Text($"{label}: {v01 * 100:0}%", px + 14, cy - MenuItemH, 272, 18, 11, ColDim, FontWeight.Normal, wrap: false);
+        Text($"{label}: {v01 * 100:0}%", px + 14, cy - MenuItemH, 272, 18, 11, ColDim, FontWeight.Normal);
         var track = new RectangleF(x0, cy - 4, x1 - x0, 8);
         _rt.FillRoundedRectangle(new RoundedRectangle(track, 4, 4), Brush(ColSlot));
         var w = (x1 - x0) * Math.Clamp(v01, 0, 1);
@@ -287,7 +287,7 @@ public sealed partial class DashRenderer : IDisposable
         var panel = new RoundedRectangle(new RectangleF(px, py, MenuW, h), 8, 8);
         _rt.FillRoundedRectangle(panel, Brush(ColBg, 0.96f));
         _rt.DrawRoundedRectangle(panel, Brush(ColAccent, 0.85f), 1.6f);
-        Text(MenuTitle.ToUpperInvariant(), px + 12, py + 6, MenuW - 50, 22, 14, ColAccent, FontWeight.Bold, wrap: false);
+        Text(MenuTitle.ToUpperInvariant(), px + 12, py + 6, MenuW - 50, 22, 14, ColAccent, FontWeight.Bold);
         var closeR = new RectangleF(px + MenuW - MenuItemH, py + 6, 22, 20);
         _rt.FillRoundedRectangle(new RoundedRectangle(closeR, 3f, 3f), Brush(ColBad, 0.85f));
         Text("X", px + MenuW - MenuItemH, py + 6, 22, 20, 12, 0xFFFFFF, FontWeight.Bold, TextAlignment.Center, false);
@@ -315,13 +315,13 @@ public sealed partial class DashRenderer : IDisposable
             }
 
             var col = actionable ? ColText : ColDim;
-            Text(it.Label, textX, rowY + 5, MenuW - (textX - px) - MenuItemH, 20, 12, col, it.IsBack ? FontWeight.Bold : FontWeight.Normal, wrap: false);
+            Text(it.Label, textX, rowY + 5, MenuW - (textX - px) - MenuItemH, 20, 12, col, it.IsBack ? FontWeight.Bold : FontWeight.Normal);
             if (it.Children != null)
-                Text("›", px + MenuW - 24, rowY + 4, 16, 22, 14, ColDim, FontWeight.Bold, wrap: false);
+                Text("›", px + MenuW - 24, rowY + 4, 16, 22, 14, ColDim, FontWeight.Bold);
         }
 
         if (items.Count > MenuMaxVisible)
-            Text($"{MenuScroll + vis}/{items.Count}  (wheel to scroll)", px + 12, py + h - 20, MenuW - 24, 14, 10, ColDim, FontWeight.Normal, wrap: false);
+            Text($"{MenuScroll + vis}/{items.Count}  (wheel to scroll)", px + 12, py + h - 20, MenuW - 24, 14, 10, ColDim, FontWeight.Normal);
     }
 
     /// <summary>Rubber-band selection rectangle (design mode, screen px) or null. Drawn as a translucent fill + border.</summary>
@@ -338,8 +338,8 @@ public sealed partial class DashRenderer : IDisposable
         var track = meta != null
             ? meta.TrackName + (string.IsNullOrEmpty(meta.TrackConfig) ? "" : " — " + meta.TrackConfig)
             : "Waiting for data…";
-        Text(track, 18, 0, 700, 64, 22, ColText, FontWeight.SemiBold, wrap: false);
-        Text(meta?.SessionType ?? "", 720, 0, 200, 64, 17, ColDim, wrap: false);
+        Text(track, 18, 0, 700, 64, 22, ColText, FontWeight.SemiBold);
+        Text(meta?.SessionType ?? "", 720, 0, 200, 64, 17, ColDim);
 
         var right = 1584f;
         right = PillRight(right, !connected ? "OFFLINE" : tel?.Demo == true ? "DEMO" : "LIVE",

@@ -153,7 +153,7 @@ public sealed partial class DashRenderer : IDisposable
     }
 
     // Labelled media chip; its rect is recorded as a click zone.
-    private void DrawMediaButton(float bx, float by, float bw, float bh, string label, int code, uint bg,
+    private void MediaButton(float bx, float by, float bw, float bh, string label, int code, uint bg,
                         uint fg, float fs = 12f)
     {
         FillRounded(bx, by, bw, bh, 4f, bg, 1f);

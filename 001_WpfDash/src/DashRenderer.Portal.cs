@@ -76,6 +76,8 @@ public sealed partial class DashRenderer
         float dw = srcW * scale, dh = srcH * scale;
         float dx = cx + (cw - dw) / 2, dy = cy + (ch - dh) / 2;
         PortalImageRects[wgt] = (ox + dx * scX, oy + dy * scY, dw * scX, dh * scY, l, t, r, b);
+        // a mask point (fractions of the whole window) onto the drawn picture, as MaskNodeSurface does on screen
+        Vector2 PortalPt((float X, float Y) p) => new(dx + (p.X - l) / (r - l) * dw, dy + (p.Y - t) / (b - t) * dh);
 
         var ptsOr = wgt.PortalMaskPoints();
         ID2D1PathGeometry geom = null;
@@ -289,6 +291,8 @@ public sealed partial class DashRenderer
         bool gradient = wg.BarGradient && wg.BarGradientLanes != 2;
         bool gLocal = wg.BarGradient && wg.BarGradientLanes != 1;
         string rangeTxt = $"±{sRange:0}°", gRangeTxt = $"±{gRange:0.#} g";
+        void DrawBar(float lx, float ly, float lw, float lh, float frac, uint col, string name, string value, string scale, bool grad, float[] pk = null)
+            => DrawBipolarBar(lx, ly, lw, lh, frac, col, name, value, scale, grad, pk, wg, horiz);
         if (!withG)
         {
             DrawBar(bx, by, bw, bh, steer, ColAccent, "STEER", steerTxt, rangeTxt, gradient);

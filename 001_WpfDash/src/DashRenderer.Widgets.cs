@@ -6,8 +6,6 @@ using System.Text.Json;
 using NAudio.CoreAudioApi;
 using System.Diagnostics;
 using System.Linq;
-using RaceVisor.WpfOverlay;
-using RaceVisor.Audio;
 using Vortice.Direct2D1;
 using Vortice.DirectWrite;
 using Vortice.Mathematics;
@@ -63,7 +61,7 @@ public sealed partial class DashRenderer
     /// point is over none.</summary>
     public string? ZoneTip(float sx, float sy)
     {
-        bool Hit((float L, float T, float R, float B) z) => sx >= z.L && sx <= z.R && sy >= z.T && sy <= z.B;
+        bool Hit((float X, float Y, float W, float H) z) => InZone(z, sx, sy);
 
         foreach (var (l, t, r, b, row, kind) in _audioZones)
             if (Hit((l, t, r, b)) && row < Audio.Rows.Count)
@@ -389,7 +387,7 @@ public sealed partial class DashRenderer
         {
             FillRounded(bx, bottomY, cw, bh2, bh2 / 2, bg, bgA);
             Text(label, bx, bottomY + bh2 * 0.16f, cw, bh2 * 0.8f, fs, col, FontWeight.Bold, TextAlignment.Center);
-            WebcamButtons.Add((ix + bx - dx, bottomY - dy, cw, bh2, dev, kind));
+            _webcamZones.Add((ox + bx * scX, oy + bottomY * scY, cw * scX, bh2 * scY, wgt, kind));
             bx += cw + 6;
         }
         bool rec = feed.IsRecording;

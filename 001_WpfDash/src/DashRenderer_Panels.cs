@@ -95,7 +95,7 @@ public sealed partial class DashRenderer
             float fillH = barH * pct;
             if (fillH > 1f)
             {
-                FillBar(wgt, bx, startY + barH - fillH, barW, fillH, 5, col, horizontal: false, reverse: true, bx, startY, barW, barH);
+                FillBar(wgt, bx, startY + barH - fillH, barW, fillH, 5, col, horizontal: false, fromFarEnd: true, bx, startY, barW, barH);
             }
 
             DrawBarTicks(wgt, bx, startY, barW, barH, horizontal: false);
@@ -110,7 +110,7 @@ public sealed partial class DashRenderer
         var c = new Vector2(x + w - 95f, y + h / 2 - 6);
         float r = MathF.Min(58f, h / 2 - 30);
         float deg = tel.SteeringAngleRad * (wgt.SteerInvert ? -1f : 1f);
-        DrawWheelFace(c, r, deg, animate: true);
+        DrawWheelFace(c, r, deg, uniform: true);
 
         Text($"{MathF.Round(deg * 180f / MathF.PI)}°", c.X - 50, c.Y + r + 4, 100, 20, 13, ColDim, FontWeight.Normal, TextAlignment.Center);
     }
@@ -150,7 +150,7 @@ public sealed partial class DashRenderer
         if (horizontal)
         {
             float fill = bw * pct;
-            if (fill > 1f) FillBar(wg, wg.ReverseFill ? bx + bw - fill : bx, byy, fill, bh, 6, color, horizontal: true, reverse: wg.ReverseFill, bx, byy, bw, bh);
+            if (fill > 1f) FillBar(wg, wg.ReverseFill ? bx + bw - fill : bx, byy, fill, bh, 6, color, horizontal: true, fromFarEnd: wg.ReverseFill, bx, byy, bw, bh);
             DrawBarTicks(wg, bx, byy, bw, bh, horizontal: true);
             float ts = MathF.Min(bh * 0.6f, 40f);
             Text(txt, bx, byy + (bh - ts * 1.3f) / 2, bw, ts * 1.4f, ts, ColText, FontWeight.Bold, TextAlignment.Center);
@@ -158,7 +158,7 @@ public sealed partial class DashRenderer
         else
         {
             float fill = bh * pct;
-            if (fill > 1f) FillBar(wg, bx, wg.ReverseFill ? byy : byy + bh - fill, bw, fill, 6, color, horizontal: false, reverse: !wg.ReverseFill, bx, byy, bw, bh);
+            if (fill > 1f) FillBar(wg, bx, wg.ReverseFill ? byy : byy + bh - fill, bw, fill, 6, color, horizontal: false, fromFarEnd: !wg.ReverseFill, bx, byy, bw, bh);
             DrawBarTicks(wg, bx, byy, bw, bh, horizontal: false);
             float ts = MathF.Min(bw * 0.32f, 34f);
             Text(txt, bx, byy + 6, bw, ts * 1.4f, ts, ColText, FontWeight.Bold, TextAlignment.Center);

@@ -227,12 +227,6 @@ public sealed class DriverChatSession : IDisposable
         {
             if (!ChatAddr.Allowed(sec.AllowList, ip)) { Drop(link, $"refused {ip}: not on the allow list"); return; }
             if (_lockout.IsBanned(ip)) { Drop(link, null); return; }
-            if (sec.PublicNeedsPassword && !sec.HasPassword && !ChatAddr.IsPrivate(ip))
-            {
-                await Deny(link, "this room has no password, so internet addresses are refused");
-                AddSystem($"Refused {ip}: internet address and the room has no password.");
-                return;
-            }
 
             // Everything below runs under one deadline: a peer that stops talking mid-handshake
             // is dropped instead of holding a slot forever. Extended only for the approval popup,
@@ -259,6 +253,14 @@ public sealed class DriverChatSession : IDisposable
                     CertificateRevocationCheckMode = X509RevocationMode.NoCheck,
                 }, hct);
                 link.Stream = ssl;
+            }
+
+            // Refused only now: the client reads the greeting (and TLS) before it can read a Denied frame.
+            if (sec.PublicNeedsPassword && !sec.HasPassword && !ChatAddr.IsPrivate(ip))
+            {
+                await Deny(link, "this room has no password, so internet addresses are refused");
+                AddSystem($"Refused {ip}: internet address and the room has no password.");
+                return;
             }
 
             if (sec.HasPassword)
@@ -468,6 +470,7 @@ public sealed class DriverChatSession : IDisposable
         catch (Exception ex)
         {
             try { tcp.Close(); } catch { }
+            if (ct.IsCancellationRequested) return; // Leave() already reset the state; a new Join may own it
             IsJoined = false;
             SetStatus("join failed: " + ex.Message);
             AddSystem("Could not join: " + ex.Message);
@@ -491,7 +494,7 @@ public sealed class DriverChatSession : IDisposable
         });
 
         await ReadLoop(link, hostSide: false);    // returns when the host goes away
-        if (IsJoined)
+        if (IsJoined && !ct.IsCancellationRequested) // after Leave() the state may already belong to a new Join
         {
             IsJoined = false; MyId = -1;
             lock (_lock) { _peers.Clear(); _links.Clear(); }

@@ -14,6 +14,7 @@ using Format = Vortice.DXGI.Format;
 using FactoryType = Vortice.Direct2D1.FactoryType;
 using SwapEffect = Vortice.Direct3D9.SwapEffect;
 using Usage = Vortice.Direct3D9.Usage;
+using PresentParameters = Vortice.Direct3D9.PresentParameters;
 
 namespace WpfDash;
 

@@ -172,11 +172,11 @@ public partial class HotkeyEditor : Window
         if (_capturingDi == null || _apply == null || _tempBind == null) return;
         if (Owner is MainWindow mw)
         {
-             var activePresses = mw.DiManager.GetPressedButtons().FirstOrDefault(p => !_ignoredButtons.Any(i => i.Device == p.Device && i.Btn == p.Btn));
-            if (activePresses.Device != null || activePresses.Btn != 0)
+             var activePresses = mw.DiManager.GetPressedButtons().FirstOrDefault(p => !_ignoredButtons.Any(i => i.Device == p.DeviceName && i.Btn == p.ButtonIndex));
+            if (activePresses.DeviceName != null || activePresses.ButtonIndex != 0)
             {
-                _tempBind.Controller.DeviceName = activePresses.Device;
-                _tempBind.Controller.Button = activePresses.Btn;
+                _tempBind.Controller.DeviceName = activePresses.DeviceName;
+                _tempBind.Controller.Button = activePresses.ButtonIndex;
                 _apply(_tempBind);
                 CancelCapture();
                 BuildRows();

@@ -52,8 +52,8 @@ namespace WpfDash
         {
             PushUndo();
             LayoutStore.ResetToDefaults();
-            _activePreset = "Classic";
-            LoadLayoutNoUndo(LayoutStore.Load("Classic") ?? new WidgetLayout());
+            _activePreset = "Layout 01";
+            LoadLayoutNoUndo(LayoutStore.Load("Layout 01") ?? new WidgetLayout());
             BuildPresetButtons();
         }
 
@@ -1555,7 +1555,7 @@ namespace WpfDash
             RefreshCanvas();
         }
 
-        private string _activePreset = "Classic";
+        private string _activePreset = "Layout 01";
 
         private void BuildPresetButtons()
         {
@@ -1681,7 +1681,7 @@ namespace WpfDash
             del.Click += (s, e) =>
             {
                 LayoutStore.Delete(label);
-                if (_activePreset == label) _activePreset = "Classic";
+                if (_activePreset == label) _activePreset = "Layout 01";
                 BuildPresetButtons();
             };
             menu.Items.Add(del);

@@ -261,6 +261,14 @@ namespace WpfDash
             _hotTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(100) };
             _hotTimer.Tick += HotZoneTick;
             _hotTimer.Start();
+            _topmostTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(2) };
+            _topmostTimer.Tick += (_, _) => ReassertTopmost();
+            _topmostTimer.Start();
+            // community track library, refreshed now and then while auto-download is on
+            _communityTimer = new DispatcherTimer { Interval = TimeSpan.FromHours(6) };
+            _communityTimer.Tick += OnSyncCommunityTracks;
+            if (_videoRecorder.Settings.CommunityTracksDownload) _communityTimer.Start();
+            TrackMapLearner.Learned += OnTrackLearned;
         }
 
         /// <summary>Download the newest community track shapes; optionally show the result.</summary>
@@ -330,7 +338,7 @@ namespace WpfDash
         private void EscapeAction()
         {
             // motion-zone drawing in progress: Esc cancels it first
-            if (EndMaskDraw(keep: false)) return;
+            if (EndMaskDraw(commit: false)) return;
             // chat input has focus: Esc cancels editing
             if (_chatPanel != null && _chatPanel.InputHasFocus) { _chatPanel.CancelInput(); return; }
             // notes editor open → Escape saves & closes it

@@ -204,6 +204,7 @@ public partial class MainWindow : Window
                     _activeWidget = w;
                     _activeEdge = null;
                     _movingWidget = true;
+                    if (DesignModeToggle.IsChecked == true) SetSelectedWidget(w);   // the toolbox edits what was clicked
                     _grabX = w.X;
                     _grabY = w.Y;
                     _grabW = w.Width;
@@ -424,13 +425,13 @@ public partial class MainWindow : Window
         if (_videoRecorder.Settings.ShowTooltips && !_clickthrough && _renderer is not null)
         {
             if (_renderer.HitTestIconBar((float)sp.X, (float)sp.Y) is var ic && ic is not null)
-                tip = ic.Value.Kind == "cfg" ? "Widget properties"
-                    : ic.Value.Kind == "fav" ? "Favorite preset — right-click to set current as favorite"
-                    : ic.Value.Kind.StartsWith("run:") && int.TryParse(ic.Value.Kind.AsSpan(4), out var rl)
+                tip = ic.Value.Id == "cfg" ? "Widget properties"
+                    : ic.Value.Id == "fav" ? "Favorite preset — right-click to set current as favorite"
+                    : ic.Value.Id.StartsWith("run:") && int.TryParse(ic.Value.Id.AsSpan(4), out var rl)
                         // Per-button launcher - show exactly what this click will run (path from THIS widget).
                         && Widget.ParseLaunchers(ic.Value.W.Launchers) is { } launchers && rl < launchers.Count
                         ? $"Launch {launchers[rl].Label}  ({launchers[rl].Path})"
-                        : (DashRenderer.IconCatalog.FirstOrDefault(c => c.Id == ic.Value.Kind).Tooltip ?? ic.Value.Kind);
+                        : (DashRenderer.IconCatalog.FirstOrDefault(c => c.Tag == ic.Value.Id).Label ?? ic.Value.Id);
             else if (_renderer.ZoneTip((float)sp.X, (float)sp.Y) is { } zs) tip = zs;
             else
             {
@@ -471,5 +472,101 @@ public partial class MainWindow : Window
             null => Cursors.SizeAll,
             _ => Cursors.SizeNS,
         };
+    }
+
+    // ---- Geometry on the 1600x900 design surface ----
+
+    private Point ToSurface(Point wp) => new(wp.X * 1600 / Math.Max(1, ActualWidth), wp.Y * 900 / Math.Max(1, ActualHeight));
+
+    private static bool Inside(Widget w, Point p) => p.X >= w.X && p.Y >= w.Y && p.X < w.X + w.Width && p.Y < w.Y + w.Height;
+
+    private double EdgeMargin => _videoRecorder.Settings.EdgeGrabMargin;
+
+    /// <summary>The topmost unlocked widget under <paramref name="p"/> (the next one down when
+    /// <paramref name="underneath"/>), and the edge grabbed: L/R/T/B/TL/TR/BL/BR, null = the body.
+    /// The edge band is the resize handle the renderer draws, half of it either side of the edge.</summary>
+    private (Widget? Widget, string? Edge) GrabTarget(List<Widget> widgets, Point p, bool underneath)
+    {
+        bool skip = underneath;
+        for (int i = widgets.Count - 1; i >= 0; i--)
+        {
+            var w = widgets[i];
+            if (w.Locked) continue;
+            double m = Math.Clamp(EdgeMargin, 6, Math.Max(6, Math.Min(w.Width, w.Height) * 0.42)) / 2;
+            if (p.X < w.X - m || p.Y < w.Y - m || p.X > w.X + w.Width + m || p.Y > w.Y + w.Height + m) continue;
+            if (skip) { skip = false; continue; }
+            string v = Math.Abs(p.Y - w.Y) <= m ? "T" : Math.Abs(p.Y - w.Y - w.Height) <= m ? "B" : "";
+            string h = Math.Abs(p.X - w.X) <= m ? "L" : Math.Abs(p.X - w.X - w.Width) <= m ? "R" : "";
+            return (w, v + h is { Length: > 0 } e ? e : null);
+        }
+        return (null, null);
+    }
+
+    /// <summary>The overlay window's own border under a window point (DIPs), for resizing the window.</summary>
+    private string? WindowEdgeAt(Point wp)
+    {
+        const double band = 6;
+        string v = wp.Y <= band ? "T" : wp.Y >= ActualHeight - band ? "B" : "";
+        string h = wp.X <= band ? "L" : wp.X >= ActualWidth - band ? "R" : "";
+        return v + h is { Length: > 0 } e ? e : null;
+    }
+
+    private static Cursor EdgeCursor(string edge) => edge switch
+    {
+        "TL" or "BR" => Cursors.SizeNWSE,
+        "TR" or "BL" => Cursors.SizeNESW,
+        "L" or "R" => Cursors.SizeWE,
+        _ => Cursors.SizeNS,
+    };
+
+    private static void ClampWidget(Widget w)
+    {
+        w.Width = Math.Clamp(w.Width, 2.5, 1600);
+        w.Height = Math.Clamp(w.Height, 2.5, 900);
+        w.X = Math.Clamp(w.X, 0, 1600 - w.Width);
+        w.Y = Math.Clamp(w.Y, 0, 900 - w.Height);
+    }
+
+    /// <summary>Scales a layout made for another panel size onto the 1600x900 surface and keeps every widget on it.</summary>
+    private static void FitLayout(WidgetLayout layout)
+    {
+        double sx = layout.PanelWidth > 0 ? 1600 / layout.PanelWidth : 1, sy = layout.PanelHeight > 0 ? 900 / layout.PanelHeight : 1;
+        foreach (var w in layout.Widgets)
+        {
+            w.X *= sx; w.Width *= sx;
+            w.Y *= sy; w.Height *= sy;
+            ClampWidget(w);
+        }
+        layout.PanelWidth = 1600;
+        layout.PanelHeight = 900;
+    }
+
+    /// <summary>Snaps the moved widget, or the edges being dragged, to the surface edges and the other
+    /// widgets' edges within SnapDistance, and adds a guide line for each snap.</summary>
+    private void ApplySnap(Widget w, string? edge)
+    {
+        var s = _videoRecorder.Settings;
+        if (!s.SnapEnabled || _renderer is null) return;
+        var xs = new List<double> { 0, 1600 };
+        var ys = new List<double> { 0, 900 };
+        foreach (var o in _renderer.CurrentLayout.Widgets)
+            if (o != w) { xs.Add(o.X); xs.Add(o.X + o.Width); ys.Add(o.Y); ys.Add(o.Y + o.Height); }
+        double? Near(double v, List<double> cs)
+        {
+            double? best = null;
+            foreach (var c in cs)
+                if (Math.Abs(c - v) <= s.SnapDistance && (best is null || Math.Abs(c - v) < Math.Abs(best.Value - v))) best = c;
+            return best;
+        }
+        void Guide(float x0, float y0, float x1, float y1) { if (s.ShowSnapGuides) _renderer.SnapGuides.Add((x0, y0, x1, y1)); }
+        bool move = edge is null;
+        if ((move || edge!.Contains('L')) && Near(w.X, xs) is double l)
+        { if (!move) w.Width += w.X - l; w.X = l; Guide((float)l, 0, (float)l, 900); }
+        else if ((move || edge!.Contains('R')) && Near(w.X + w.Width, xs) is double r)
+        { if (move) w.X = r - w.Width; else w.Width = r - w.X; Guide((float)r, 0, (float)r, 900); }
+        if ((move || edge!.Contains('T')) && Near(w.Y, ys) is double t)
+        { if (!move) w.Height += w.Y - t; w.Y = t; Guide(0, (float)t, 1600, (float)t); }
+        else if ((move || edge!.Contains('B')) && Near(w.Y + w.Height, ys) is double b)
+        { if (move) w.Y = b - w.Height; else w.Height = b - w.Y; Guide(0, (float)b, 1600, (float)b); }
     }
 }

@@ -14,7 +14,6 @@ using WinInput = System.Windows.Input;
 using Vortice.Direct3D11;
 using Vortice.Direct2D1;
 using IrSdk;
-using SessionInfo.Native;
 
 namespace WpfDash;
 
@@ -358,7 +357,7 @@ public partial class MainWindow : Window
                 foreach (var mi in _obsPanel.BuildContextMenuItems()) menu.Items.Add(mi);
                 menu.Items.Add(new Separator());
                 var props = new MenuItem { Header = "Widget properties…" };
-                props.Click += (_, _) => { if (_obsWidget != null) ShowObsWidgetProperties(_obsWidget); };
+                props.Click += OnOpenObsProperties;
                 menu.Items.Add(props);
                 _obsPanel.ContextMenu = menu;
                 ObsHost.Child = _obsPanel;
@@ -383,7 +382,7 @@ public partial class MainWindow : Window
                 _kbPanel = new KneeboardPanelControl(Flash);
                 var menu = new ContextMenu();
                 var props = new MenuItem { Header = "Widget properties…" };
-                props.Click += (_, _) => { if (_kbWidget != null) ShowKneeboardWidgetProperties(_kbWidget); };
+                props.Click += OnOpenKneeboardProperties;
                 menu.Items.Add(props);
                 _kbPanel.ContextMenu = menu;
                 KneeboardHost.Child = _kbPanel;
@@ -439,6 +438,7 @@ public partial class MainWindow : Window
     private void OnClosed(object? sender, EventArgs e)
     {
         _sessionTimer?.Stop();
+        _hotTimer?.Stop(); _topmostTimer?.Stop(); _communityTimer?.Stop();
         SaveSessionIfChanged();
         CompositionTarget.Rendering -= OnRendering;
         _obsPanel?.Shutdown();
@@ -474,6 +474,117 @@ public partial class MainWindow : Window
         }
         SelectedWidgetLabel.Text = "No Widget Selected";
         WidgetPropertiesPanel.Visibility = Visibility.Collapsed;
+    }
+
+    // ---- Media widget buttons (codes as DashRenderer.DrawMedia assigns them) ----
+
+    private void HandleMediaClick(int code)
+    {
+        if (code is >= 11 and <= 15 && !_videoLoaded) { Flash("no video loaded - OPEN a recording first"); return; }
+        try
+        {
+            switch (code)
+            {
+                case 1: RecToggle(MediaJob); break;
+                case 2: TakeScreenshot(); break;
+                case 3:
+                    RecOpts.CaptureAllScreens = !RecOpts.CaptureAllScreens;
+                    RecOpts.Save();
+                    Flash(RecOpts.CaptureAllScreens ? "capture: all screens" : "capture: the screen the overlay is on");
+                    break;
+                case 4:
+                    new MediaSettingsWindow(RecOpts) { Owner = this }.ShowDialog();
+                    _mediaInfoCache = null;
+                    break;
+                case 5: UploadLastRecording(); break;
+                case 6: RecCycleDelay(); break;
+                case 7: RecCycleDuration(); break;
+                case 8: RecToggleSaveAs(); break;
+                case 10: OpenVideo(); break;
+                case 11: VideoPlayer.Position = TimeSpan.Zero; break;
+                case 12: VideoPlayer.Position = VideoPlayer.Position > TimeSpan.FromSeconds(10) ? VideoPlayer.Position - TimeSpan.FromSeconds(10) : TimeSpan.Zero; break;
+                case 13:
+                    if (_videoPlaying) VideoPlayer.Pause(); else VideoPlayer.Play();
+                    _videoPlaying = !_videoPlaying;
+                    break;
+                case 14: VideoPlayer.Position += TimeSpan.FromSeconds(10); break;
+                case 15:
+                    VideoPlayer.Stop();
+                    VideoPlayer.Source = null;
+                    _videoLoaded = _videoPlaying = false;
+                    break;
+                case >= 20 and <= 27: SimReplay(code); break;
+            }
+        }
+        catch (Exception ex) { Flash("media: " + ex.Message); }
+    }
+
+    private void TakeScreenshot()
+    {
+        var b = RecOpts.CaptureAllScreens ? Forms.SystemInformation.VirtualScreen
+                                          : Forms.Screen.FromHandle(Hwnd).Bounds;
+        System.IO.Directory.CreateDirectory(ScreenshotsDir);
+        string file = System.IO.Path.Combine(ScreenshotsDir, $"screenshot_{DateTime.Now:yyyy-MM-dd_HH-mm-ss}.png");
+        using var bmp = new System.Drawing.Bitmap(b.Width, b.Height);
+        using (var g = System.Drawing.Graphics.FromImage(bmp)) g.CopyFromScreen(b.Location, System.Drawing.Point.Empty, b.Size);
+        bmp.Save(file, System.Drawing.Imaging.ImageFormat.Png);
+        Flash("screenshot saved: " + file);
+    }
+
+    private void OpenVideo()
+    {
+        var dlg = new Microsoft.Win32.OpenFileDialog
+        {
+            Title = "Open a recording to play",
+            Filter = "Videos (*.mp4;*.mkv;*.wmv;*.avi;*.mov)|*.mp4;*.mkv;*.wmv;*.avi;*.mov|All files (*.*)|*.*",
+            InitialDirectory = System.IO.Directory.Exists(VideosDir) ? VideosDir : null,
+        };
+        if (dlg.ShowDialog(this) != true) return;
+        VideoPlayer.Source = new Uri(dlg.FileName);
+        VideoPlayer.Play();
+        _videoLoaded = _videoPlaying = true;
+        Flash("▶ " + System.IO.Path.GetFileName(dlg.FileName));
+    }
+
+    // The latest recording: the screen recorder's own file, else the newest video in the videos folder.
+    private async void UploadLastRecording()
+    {
+        if (_ytUploading) { Flash("a YouTube upload is already running"); return; }
+        if (string.IsNullOrEmpty(RecOpts.YtRefreshToken)) { Flash("YouTube is not connected - SET, then Connect YouTube"); return; }
+        string? last = System.IO.File.Exists(_videoRecorder.FilePath) ? _videoRecorder.FilePath
+            : System.IO.Directory.Exists(VideosDir) ? new System.IO.DirectoryInfo(VideosDir).GetFiles("*.mp4")
+                  .OrderByDescending(f => f.LastWriteTimeUtc).FirstOrDefault()?.FullName
+            : null;
+        if (last == null) { Flash("no recording to upload yet - press REC first"); return; }
+        var dlg = new YtUploadWindow(System.IO.Path.GetFileName(last), System.IO.Path.GetFileNameWithoutExtension(last), "sim racing", "") { Owner = this };
+        dlg.ShowDialog();
+        if (!dlg.Confirmed) return;
+        _ytUploading = true;
+        OnYouTubeUploadProgress(0);
+        try
+        {
+            string url = await YouTubeUploader.UploadAsync(RecOpts, last, dlg.VideoTitle, dlg.VideoDescription, dlg.VideoTags, OnYouTubeUploadProgress);
+            Flash("uploaded to YouTube (private): " + url);
+        }
+        catch (Exception ex) { Flash("YouTube upload failed: " + ex.Message); }
+        finally { _ytUploading = false; _ytStatus = null; }
+    }
+
+    private void SimReplay(int code)
+    {
+        switch (code)
+        {
+            case 20: IrsdkBroadcast.ReplaySearch(ReplaySearchMode.ToStart); break;
+            case 21: IrsdkBroadcast.ReplaySetPlaySpeed(-4); break;
+            case 22: IrsdkBroadcast.ReplaySearch(ReplaySearchMode.PrevLap); break;
+            case 23: IrsdkBroadcast.ReplaySetPlaySpeed(0); break;
+            case 24: IrsdkBroadcast.ReplaySetPlaySpeed(1); break;
+            case 25: IrsdkBroadcast.ReplaySearch(ReplaySearchMode.NextLap); break;
+            case 26: IrsdkBroadcast.ReplaySetPlaySpeed(4); break;
+            case 27: IrsdkBroadcast.ReplaySearch(ReplaySearchMode.ToEnd); break;
+        }
+        string[] names = { "to start", "rewind", "previous lap", "pause", "play", "next lap", "fast forward", "to end" };
+        Flash("sim replay: " + names[code - 20] + (_source?.SimName == "iRacing" ? "" : " - needs iRacing running"));
     }
 
 }

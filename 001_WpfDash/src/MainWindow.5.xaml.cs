@@ -10,7 +10,6 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows;
-using IRSDKSharper;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
 
@@ -104,7 +103,6 @@ namespace WpfDash
                 WidgetOrientation.Horizontal => (340, 110),
                 WidgetOrientation.Vertical => (140, 340),
                 _ when type == WidgetType.KneeboardPose => (320, 440),
-                _ when type is WidgetType.RecButton or WidgetType.ReplayButton or WidgetType.UploadButton => (260, 120),
                 _ => (500, 300),
             };
             var label = Regex.Replace(paletteName, @"\s*\(.*\)$", "");
@@ -193,7 +191,7 @@ namespace WpfDash
             Flash("layout cleared");
         }
 
-        private void OnSyncCommunityTracks(object sender, EventArgs e) => _ = SyncCommunityTracksAsync(silent: false);
+        private void OnSyncCommunityTracks(object sender, EventArgs e) => _ = SyncCommunityTracksAsync(announce: true);
 
         private sealed record FindHit(string Kind, string Label, string Detail, Action Run);
 
@@ -207,7 +205,7 @@ namespace WpfDash
         private async void SyncCommunityTracksFromMenu(SurfaceMenuItem item)
         {
             Flash("syncing community track library...");
-            await SyncCommunityTracksAsync(silent: true);
+            await SyncCommunityTracksAsync(announce: false);
         }
 
         // Upload progress for the menu item's live label.

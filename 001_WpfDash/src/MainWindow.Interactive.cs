@@ -313,6 +313,46 @@ public partial class MainWindow
         return true;
     }
 
+    /// <summary>One slider of the in-overlay properties panel, set from the pointer's x.</summary>
+    private void ApplyPropsSlider(string which, float x)
+    {
+        if (_renderer?.PropsFor is not { } w) return;
+        double v = _renderer.PropsTrackValue(x);
+        switch (which)
+        {
+            case "op": w.Opacity = Math.Max(0.05, v); break;
+            case "bg":
+                w.BackgroundOpacity = v;
+                if (v > 0.01) w.Borderless = false;
+                break;
+            case "font": w.FontScale = 0.5 + v * 1.5; break;
+        }
+    }
+
+    /// <summary>Opens the properties panel drawn on the overlay itself (usable inside VR).</summary>
+    private void OpenSurfaceProperties(Widget w)
+    {
+        if (_renderer == null) return;
+        _renderer.PropsFor = w;
+        Flash("properties: drag the sliders, pick a colour, X closes");
+    }
+
+    /// <summary>Draw order: the last widget in the list is drawn on top.</summary>
+    private void MoveWidgetZ(Widget w, bool toTop)
+    {
+        var list = _renderer?.CurrentLayout.Widgets;
+        if (list == null || !list.Remove(w)) return;
+        if (toTop) list.Add(w); else list.Insert(0, w);
+        Flash(toTop ? "brought to front" : "sent to back");
+    }
+
+    /// <summary>A setting changed from a menu that stays open, as one undo step.</summary>
+    private void Toggle(Action change)
+    {
+        PushUndo();
+        change();
+    }
+
     protected override void OnMouseRightButtonUp(MouseButtonEventArgs e)
     {
         // Drawing a mask on the picture beats every other right-click action
@@ -404,15 +444,15 @@ public partial class MainWindow
                         Click = _ =>
                         {
                             PushUndo();
+                            WindowPortalCapture.Clear(wgt.PortalWindow);   // next frame picks the new one
                             wgt.PortalWindow = title;
-                            WindowPortalCapture.Clear(wgt.Id);   // next frame picks the new one
                             Flash($"portal → {title}");
                         }
                     });
                 }
                 if (pick.Count == 0)
                     pick.Add(new SurfaceMenuItem { Label = "(no other windows open)" });
-                pick.Add(new SurfaceMenuItem { Label = "Clear (show nothing)", Click = _ => { PushUndo(); wgt.PortalWindow = ""; WindowPortalCapture.Clear(wgt.Id); } });
+                pick.Add(new SurfaceMenuItem { Label = "Clear (show nothing)", Click = _ => { PushUndo(); WindowPortalCapture.Clear(wgt.PortalWindow); wgt.PortalWindow = ""; } });
                 items.Add(new SurfaceMenuItem { Label = "Pick window", Children = pick });
             }
             if (wgt.Type is WidgetType.WindowPortal or WidgetType.Passthrough)
@@ -449,23 +489,21 @@ public partial class MainWindow
                         Checked = _renderer.TrackMap.Pinned && _renderer.TrackMap.TrackKey == n,
                         Click = _ =>
                         {
-                            var map = TrackMapLearner.TryLoad(n);
-                            if (map != null) _renderer.TrackMap.Pin(map);
-                            Flash(map != null ? $"track map: {n}" : "could not load that track");
+                            Flash(_renderer.TrackMap.Pin(n) ? $"track map: {n}" : "could not load that track");
                         } });
                 }
                 items.Add(new SurfaceMenuItem { Label = "View saved track", Children = maps });
 
                 var cs = _videoRecorder.Settings;      // community setup lives in the media settings
                 var community = new List<SurfaceMenuItem>();
-                community.Add(new SurfaceMenuItem { Label = "Sync now - available soon" });   // inert for now
+                community.Add(new SurfaceMenuItem { Label = "Sync now - available soon", Click = SyncCommunityTracksFromMenu });
                 community.Add(new SurfaceMenuItem { Label = "Auto-download community tracks", Checkable = true,
                     Checked = cs.CommunityTracksDownload,
-                    Click = _ =>
+                    Click = it =>
                     {
                         cs.CommunityTracksDownload = !cs.CommunityTracksDownload;
                         cs.Save();
-                        if (cs.CommunityTracksDownload) TrackMapLearner.RunLibrarySync();
+                        if (cs.CommunityTracksDownload) _ = SyncCommunityTracksAsync(announce: false);
                         Flash("community tracks: " + (cs.CommunityTracksDownload ? "syncing" : "off"));
                     } });
                 community.Add(new SurfaceMenuItem { Label = "Share my learned tracks (Track Pioneer, opt-in)", Checkable = true,
@@ -476,19 +514,19 @@ public partial class MainWindow
                 items.Add(new SurfaceMenuItem { Label = "Community track library", Children = community });
 
                 var zLbl = new SurfaceMenuItem();   // filled in by UpdateZ
-                void UpdateZ() => zLbl.Label = $"Zoom: ×{wgt.MapChaseZoom:0.0} (+/- or menu)";
+                void UpdateZ() => zLbl.Label = $"Zoom: ×{wgt.MapZoom:0.0} (+/- or menu)";
                 UpdateZ();
                 items.Add(new SurfaceMenuItem { Label = "Map view", Children = new List<SurfaceMenuItem>
                 {
                     new() { Label = "Rotate with driver (heading-up)", Checkable = true, Checked = wgt.MapRotate, StaysOpen = true,
-                        Click = _ => Toggle(() => wgt.MapRotate = !wgt.MapRotate) },   // heading-up orientation vs fixed north
+                        Click = it => Toggle(() => it.Checked = wgt.MapRotate = !wgt.MapRotate) },   // heading-up orientation vs fixed north
                     new() { Label = "Rear chase view (zoomed)", Checkable = true, Checked = wgt.MapChase, StaysOpen = true,
-                        Click = _ => Toggle(() => wgt.MapChase = !wgt.MapChase) },
+                        Click = it => Toggle(() => it.Checked = wgt.MapChase = !wgt.MapChase) },
                     new() { Label = "Focus selected opponent instead of me", Checkable = true, Checked = wgt.MapFocusSelected, StaysOpen = true,
-                        Click = _ => Toggle(() => wgt.MapFocusSelected = !wgt.MapFocusSelected) },
+                        Click = it => Toggle(() => it.Checked = wgt.MapFocusSelected = !wgt.MapFocusSelected) },
                     zLbl,
-                    new() { Label = "Chase zoom in  (+)", StaysOpen = true, Click = _ => Toggle(() => wgt.MapChaseZoom = Math.Min(6,   wgt.MapChaseZoom * 1.2)) },
-                    new() { Label = "Chase zoom out (-)", StaysOpen = true, Click = _ => Toggle(() => wgt.MapChaseZoom = Math.Max(1.2, wgt.MapChaseZoom / 1.2)) },
+                    new() { Label = "Chase zoom in  (+)", StaysOpen = true, Click = _ => Toggle(() => { wgt.MapZoom = Math.Min(6,   wgt.MapZoom * 1.2); UpdateZ(); }) },
+                    new() { Label = "Chase zoom out (-)", StaysOpen = true, Click = _ => Toggle(() => { wgt.MapZoom = Math.Max(1.2, wgt.MapZoom / 1.2); UpdateZ(); }) },
                 } });
             }
             items.Add(new SurfaceMenuItem { Label = "Undo last change", StaysOpen = true,
@@ -564,16 +602,16 @@ public partial class MainWindow
         else if (code == 5)
         {
             if ((svFlags & 0x20) != 0)   // windshield tearoff requested
-            { IrsdkBroadcast.PitCommand(PitCommandMode.ClearWs); desc = "tearoff OFF"; }
+            { IrsdkBroadcast.PitCommand(PitCommandMode.ClearTearoff); desc = "tearoff OFF"; }
             else
-            { IrsdkBroadcast.PitCommand(PitCommandMode.Ws); desc = "tearoff ON"; }
+            { IrsdkBroadcast.PitCommand(PitCommandMode.Tearoff); desc = "tearoff ON"; }
         }
         else if (code == 6)
         {
             if ((svFlags & 0x40) != 0)   // fast repair requested
-            { IrsdkBroadcast.PitCommand(PitCommandMode.ClearFr); desc = "fast repair OFF"; }
+            { IrsdkBroadcast.PitCommand(PitCommandMode.ClearFastRepair); desc = "fast repair OFF"; }
             else
-            { IrsdkBroadcast.PitCommand(PitCommandMode.Fr); desc = "fast repair ON"; }
+            { IrsdkBroadcast.PitCommand(PitCommandMode.FastRepair); desc = "fast repair ON"; }
         }
         else if (code == 7) // fuel - 5 L (absolute set, never below 1 L)
         {

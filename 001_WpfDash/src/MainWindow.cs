@@ -10,8 +10,6 @@ namespace WpfDash;
 
 public partial class MainWindow : System.Windows.Window
 {
-    private bool _lookDownFaded;
-
     /// <summary>Builds the hotkey table from the user's <see cref="KeyboardConfig"/>. Called once the
     /// config has been loaded; the second tuple item is the action, the third lets the key fire
     /// in any mode, also while the overlay is click-through.</summary>
@@ -27,6 +25,7 @@ public partial class MainWindow : System.Windows.Window
         (() => _keyConfig.OpenLayoutEditor,    OpenLayoutDesigner, false),
         (() => _keyConfig.SaveLayout,          SaveLayoutAs, false),
         (() => _keyConfig.LoadLayout,          () => CyclePreset(1), false),
+        (() => _keyConfig.PrevLayout,          () => CyclePreset(-1), false),
         (() => _keyConfig.Undo,                UndoLayout, false),
         (() => _keyConfig.ResetDefaults,       ResetDefaults, false),
         (() => _keyConfig.OpenHotkeyEditor,    OpenHotkeyEditor, false),
@@ -34,7 +33,7 @@ public partial class MainWindow : System.Windows.Window
         (() => _keyConfig.OpenReplay,          OpenReplay, false),
         (() => _keyConfig.ToggleIRacingLog,    ToggleIRacingDiskLog, true),
         (() => _keyConfig.RecenterKneeboard,   () => { OkbRemote.Recenter(); Flash("kneeboard recentered"); }, true),
-        (() => _keyConfig.ToggleFade,          () => SetOverlayFade(null, userAction: true), true),
+        (() => _keyConfig.ToggleFade,          () => SetOverlayFade(null, announce: true), true),
         (() => _keyConfig.ResetRpmPeak,        () => { _renderer?.ResetRpmPeak(); Flash("peak rpm reset"); }, true),
         (() => _keyConfig.ToggleKneeboard,     () => { OkbRemote.ToggleVisibility(); Flash("kneeboard toggled"); }, true),
         (() => _keyConfig.ToggleHelp,          ToggleHelp, true),
@@ -307,7 +306,7 @@ public partial class MainWindow : System.Windows.Window
         Flash("reset to defaults (Ctrl+Z to undo layout)");
     }
 
-    private void LoadLayout(WidgetLayout layout)
+    public void ApplyLayout(WidgetLayout layout)
     {
         if (_renderer != null)
         {
@@ -316,6 +315,20 @@ public partial class MainWindow : System.Windows.Window
             _renderer.CurrentLayout = layout;
             Flash($"Layout: {layout.Widgets.Count} widgets");
         }
+    }
+
+    /// <summary>The shown layout's name (the designer suggests it when saving).</summary>
+    public string CurrentLayoutName => LayoutNameText.Text;
+
+    /// <summary>A layout was just saved into the layouts folder: put it in the preset cycle as the current one.</summary>
+    public void RegisterSavedLayout(string name)
+    {
+        RefreshPresets();
+        int i = _presets.FindIndex(p => string.Equals(p.Item1, name, StringComparison.OrdinalIgnoreCase));
+        if (i >= 0) _presetIndex = i;
+        LayoutNameText.Text = name;
+        LayoutStore.LastName = name;
+        Flash("saved: " + name);
     }
 
     private void OpenLayoutDesigner()
@@ -498,7 +511,7 @@ public partial class MainWindow : System.Windows.Window
             if (_lookDownFaded)
             {
                 _lookDownFaded = false;
-                SetOverlayFade(true, userAction: false);
+                SetOverlayFade(true, announce: false);
             }
             return;
         }
@@ -507,12 +520,12 @@ public partial class MainWindow : System.Windows.Window
         if (!_lookDownFaded && pitch < -down)
         {
             _lookDownFaded = true;
-            SetOverlayFade(false, userAction: false);
+            SetOverlayFade(false, announce: false);
         }
         else if (_lookDownFaded && pitch > -(down - 5))            // 5° hysteresis
         {
             _lookDownFaded = false;
-            SetOverlayFade(true, userAction: false);
+            SetOverlayFade(true, announce: false);
         }
     }
 
@@ -580,7 +593,7 @@ public partial class MainWindow : System.Windows.Window
         foreach (var mi in _chatPanel.BuildContextMenuItems()) menu.Items.Add(mi);
         menu.Items.Add(new System.Windows.Controls.Separator());
         var settingsItem = new System.Windows.Controls.MenuItem { Header = "Widget properties..." };
-        settingsItem.Click += (_, _) => OpenWidgetProperties(_chatPanel.CopyWrapField);
+        settingsItem.Click += OnOpenChatProperties;
         menu.Items.Add(settingsItem);
         _chatPanel.ContextMenu = menu;
         ChatHost.Child = _chatPanel;

@@ -91,6 +91,8 @@ public sealed class MediaSettings
     public string YtClientId { get; set; } = "";
     public string YtClientSecret { get; set; } = "";
     public string YtRefreshToken { get; set; } = "";
+    /// <summary>Google's API addresses, {0} being the host's first label (oauth2, www).</summary>
+    public string YtApiUrl { get; set; } = "https://{0}.googleapis.com";
 
     /// <summary>Restores every settable property to its default value.</summary>
     public void ResetToDefaults()

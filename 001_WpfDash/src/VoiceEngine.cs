@@ -56,13 +56,20 @@ public sealed class VoiceEngine : IDisposable
     }
     public static IEnumerable<string> OutputDevices()
     {
-        for (int i = 0; i < WaveOut.DeviceCount; i++)
+        for (int i = 0; i < WaveInterop.waveOutGetNumDevs(); i++)
         {
             string name;
-            try { name = WaveOut.GetCapabilities(i).ProductName; }
+            try { name = OutputName(i); }
             catch { continue; }
             yield return name;
         }
+    }
+
+    // Playback device names through WaveInterop: the WaveOut class lives in NAudio.WinForms, which isn't referenced.
+    private static string OutputName(int i)
+    {
+        NAudio.MmException.Try(WaveInterop.waveOutGetDevCaps((IntPtr)i, out var caps, System.Runtime.InteropServices.Marshal.SizeOf<WaveOutCapabilities>()), "waveOutGetDevCaps");
+        return caps.ProductName;
     }
 
     private static int FindInput(string name)
@@ -79,9 +86,9 @@ public sealed class VoiceEngine : IDisposable
     {
         // -1 = the Windows default device.
         if (string.IsNullOrWhiteSpace(name)) return -1;
-        for (int i = 0; i < WaveOut.DeviceCount; i++)
+        for (int i = 0; i < WaveInterop.waveOutGetNumDevs(); i++)
         {
-            try { if (WaveOut.GetCapabilities(i).ProductName.Contains(name, StringComparison.OrdinalIgnoreCase)) return i; }
+            try { if (OutputName(i).Contains(name, StringComparison.OrdinalIgnoreCase)) return i; }
             catch { }
         }
         return -1;

@@ -28,7 +28,7 @@ public sealed class Widget
 
     /// <summary>Parses PortalMask into normalized points (clamped to −50…150 % so a corner can sit on or just past
     /// the edge, never further). Empty list when fewer than three points are usable.</summary>
-    public List<(float x, float y)> PortalMaskPoints()
+    public List<(float X, float Y)> PortalMaskPoints()
     {
         var pts = new List<(float, float)>();
         foreach (var part in (PortalMask ?? "").Split(';', StringSplitOptions.RemoveEmptyEntries))
@@ -115,8 +115,8 @@ public sealed class Widget
     /// <summary>Iracing Map: zoom factor when centered on a car.</summary>
     public double MapZoom { get; set; } = 2.5;
     public WidgetOrientation Orientation { get; set; } = WidgetOrientation.Auto;
-    /// <summary>RPM peak behaviour; <see cref="RpmPeakHoldSec"/> applies in <see cref="RpmPeakMode.Timer"/>.</summary>
-    public RpmPeakMode RpmPeak { get; set; } = RpmPeakMode.Timer;
+    /// <summary>RPM peak behaviour; <see cref="RpmPeakHoldSec"/> applies in <see cref="RpmPeakMode.Timed"/>.</summary>
+    public RpmPeakMode RpmPeak { get; set; } = RpmPeakMode.Timed;
     /// <summary>RPM widget: how long the peak marker holds a fresh reading (seconds).</summary>
     public double RpmPeakHoldSec { get; set; } = 2.0;
     /// <summary>RPM widget: ignore a peak below this shift-percent, so a low throttle blip can't become the marker; 0 = accept anything (default). Use to set an idle-RPM floor.</summary>

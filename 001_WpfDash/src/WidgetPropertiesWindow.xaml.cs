@@ -63,7 +63,7 @@ public partial class WidgetPropertiesWindow : Window
             MapFocusSelBox.IsChecked = w.MapFocusSelected;
             MapZoomSlider.Value = Math.Clamp(w.MapZoom, 1.0, 6.0);
         }
-        if (w.Type is WidgetType.SpotterLamps or WidgetType.SpotterOverlay or WidgetType.SpotterStatus)
+        if (w.Type is WidgetType.SpotterLeft or WidgetType.SpotterRight or WidgetType.SpotterStatus)
         {
             SpotterPanel.Visibility = Visibility.Visible;
             SpotStatusRows.Visibility = w.Type == WidgetType.SpotterStatus
@@ -73,8 +73,8 @@ public partial class WidgetPropertiesWindow : Window
             SpotDelaySlider.Value = Math.Clamp(w.SpotterClearDelaySec, 0, 3);
             SpotRangeSlider.Value = Math.Clamp(w.SpotterClearRangeM, 0, 30);
         }
-        if (w.Type == WidgetType.Rpm || w.Type == WidgetType.Delta
-            || w.Type == WidgetType.FuelLevel || w.Type == WidgetType.GearRpm)
+        if (w.Type == WidgetType.RpmGaugeHorizontal || w.Type == WidgetType.RpmGaugeVertical || w.Type == WidgetType.RPM
+            || w.Type == WidgetType.ShiftLightIndicator || w.Type == WidgetType.GearRpm)
         {
             RpmFlashPanel.Visibility = Visibility.Visible;
             RpmFlashBox.IsChecked = w.RpmFlash;
@@ -84,17 +84,17 @@ public partial class WidgetPropertiesWindow : Window
                 : Math.Clamp(w.RpmOverRevPct, 50, 120);
             _overRevLoading = false;
             UpdateOverRevLabel();
-            RpmOverRevBox.Visibility = w.Type is WidgetType.Rpm or WidgetType.Delta ? Visibility.Visible : Visibility.Collapsed;
+            RpmOverRevBox.Visibility = w.Type is WidgetType.RpmGaugeHorizontal or WidgetType.RpmGaugeVertical ? Visibility.Visible : Visibility.Collapsed;
         }
-        if (w.Type == WidgetType.Rpm || w.Type == WidgetType.Delta
-            || w.Type == WidgetType.FuelLevel || w.Type == WidgetType.GearRpm)
+        if (w.Type == WidgetType.RpmGaugeHorizontal || w.Type == WidgetType.RpmGaugeVertical || w.Type == WidgetType.RPM
+            || w.Type == WidgetType.ShiftLightIndicator || w.Type == WidgetType.GearRpm)
         {
             RpmPeakPanel.Visibility = Visibility.Visible;
             RpmPeakBox.SelectedIndex = (int)w.RpmPeak;
             RpmPeakSecSlider.Value = Math.Clamp(w.RpmPeakHoldSec, 0.5, 10);
             RpmPeakMinSlider.Value = Math.Clamp(w.RpmPeakMinPct, 0, 100);
         }
-        bool steerBars = w.Type is WidgetType.SteerTrail or WidgetType.SteerGForceBar;
+        bool steerBars = w.Type is WidgetType.SteeringBar or WidgetType.SteerGForceBar;
         if (steerBars || w.Type is WidgetType.Inputs or WidgetType.SteeringWheel)
         {
             SteerPanel.Visibility = Visibility.Visible;
@@ -112,8 +112,8 @@ public partial class WidgetPropertiesWindow : Window
             SteerRangeSlider.Value = Math.Clamp(w.SteerRangeDeg, 30, 900);
             SteerGradLanesBox.SelectedIndex = Math.Clamp(w.BarGradientLanes, 0, 2);
         }
-        if (w.Type == WidgetType.GForce || w.Type is WidgetType.BrakeBar or WidgetType.ThrottleBar
-            or WidgetType.BrakePressureBar || w.Type == WidgetType.SteerGForceBar)
+        if (w.Type == WidgetType.GForce || w.Type is WidgetType.BrakeGForceBar or WidgetType.ThrottleGForceBar
+            or WidgetType.GForceLongBar or WidgetType.GForceLatBar || w.Type == WidgetType.SteerGForceBar)
         {
             GDotSlider.Value = Math.Clamp(w.GDotSize, 0.5, 4);
             // longitudinal inversion is not offered on the steering bar
@@ -141,10 +141,10 @@ public partial class WidgetPropertiesWindow : Window
             RadarLeaveSlider.Value = Math.Clamp(w.RadarLeaveThreshold, 3, 20);
             RadarSwapBox.IsChecked = w.RadarSwapSides;
         }
-        bool pedalish = w.Type is WidgetType.BrakeBar or WidgetType.ThrottleBar or WidgetType.BrakePressureBar;
-        bool barish = w.Type is WidgetType.ThrottleBar or WidgetType.BrakeBar or WidgetType.BrakePressureBar
-            or WidgetType.BrakePressureMap;
-        bool rpmBarish = w.Type is WidgetType.Rpm or WidgetType.Delta
+        bool pedalish = w.Type is WidgetType.Clutch or WidgetType.Brake or WidgetType.Throttle;
+        bool barish = w.Type is WidgetType.ThrottleGForceBar or WidgetType.BrakeGForceBar or WidgetType.GForceLongBar
+            or WidgetType.GForceLatBar;
+        bool rpmBarish = w.Type is WidgetType.RpmGaugeHorizontal or WidgetType.RpmGaugeVertical
             || w.Type == WidgetType.GearRpm;
         BarTickRow.Visibility = BarTickLabelBox.Visibility = BarGradColorRow.Visibility =
             w.Type == WidgetType.GearRpm ? Visibility.Collapsed : Visibility.Visible;
@@ -164,10 +164,9 @@ public partial class WidgetPropertiesWindow : Window
         if (pedalish || barish || steerBars)
         {
             OrientationPanel.Visibility = Visibility.Visible;
-            OrientationBox.SelectedIndex = (int)w.Orientation;
+            OrientationBox.SelectedIndex = (int)w.Orientation - 1; // the combo has no Auto
             PedalInvertPanel.Visibility = Visibility.Visible;
-            PedalInvertBox.Visibility = w.Type == WidgetType.BrakePressureBar || w.Type == WidgetType.BrakePressureMap
-                ? Visibility.Collapsed : Visibility.Visible;
+            PedalInvertBox.Visibility = pedalish ? Visibility.Visible : Visibility.Collapsed;
             PedalInvertBox.IsChecked = w.PedalInvert;
             ReverseFillBox.IsChecked = w.ReverseFill;
             BarsPanel.Visibility = Visibility.Visible;
@@ -180,7 +179,7 @@ public partial class WidgetPropertiesWindow : Window
             _barLoading = false;
             UpdateBarTickLabel();
         }
-        if (w.Type == WidgetType.BrakePressureBar || w.Type == WidgetType.BrakePressureMap)
+        if (pedalish)
         {
             PedalFlashPanel.Visibility = Visibility.Visible;
             PedalFlashBox.IsChecked = w.PedalFlash;
@@ -411,7 +410,7 @@ public partial class WidgetPropertiesWindow : Window
         if (!_ready || _barLoading) return;
         _w.BarTickLabels = BarTickLabelBox.IsChecked == true;
         _w.BarGradientFixed = BarGradFixedBox.IsChecked == true;
-        if (_w.Type is WidgetType.Rpm or WidgetType.Delta
+        if (_w.Type is WidgetType.RpmGaugeHorizontal or WidgetType.RpmGaugeVertical
             || _w.Type == WidgetType.GearRpm)
             _w.RpmFlatFill = BarGradientBox.IsChecked != true; // unchecked = solid fill
         else
@@ -776,7 +775,7 @@ public partial class WidgetPropertiesWindow : Window
     private void OnOrientationChanged(object sender, SelectionChangedEventArgs e)
     {
         if (!_ready || OrientationBox.SelectedIndex < 0) return;
-        _w.Orientation = (WidgetOrientation)OrientationBox.SelectedIndex;
+        _w.Orientation = (WidgetOrientation)(OrientationBox.SelectedIndex + 1);
     }
 
     private void OnMapChanged(object sender, RoutedEventArgs e)

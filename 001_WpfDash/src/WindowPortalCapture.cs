@@ -65,6 +65,13 @@ public sealed class WindowPortalCapture : IDisposable
         }
     }
 
+    // Drops the capture of one window title at once, instead of waiting for Sweep.
+    public static void Clear(string title)
+    {
+        lock (_lock)
+            if (_byTitle.Remove(title ?? "", out var c)) c.Dispose();
+    }
+
     private long _lastRequest;
     private System.Threading.Thread? _thread;
     private volatile bool _stop;
