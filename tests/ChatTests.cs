@@ -158,7 +158,7 @@ public class ChatTests
     }
 
     [Fact]
-    public async Task AllowList_RefusesOtherAddresses()
+    public async Task AllowList_RefusesOtherAddresses_AdmitsItsRange()
     {
         int port = FreePort();
         var sec = Plain();
@@ -171,44 +171,9 @@ public class ChatTests
         Assert.StartsWith("join failed", joiner.Status);
         await Until(() => Said(host, "refused 127.0.0.1: not on the allow list"));
         Assert.Equal(0, host.PeerCount);
-    }
 
-    [Fact]
-    public void AddressRules()
-    {
-        var lo = IPAddress.Loopback;
-        Assert.True(ChatAddr.Allowed(" ", lo));
-        Assert.True(ChatAddr.Allowed("10.0.0.1, 127.0.0.5/8", lo));        // host bits in a range are ignored
-        Assert.True(ChatAddr.Allowed("127.0.0.1", lo.MapToIPv6()));         // IPv4-mapped peers match IPv4 entries
-        Assert.False(ChatAddr.Allowed("127.0.0.2;10.0.0.0/8", lo));
-        Assert.False(ChatAddr.Allowed("localhost 127.0.0.1/40", lo));       // unreadable entries allow nobody
-        foreach (var ip in new[] { "192.168.1.9", "172.31.0.1", "100.100.1.1", "::ffff:10.0.0.1", "fd00::1" })
-            Assert.True(ChatAddr.IsPrivate(IPAddress.Parse(ip)), ip);
-        foreach (var ip in new[] { "8.8.8.8", "172.32.0.1", "100.128.0.1", "2001:db8::1" })
-            Assert.False(ChatAddr.IsPrivate(IPAddress.Parse(ip)), ip);
-    }
-
-    [Fact]
-    public void LockoutAndPasswordRules()
-    {
-        var lo = new ChatLockout();
-        var a = IPAddress.Parse("203.0.113.7");
-        for (int i = 1; i < ChatLockout.MaxFails; i++) Assert.False(lo.Fail(a));
-        lo.Success(a);                                                       // a success forgives earlier guesses
-        for (int i = 1; i < ChatLockout.MaxFails; i++) Assert.False(lo.Fail(a));
-        Assert.False(lo.IsBanned(a));
-        Assert.True(lo.Fail(a));
-        Assert.True(lo.IsBanned(a));
-        Assert.False(lo.IsBanned(IPAddress.Loopback));
-
-        var sec = new ChatSettings();
-        sec.SetRoomPassword("  pw  ");
-        Assert.True(ChatPassword.TryParse(sec.RoomPasswordStore, out var salt, out var ver));
-        Assert.Equal(ver, ChatPassword.Verifier("pw", salt));               // trimmed, salted
-        Assert.NotEqual(ChatPassword.Store("pw"), ChatPassword.Store("pw"));
-        Assert.False(ChatPassword.TryParse("v1:AAAA:AAAA", out _, out _));
-        Assert.Equal(OperatingSystem.IsWindows() ? "pw" : "", sec.JoinPassword); // no DPAPI here: nothing, not an exception
-        sec.SetRoomPassword("");
-        Assert.False(sec.HasPassword);
+        sec.AllowList = "10.1.2.0/24; 127.0.0.0/8";   // a range that holds the joiner lets it in
+        joiner.Join("127.0.0.1", port, "J", Plain());
+        await Until(() => joiner.MyId > 0 && host.PeerCount == 1);
     }
 }

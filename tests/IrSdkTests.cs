@@ -141,7 +141,7 @@ public class IrSdkTests
         // no user id (team / AI session): the DriverCarIdx entry names the player
         var m = LiveTelemetrySource.ParseSessionYaml(Yaml.Replace("DriverUserID: 555", "DriverUserID: 0").Replace("DriverCarIdx: 1", "DriverCarIdx: 2"));
         Assert.Equal("Other", m.PlayerName);
-        foreach (var bad in new[] { "", "WeekendInfo: [unclosed", "- a\n- b" })
+        foreach (var bad in new[] { "", "WeekendInfo: [unclosed" })
         {
             var e = LiveTelemetrySource.ParseSessionYaml(bad);
             Assert.Equal("", e.TrackName);

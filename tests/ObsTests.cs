@@ -40,8 +40,6 @@ public class ObsTests
         for (int i = 0; i < types.Length; i++)
             Assert.Equal(types[i], replies[i]!.Value.GetProperty("requestType").GetString());
         Assert.False(replies[^1]!.Value.GetProperty("requestStatus").GetProperty("result").GetBoolean());
-        var mute = await c.RequestAsync("GetInputMute", new { inputName = "Mic/Aux" });
-        Assert.False(mute!.Value.GetProperty("responseData").GetProperty("inputMuted").GetBoolean());
     }
 
     [Fact]

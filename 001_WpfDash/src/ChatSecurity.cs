@@ -12,7 +12,7 @@ public sealed class ChatLockout
 {
     public const int MaxFails = 5;
     public static readonly TimeSpan Ban = TimeSpan.FromMinutes(10);
-    readonly Dictionary<IPAddress, (int Fails, DateTime Last, DateTime Until)> _seen = new();
+    readonly Dictionary<IPAddress, (int Fails, DateTime Until)> _seen = new();
 
     public bool IsBanned(IPAddress ip) { lock (_seen) return _seen.TryGetValue(ip, out var e) && e.Until > DateTime.UtcNow; }
 
@@ -21,12 +21,9 @@ public sealed class ChatLockout
     {
         lock (_seen)
         {
-            var now = DateTime.UtcNow;
             _seen.TryGetValue(ip, out var e);
-            if (now - e.Last > Ban) e.Fails = 0;   // old failures age out
-            e.Last = now;
             bool ban = ++e.Fails >= MaxFails;
-            if (ban) { e.Fails = 0; e.Until = now + Ban; }
+            if (ban) { e.Fails = 0; e.Until = DateTime.UtcNow + Ban; }
             _seen[ip] = e;
             return ban;
         }

@@ -22,7 +22,7 @@ public sealed partial class DashRenderer : IDisposable
         string key = meta is null ? "" : (meta.TrackName + " " + meta.TrackConfig).Trim();
         if (tel != null && key.Length > 0) _trackMap.Feed(tel, key);
 
-        var src = _trackMap.Ready && _trackMap.Path.Length > 1 ? _trackMap.Path : FallbackRing;
+        var src = _trackMap.Ready ? _trackMap.Path : FallbackRing;
         float ay = y + 34f, ah = h - 42f;
         float side = MathF.Min(w - 16f, ah), mx = x + (w - side) / 2f, my = ay + (ah - side) / 2f;
         if (side < 20f) return;

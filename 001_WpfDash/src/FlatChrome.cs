@@ -35,7 +35,7 @@ public static class FlatChrome
     private static readonly Lazy<Style> ScrollStyle = new(() => (Style)XamlReader.Parse(
         "<Style TargetType='ScrollBar' xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation'"
         + " xmlns:x='http://schemas.microsoft.com/winfx/2006/xaml'>"
-        + "<Setter Property='Background' Value='#131A23'/>"
+        + "<Setter Property='Background' Value='#131A23'/><Setter Property='MinWidth' Value='10'/><Setter Property='MinHeight' Value='10'/>"
         + "<Setter Property='Template'><Setter.Value><ControlTemplate TargetType='ScrollBar'>"
         + "<Border Background='{TemplateBinding Background}'>"
         + "<Track x:Name='PART_Track' Orientation='{TemplateBinding Orientation}'><Track.Thumb><Thumb>"

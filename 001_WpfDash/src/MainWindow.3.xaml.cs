@@ -204,7 +204,6 @@ public partial class MainWindow : Window
                     _activeWidget = w;
                     _activeEdge = null;
                     _movingWidget = true;
-                    if (DesignModeToggle.IsChecked == true) SetSelectedWidget(w);   // the toolbox edits what was clicked
                     _grabX = w.X;
                     _grabY = w.Y;
                     _grabW = w.Width;

@@ -550,7 +550,6 @@ public partial class MainWindow : Window
     private async void UploadLastRecording()
     {
         if (_ytUploading) { Flash("a YouTube upload is already running"); return; }
-        if (string.IsNullOrEmpty(RecOpts.YtRefreshToken)) { Flash("YouTube is not connected - SET, then Connect YouTube"); return; }
         string? last = System.IO.File.Exists(_videoRecorder.FilePath) ? _videoRecorder.FilePath
             : System.IO.Directory.Exists(VideosDir) ? new System.IO.DirectoryInfo(VideosDir).GetFiles("*.mp4")
                   .OrderByDescending(f => f.LastWriteTimeUtc).FirstOrDefault()?.FullName

@@ -519,14 +519,14 @@ public partial class MainWindow
                 items.Add(new SurfaceMenuItem { Label = "Map view", Children = new List<SurfaceMenuItem>
                 {
                     new() { Label = "Rotate with driver (heading-up)", Checkable = true, Checked = wgt.MapRotate, StaysOpen = true,
-                        Click = it => Toggle(() => it.Checked = wgt.MapRotate = !wgt.MapRotate) },   // heading-up orientation vs fixed north
+                        Click = _ => Toggle(() => wgt.MapRotate = !wgt.MapRotate) },   // heading-up orientation vs fixed north
                     new() { Label = "Rear chase view (zoomed)", Checkable = true, Checked = wgt.MapChase, StaysOpen = true,
-                        Click = it => Toggle(() => it.Checked = wgt.MapChase = !wgt.MapChase) },
+                        Click = _ => Toggle(() => wgt.MapChase = !wgt.MapChase) },
                     new() { Label = "Focus selected opponent instead of me", Checkable = true, Checked = wgt.MapFocusSelected, StaysOpen = true,
-                        Click = it => Toggle(() => it.Checked = wgt.MapFocusSelected = !wgt.MapFocusSelected) },
+                        Click = _ => Toggle(() => wgt.MapFocusSelected = !wgt.MapFocusSelected) },
                     zLbl,
-                    new() { Label = "Chase zoom in  (+)", StaysOpen = true, Click = _ => Toggle(() => { wgt.MapZoom = Math.Min(6,   wgt.MapZoom * 1.2); UpdateZ(); }) },
-                    new() { Label = "Chase zoom out (-)", StaysOpen = true, Click = _ => Toggle(() => { wgt.MapZoom = Math.Max(1.2, wgt.MapZoom / 1.2); UpdateZ(); }) },
+                    new() { Label = "Chase zoom in  (+)", StaysOpen = true, Click = _ => Toggle(() => wgt.MapZoom = Math.Min(6,   wgt.MapZoom * 1.2)) },
+                    new() { Label = "Chase zoom out (-)", StaysOpen = true, Click = _ => Toggle(() => wgt.MapZoom = Math.Max(1.2, wgt.MapZoom / 1.2)) },
                 } });
             }
             items.Add(new SurfaceMenuItem { Label = "Undo last change", StaysOpen = true,

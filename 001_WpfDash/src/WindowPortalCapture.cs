@@ -69,7 +69,7 @@ public sealed class WindowPortalCapture : IDisposable
     public static void Clear(string title)
     {
         lock (_lock)
-            if (_byTitle.Remove(title ?? "", out var c)) c.Dispose();
+            if (_byTitle.Remove(title, out var c)) c.Dispose();
     }
 
     private long _lastRequest;

@@ -43,11 +43,8 @@ public sealed class ObsServer : IDisposable
     private string _program = "Scene", _profile = "Untitled", _collection = "Untitled", _recPath = "", _serviceType = "rtmp_common";
     private JsonObject _service = new();
     private bool _studio, _rec, _stream;
-    private DateTime _recStart, _streamStart;
 
     public int Port { get; }
-    /// <summary>Where recordings are said to be written (the path StopRecord and RecordStateChanged report).</summary>
-    public string RecordFolder { get; set; } = Path.GetTempPath();
 
     public ObsServer(string password = "")
     {
@@ -89,8 +86,7 @@ public sealed class ObsServer : IDisposable
             if ((int?)id["op"] != 1 || d == null) { await Close(se, 4007, "The client did not identify."); return; }
             if (_password != "" && (string?)d["authentication"] != Sha(Sha(_password + salt) + challenge))
             { await Close(se, 4009, "Authentication failed."); return; }
-            if ((int?)d["rpcVersion"] != 1) { await Close(se, 4010, "Unsupported RPC version."); return; }
-            se.Subs = (int?)d["eventSubscriptions"] ?? 1023;   // EventSubscription::All
+            se.Subs = (int?)d["eventSubscriptions"] ?? 2047;   // EventSubscription::All
             await Send(se, Msg(2, new JsonObject { ["negotiatedRpcVersion"] = 1 }));
             lock (_lock) _sessions.Add(se);
 
@@ -137,25 +133,20 @@ public sealed class ObsServer : IDisposable
         void Emit(string t, int intent, JsonObject data) => ev.Add(new JsonObject { ["eventType"] = t, ["eventIntent"] = intent, ["eventData"] = data });
         JsonArray Arr(IEnumerable<JsonNode> n) => new(n.ToArray());
         JsonObject Vol(string name, Input a) => new() { ["inputName"] = name, ["inputVolumeMul"] = a.Mul, ["inputVolumeDb"] = a.Mul > 0 ? 20 * Math.Log10(a.Mul) : -100 };
-        JsonObject Out(bool on, DateTime since)
-        {
-            var t = on ? DateTime.UtcNow - since : TimeSpan.Zero;
-            return new() { ["outputActive"] = on, ["outputTimecode"] = t.ToString(@"hh\:mm\:ss\.fff"), ["outputDuration"] = (long)t.TotalMilliseconds };
-        }
         JsonObject State(bool on, string? path = null) => new() { ["outputActive"] = on, ["outputState"] = on ? "OBS_WEBSOCKET_OUTPUT_STARTED" : "OBS_WEBSOCKET_OUTPUT_STOPPED", ["outputPath"] = path };
 
         switch (type)
         {
             case "GetSceneList":
-                return new() { ["currentProgramSceneName"] = _program, ["currentPreviewSceneName"] = _studio ? _program : null,
+                return new() { ["currentProgramSceneName"] = _program,
                     ["scenes"] = Arr(_scenes.Select((s, i) => (JsonNode)new JsonObject { ["sceneName"] = s, ["sceneIndex"] = _scenes.Count - 1 - i })) };
             case "SetCurrentProgramScene":
                 var sc = Scene();
                 if (sc != _program) { _program = sc; Emit("CurrentProgramSceneChanged", Scenes, new() { ["sceneName"] = sc }); }
                 return null;
             case "GetSceneItemList":
-                return new() { ["sceneItems"] = Arr(_items[Scene()].Select((it, i) => (JsonNode)new JsonObject { ["sceneItemId"] = it.Id, ["sceneItemIndex"] = i,
-                    ["sourceName"] = it.Source, ["sceneItemEnabled"] = it.On, ["isGroup"] = false, ["inputKind"] = _inputs[it.Source].Kind })) };
+                return new() { ["sceneItems"] = Arr(_items[Scene()].Select(it => (JsonNode)new JsonObject { ["sceneItemId"] = it.Id,
+                    ["sourceName"] = it.Source, ["sceneItemEnabled"] = it.On })) };
             case "SetSceneItemEnabled":
                 sc = Scene();
                 var item = _items[sc].FirstOrDefault(x => x.Id == (int?)q["sceneItemId"]) ?? throw new Fail(600, "No scene item was found by that id.");
@@ -165,7 +156,7 @@ public sealed class ObsServer : IDisposable
             case "GetInputList":
                 var kind = (string?)q["inputKind"];
                 return new() { ["inputs"] = Arr(_inputs.Where(p => kind == null || p.Value.Kind == kind)
-                    .Select(p => (JsonNode)new JsonObject { ["inputName"] = p.Key, ["inputKind"] = p.Value.Kind, ["unversionedInputKind"] = p.Value.Kind })) };
+                    .Select(p => (JsonNode)new JsonObject { ["inputName"] = p.Key, ["inputKind"] = p.Value.Kind })) };
             case "GetInputSettings":
                 var inp = In();
                 return new() { ["inputSettings"] = inp.Settings.DeepClone(), ["inputKind"] = inp.Kind };
@@ -189,17 +180,16 @@ public sealed class ObsServer : IDisposable
                 return v;
             case "SetInputVolume":
                 a = Audio();
-                double mul = q["inputVolumeMul"] is { } m ? (double)m : q["inputVolumeDb"] is { } db ? Math.Pow(10, (double)db / 20) : throw new Fail(300, "Your request is missing the `inputVolumeMul` or `inputVolumeDb` field.");
+                double mul = (double?)q["inputVolumeMul"] ?? throw new Fail(300, "Your request is missing the `inputVolumeMul` field.");
                 if (mul < 0 || mul > 20) throw new Fail(402, "The volume is out of range.");
                 if (mul != a.Mul) { a.Mul = mul; Emit("InputVolumeChanged", Inputs, Vol(Str("inputName"), a)); }
                 return null;
             case "GetRecordStatus":
-                var r = Out(_rec, _recStart); r["outputPaused"] = false; r["outputBytes"] = 0;
-                return r;
+                return new() { ["outputActive"] = _rec };
             case "StartRecord":
                 if (_rec) throw new Fail(500, "The output is already running.");
-                _rec = true; _recStart = DateTime.UtcNow;
-                _recPath = Path.Combine(RecordFolder, $"{DateTime.Now:yyyy-MM-dd HH-mm-ss}.mkv");
+                _rec = true;
+                _recPath = Path.Combine(Path.GetTempPath(), $"{DateTime.Now:yyyy-MM-dd HH-mm-ss}.mkv");
                 Emit("RecordStateChanged", Outputs, State(true));
                 return null;
             case "StopRecord":
@@ -208,11 +198,10 @@ public sealed class ObsServer : IDisposable
                 Emit("RecordStateChanged", Outputs, State(false, _recPath));
                 return new() { ["outputPath"] = _recPath };
             case "GetStreamStatus":
-                var st = Out(_stream, _streamStart); st["outputReconnecting"] = false;
-                return st;
+                return new() { ["outputActive"] = _stream };
             case "StartStream":
                 if (_stream) throw new Fail(500, "The output is already running.");
-                _stream = true; _streamStart = DateTime.UtcNow;
+                _stream = true;
                 Emit("StreamStateChanged", Outputs, State(true));
                 return null;
             case "StopStream":
@@ -220,8 +209,6 @@ public sealed class ObsServer : IDisposable
                 _stream = false;
                 Emit("StreamStateChanged", Outputs, State(false));
                 return null;
-            case "GetStreamServiceSettings":
-                return new() { ["streamServiceType"] = _serviceType, ["streamServiceSettings"] = _service.DeepClone() };
             case "SetStreamServiceSettings":
                 if (_stream) throw new Fail(500, "You cannot change stream service settings while streaming.");
                 _serviceType = Str("streamServiceType");
