@@ -353,6 +353,13 @@ public partial class MainWindow
         change();
     }
 
+    protected override void OnKeyDown(KeyEventArgs e)
+    {
+        // Enter finishes a mask drawing, as its hint says
+        if (e.Key == Key.Enter && EndMaskDraw(commit: true)) e.Handled = true;
+        base.OnKeyDown(e);
+    }
+
     protected override void OnMouseRightButtonUp(MouseButtonEventArgs e)
     {
         // Drawing a mask on the picture beats every other right-click action
@@ -503,6 +510,7 @@ public partial class MainWindow
                     {
                         cs.CommunityTracksDownload = !cs.CommunityTracksDownload;
                         cs.Save();
+                        if (_communityTimer != null) _communityTimer.IsEnabled = cs.CommunityTracksDownload;
                         if (cs.CommunityTracksDownload) _ = SyncCommunityTracksAsync(announce: false);
                         Flash("community tracks: " + (cs.CommunityTracksDownload ? "syncing" : "off"));
                     } });
@@ -519,14 +527,14 @@ public partial class MainWindow
                 items.Add(new SurfaceMenuItem { Label = "Map view", Children = new List<SurfaceMenuItem>
                 {
                     new() { Label = "Rotate with driver (heading-up)", Checkable = true, Checked = wgt.MapRotate, StaysOpen = true,
-                        Click = _ => Toggle(() => wgt.MapRotate = !wgt.MapRotate) },   // heading-up orientation vs fixed north
+                        Click = it => Toggle(() => it.Checked = wgt.MapRotate = !wgt.MapRotate) },   // heading-up orientation vs fixed north
                     new() { Label = "Rear chase view (zoomed)", Checkable = true, Checked = wgt.MapChase, StaysOpen = true,
-                        Click = _ => Toggle(() => wgt.MapChase = !wgt.MapChase) },
+                        Click = it => Toggle(() => it.Checked = wgt.MapChase = !wgt.MapChase) },
                     new() { Label = "Focus selected opponent instead of me", Checkable = true, Checked = wgt.MapFocusSelected, StaysOpen = true,
-                        Click = _ => Toggle(() => wgt.MapFocusSelected = !wgt.MapFocusSelected) },
+                        Click = it => Toggle(() => it.Checked = wgt.MapFocusSelected = !wgt.MapFocusSelected) },
                     zLbl,
-                    new() { Label = "Chase zoom in  (+)", StaysOpen = true, Click = _ => Toggle(() => wgt.MapZoom = Math.Min(6,   wgt.MapZoom * 1.2)) },
-                    new() { Label = "Chase zoom out (-)", StaysOpen = true, Click = _ => Toggle(() => wgt.MapZoom = Math.Max(1.2, wgt.MapZoom / 1.2)) },
+                    new() { Label = "Chase zoom in  (+)", StaysOpen = true, Click = _ => Toggle(() => { wgt.MapZoom = Math.Min(6,   wgt.MapZoom * 1.2); UpdateZ(); }) },
+                    new() { Label = "Chase zoom out (-)", StaysOpen = true, Click = _ => Toggle(() => { wgt.MapZoom = Math.Max(1.2, wgt.MapZoom / 1.2); UpdateZ(); }) },
                 } });
             }
             items.Add(new SurfaceMenuItem { Label = "Undo last change", StaysOpen = true,
