@@ -338,7 +338,7 @@ public sealed partial class DashRenderer : IDisposable
             Text(labels[i], x + 14, y0, 40, rh, 14, ColText, FontWeight.Bold, TextAlignment.Leading);
             var barW = 100f;
             FillRounded(x + 60, y0 + 5, barW, rh - 10, 3, ColSlot);
-            var remaining = Math.Max(0, Math.Min(1, 1 - avgWear));
+            var remaining = Math.Max(0, Math.Min(1, avgWear));
             var col = remaining < 0.3f ? 0xFF4D4Du : remaining < 0.6f ? 0xFFB020u : 0x3DDC84u;
             FillRounded(x + 60, y0 + 5, barW * remaining, rh - 10, 3, col);
             Text($"{avgWear * 100:0}%", x + 165, y0, 50, rh, 13, ColDim, FontWeight.Normal, TextAlignment.Trailing);

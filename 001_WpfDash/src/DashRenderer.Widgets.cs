@@ -332,10 +332,9 @@ public sealed partial class DashRenderer
         _rt.Transform = xf;
         // where the picture is on screen (for the portal widgets' highlight)
         PortalImageRects[wgt] = (ox + dx * scX, oy + dy * scY, dw * scX, dh * scY, 0f, 0f, 1f, 1f);
-        // shifted + scaled onto the PICTURE (fit-and-centred)
-        bool mirror = wgt.WebcamMirror;
+        // shifted + scaled onto the PICTURE (fit-and-centred); the points are stored as displayed
         Vector2 P((float U, float V) p) =>
-            new(dx + (mirror ? (1 - p.U) : p.U) * dw, dy + p.V * dh);
+            new(dx + p.U * dw, dy + p.V * dh);
         // the motion zone outline: red while motion is active, green otherwise
         var zone = wgt.PortalMaskPoints();
         if (zone.Count >= 3 && (InteractiveMode || feed.MotionActive))

@@ -23,7 +23,7 @@ public static class FloDeeLink
     [DllImport("user32.dll")] private static extern bool SetForegroundWindow(nint hWnd);
     [DllImport("user32.dll")] private static extern bool ShowWindow(nint hWnd, int cmd);
 
-    private static long _checkedAt = long.MinValue;
+    private static long _checkedAt = -1000;
     private static bool _running;
 
     /// <summary>Process check, at most once a second (the widget reads it every frame).</summary>
@@ -60,7 +60,7 @@ public static class FloDeeLink
             var exe = ExeCandidates().FirstOrDefault(File.Exists) ?? "FloDee.exe";
             try { Process.Start(new ProcessStartInfo(exe) { UseShellExecute = true }); }
             catch { return "FloDee not found - install it or start it once yourself"; }
-            _checkedAt = long.MinValue;
+            _checkedAt = -1000;
             return "starting FloDee…";
         }
         using (p)

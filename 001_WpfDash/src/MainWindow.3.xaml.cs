@@ -202,6 +202,7 @@ public partial class MainWindow : Window
                 {
                     PushUndo();
                     _activeWidget = w;
+                    SetSelectedWidget(w);
                     _activeEdge = null;
                     _movingWidget = true;
                     _grabX = w.X;

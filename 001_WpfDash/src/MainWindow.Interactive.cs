@@ -357,7 +357,17 @@ public partial class MainWindow
     {
         // Enter finishes a mask drawing, as its hint says
         if (e.Key == Key.Enter && EndMaskDraw(commit: true)) e.Handled = true;
+        // a real keyboard edits the notes as well as the drawn keys
+        else if (_renderer?.NotesEditing == true && e.Key is Key.Back or Key.Enter)
+        { _renderer.NotesAction(e.Key == Key.Back ? "bksp" : "enter"); e.Handled = true; }
         base.OnKeyDown(e);
+    }
+
+    protected override void OnTextInput(TextCompositionEventArgs e)
+    {
+        if (_renderer?.NotesEditing == true && e.Text.Length > 0 && !char.IsControl(e.Text[0]))
+        { _renderer.NotesType(e.Text); e.Handled = true; }
+        base.OnTextInput(e);
     }
 
     protected override void OnMouseRightButtonUp(MouseButtonEventArgs e)

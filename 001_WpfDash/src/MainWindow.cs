@@ -224,8 +224,8 @@ public partial class MainWindow : System.Windows.Window
                     var b = getBinding();
                     if (b == null) continue;
 
-                    // Keyboard: the key must be down, plus Ctrl when the binding asks for it.
-                    bool keys = b.Vk != 0 && (GetAsyncKeyState(b.Vk) & 0x8000) != 0 && (!b.Ctrl || ctrl);
+                    // Keyboard: the key must be down, and Ctrl held exactly when the binding asks for it.
+                    bool keys = b.Vk != 0 && (GetAsyncKeyState(b.Vk) & 0x8000) != 0 && b.Ctrl == ctrl;
 
                     // Controller: any pressed button this binding matches.
                     bool pad = false;
