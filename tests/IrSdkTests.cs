@@ -29,14 +29,18 @@ public class IrSdkTests
         var dir = NewDir();
         using var rec = new TelemetryRecorder();
         rec.Start(dir, new SessionMeta { TrackName = "Test Ring", Demo = true });
-        for (int i = 0; i < 20; i++) rec.Write(Frame(10 + i * 0.1));
+        // a new session restarts SessionTime mid-recording
+        for (int i = 0; i < 20; i++) rec.Write(Frame(300 + i * 0.1));
+        for (int i = 0; i < 60; i++) rec.Write(Frame(i * 0.1));
         rec.Stop();
-        Assert.Equal(20, rec.FrameCount);
+        Assert.Equal(80, rec.FrameCount);
 
         using var src = new AutoTelemetrySource();
         Assert.True(src.StartReplay(rec.FilePath!));
         var s = src.Poll();
-        Assert.InRange(s.SessionTime, 10, 12);
+        Assert.InRange(s.SessionTime, 300, 302);
+        Thread.Sleep(2500);   // playback moves on past the reset
+        Assert.InRange(src.Poll().SessionTime, 0, 6);
         Assert.Equal(3, s.Gear);
         Assert.False(s.Demo);
         Assert.Equal(82, s.Tires[2].TempM);
@@ -325,22 +329,24 @@ public class IrSdkTests
     {
         var timer = new SegmentTimer();
         float seg(int n) => (n + 0.5f) / SegmentTimer.SegmentCount;
-        timer.Update(At(0, seg(0)));
-        Assert.All(timer.LastSegTimes, t => Assert.Equal(0f, t)); // first sample only starts the clock
+        timer.Update(At(0, seg(0)));   // the first sample lands mid-segment: segment 0 is not timed
         timer.Update(At(2, seg(1)));
-        timer.Update(At(3, seg(1), onTrack: false)); // leaving the track drops the running segment
-        timer.Update(At(10, seg(2)));
+        timer.Update(At(5, seg(2)));
+        timer.Update(At(6, seg(2), onTrack: false)); // leaving the track drops the running segment
+        timer.Update(At(10, seg(2)));  // back in the car mid-segment: not timed
         timer.Update(At(13, seg(3)));
-        timer.Update(At(16, seg(5)));   // skipped a segment: not timed, clock restarts
+        timer.Update(At(16, seg(5)));  // skipped a segment: neither 3 nor 5 is timed
         timer.Update(At(20, seg(6)));
-        timer.Update(At(20.3, seg(7))); // 0.3 s is implausible
-        Assert.Equal([2f, 0, 3f, 0, 0, 4f, 0], timer.LastSegTimes.Take(7));
+        timer.Update(At(23, seg(7)));
+        timer.Update(At(23.3, seg(8))); // 0.3 s is implausible
+        Assert.Equal([0, 3f, 0, 0, 0, 0, 3f, 0], timer.LastSegTimes.Take(8));
 
         timer.Update(At(30, seg(0)));
-        timer.Update(At(33, seg(1))); // slower than the 2 s best
-        Assert.Equal((3f, 2f), (timer.LastSegTimes[0], timer.BestSegTimes[0]));
+        timer.Update(At(31, seg(1)));
+        timer.Update(At(35, seg(2))); // slower than the 3 s best
+        Assert.Equal((4f, 3f), (timer.LastSegTimes[1], timer.BestSegTimes[1]));
 
-        timer.Update(At(34, 1.0f));
+        timer.Update(At(36, 1.0f));
         Assert.Equal(SegmentTimer.SegmentCount - 1, timer.CurrentSegment);
         timer.Reset();
         Assert.All(timer.BestSegTimes, t => Assert.Equal(0f, t));

@@ -403,8 +403,9 @@ public sealed class DriverChatSession : IDisposable
         }
         catch (Exception ex)
         {
+            if (ct.IsCancellationRequested) return; // Leave() already reset the state; a new Join may own it
             IsJoined = false;
-            SetStatus($"join failed: {(ct.IsCancellationRequested ? "cancelled" : ex.Message)}");
+            SetStatus($"join failed: {ex.Message}");
             AddSystem($"Could not reach {host}:{port} - {ex.Message}");
             return;
         }

@@ -13,7 +13,7 @@ namespace IrSdk
         public int FrameCount => _frames.Count;
 
         private readonly List<TelemetrySnapshot> _frames = new();
-        private readonly double   _t0;
+        private readonly double[] _clock;   // rising playback time of each frame
         private readonly DateTime _start = DateTime.UtcNow;
         private int               _idx;
 
@@ -44,20 +44,27 @@ namespace IrSdk
             }
             // Poll indexes the first and last frames, so an empty file is rejected here.
             if (_frames.Count == 0) throw new InvalidDataException("no telemetry frames in file");
-            _t0    = _frames[0].SessionTime;
+            // Frames play in file order at their recorded pace. Where SessionTime goes back (a new
+            // session) or jumps by over a second, the step is the recorder's 1/15 s instead.
+            _clock = new double[_frames.Count];
+            for (int i = 1; i < _frames.Count; i++)
+            {
+                double dt = _frames[i].SessionTime - _frames[i - 1].SessionTime;
+                _clock[i] = _clock[i - 1] + (dt > 0 && dt <= 1 ? dt : 1.0 / 15);
+            }
         }
 
         public TelemetrySnapshot Poll()
         {
-            double span = _frames[^1].SessionTime - _t0;
+            double span = _clock[^1];
             // The playhead loops over the recorded span; for example, with a 60 s span, 75 s of
             // wall time maps to 15 s.
             double playhead = span > 0.5
-                ? _t0 + ((DateTime.UtcNow - _start).TotalSeconds % span)
-                : _t0;
+                ? (DateTime.UtcNow - _start).TotalSeconds % span
+                : 0;
             // On loop wrap the playhead moves back, so scanning restarts from the first frame.
-            if (_idx >= _frames.Count || _frames[_idx].SessionTime > playhead) _idx = 0;
-            while (_idx + 1 < _frames.Count && _frames[_idx + 1].SessionTime <= playhead) _idx++;
+            if (_idx >= _frames.Count || _clock[_idx] > playhead) _idx = 0;
+            while (_idx + 1 < _frames.Count && _clock[_idx + 1] <= playhead) _idx++;
             // The stored frame instance itself is returned and modified, not a copy.
             var snap = _frames[_idx]; snap.Demo = false;
             return snap;

@@ -18,6 +18,7 @@ namespace IrSdk
 
         private int    _lastSeg  = -1;
         private double _segEnter = 0;
+        private bool   _wholeSeg;   // the current segment was entered at its boundary
 
         public void Update(TelemetrySnapshot s)
         {
@@ -27,20 +28,21 @@ namespace IrSdk
             int seg = Math.Clamp((int)(s.LapDistPct * SegmentCount), 0, SegmentCount - 1);
             CurrentSegment = seg;
 
-            // The first on-track sample only sets the entry point, because no segment has been
-            // timed yet.
+            // The first on-track sample usually lands mid-segment, so that segment is not timed.
             if (_lastSeg < 0)
             {
                 _lastSeg  = seg;
                 _segEnter = s.SessionTime;
+                _wholeSeg = false;
                 return;
             }
 
             if (seg != _lastSeg)
             {
-                // Only a step to the next segment, including the wrap from 11 to 0, is timed;
-                // skips and reversals just restart the clock.
-                if (seg == (_lastSeg + 1) % SegmentCount)
+                // Only a step to the next segment, including the wrap from 11 to 0, enters it at its
+                // boundary; a segment reached by a skip or reversal is not timed either.
+                bool next = seg == (_lastSeg + 1) % SegmentCount;
+                if (next && _wholeSeg)
                 {
                     float elapsed = (float)(s.SessionTime - _segEnter);
                     // Times of 0.5 s or less and 300 s or more are dropped as implausible.
@@ -54,6 +56,7 @@ namespace IrSdk
                 }
                 _segEnter = s.SessionTime;
                 _lastSeg  = seg;
+                _wholeSeg = next;
             }
         }
 
