@@ -20,6 +20,31 @@ public class YouTubeTests
     }
 
     [Fact]
+    public async Task ConnectAsync_SignsInThroughTheBrowser_AndTheNewRefreshTokenUploads()
+    {
+        var (yt, s) = Stand();
+        using var _ = yt;
+        // the browser: the shell opens addresses with xdg-open, so one of our own on PATH follows the consent redirect
+        var bin = Directory.CreateDirectory(Path.Combine(TestEnv.Home, "bin-" + Guid.NewGuid().ToString("N"))).FullName;
+        var browser = Path.Combine(bin, "xdg-open");
+        File.WriteAllText(browser, "#!/bin/sh\necho \"$1\" >> \"$0.log\"\ncase \"$1\" in http://127.0.0.1:*) curl -sL \"$1\" >/dev/null;; esac\n");
+        if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(browser, (UnixFileMode)0b111_101_101);
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + path);
+        try
+        {
+            s.YtClientId = "";
+            Assert.StartsWith("enter your Google OAuth Client ID", await YouTubeUploader.ConnectAsync(s));
+            (s.YtClientId, s.YtRefreshToken) = ("cid", "");
+            Assert.Null(await YouTubeUploader.ConnectAsync(s).WaitAsync(TimeSpan.FromSeconds(30)));
+        }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
+        Assert.Single(File.ReadAllLines(browser + ".log"));   // the empty Client ID opened nothing
+        await YouTubeUploader.UploadAsync(s, TempFile([1, 2, 3]), "t", "", [], _ => { });
+        Assert.Single(yt.Videos);
+    }
+
+    [Fact]
     public async Task UploadAsync_SendsTheFileAsPrivateVideo_AndReturnsItsAddress()
     {
         var (yt, s) = Stand();

@@ -91,8 +91,8 @@ public sealed class MediaSettings
     public string YtClientId { get; set; } = "";
     public string YtClientSecret { get; set; } = "";
     public string YtRefreshToken { get; set; } = "";
-    /// <summary>Google's API addresses, {0} being the host's first label (oauth2, www).</summary>
-    public string YtApiUrl { get; set; } = "https://{0}.googleapis.com";
+    /// <summary>Google's sign-in and API addresses, {0} being the host (accounts.google.com, oauth2.googleapis.com, www.googleapis.com).</summary>
+    public string YtApiUrl { get; set; } = "https://{0}";
 
     /// <summary>Restores every settable property to its default value.</summary>
     public void ResetToDefaults()

@@ -33,7 +33,7 @@ public static class YouTubeUploader
         int port = ((IPEndPoint)listener.LocalEndpoint).Port;
         string redirect = $"http://127.0.0.1:{port}/";
         string auth =
-            "https://accounts.google.com/o/oauth2/v2/auth?" +
+            string.Format(s.YtApiUrl, "accounts.google.com") + "/o/oauth2/v2/auth?" +
             $"client_id={Uri.EscapeDataString(s.YtClientId)}" +
             $"&redirect_uri={Uri.EscapeDataString(redirect)}" +
             "&response_type=code" +
@@ -73,7 +73,7 @@ public static class YouTubeUploader
         finally { listener.Stop(); }
         if (code == null) return "authorization was denied";
 
-        var tokenResponse = await Http.PostAsync(string.Format(s.YtApiUrl, "oauth2") + "/token", new FormUrlEncodedContent(
+        var tokenResponse = await Http.PostAsync(string.Format(s.YtApiUrl, "oauth2.googleapis.com") + "/token", new FormUrlEncodedContent(
             new Dictionary<string, string>
             {
                 ["code"] = code,
@@ -95,7 +95,7 @@ public static class YouTubeUploader
 
     private static async Task<string?> AccessTokenAsync(MediaSettings s)
     {
-        var r = await Http.PostAsync(string.Format(s.YtApiUrl, "oauth2") + "/token", new FormUrlEncodedContent(
+        var r = await Http.PostAsync(string.Format(s.YtApiUrl, "oauth2.googleapis.com") + "/token", new FormUrlEncodedContent(
             new Dictionary<string, string>
             {
                 ["client_id"] = s.YtClientId,
@@ -135,7 +135,7 @@ public static class YouTubeUploader
         });
         long length = new FileInfo(filePath).Length;
         using var init = new HttpRequestMessage(HttpMethod.Post,
-            string.Format(s.YtApiUrl, "www") + "/upload/youtube/v3/videos?uploadType=resumable&part=snippet,status");
+            string.Format(s.YtApiUrl, "www.googleapis.com") + "/upload/youtube/v3/videos?uploadType=resumable&part=snippet,status");
         init.Headers.Authorization = new AuthenticationHeaderValue("Bearer", access);
         init.Content = new StringContent(metadata, Encoding.UTF8, "application/json");
         init.Headers.Add("X-Upload-Content-Type", "video/mp4");

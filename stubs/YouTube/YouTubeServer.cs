@@ -1,6 +1,7 @@
-// Stand-in for YouTube's sign-in and upload service (Google's OAuth token endpoint and the YouTube Data API's resumable
-// video upload), which tests can't reach: a loopback HTTP server for the calls YouTubeUploader makes. It knows one OAuth
-// client and its refresh token, hands out access tokens for them, holds YouTube's title and tag limits, and keeps each
+// Stand-in for YouTube's sign-in and upload service (Google's OAuth consent page and token endpoint, and the YouTube
+// Data API's resumable video upload), which tests can't reach: a loopback HTTP server for the calls YouTubeUploader
+// makes. It knows one OAuth client: its consent page hands that client a one-time code at its redirect address, the code
+// buys a new refresh token, refresh tokens buy access tokens. It holds YouTube's title and tag limits, and keeps each
 // uploaded video (metadata and bytes).
 using System.Collections.Concurrent;
 using System.Net;
@@ -14,20 +15,22 @@ public sealed record Video(string Id, string Title, string[] Tags, string Privac
 
 public sealed class YouTubeServer : IDisposable
 {
-    private const string VideosPath = "/www/upload/youtube/v3/videos";
+    private const string VideosPath = "/www.googleapis.com/upload/youtube/v3/videos";
     private readonly HttpListener _http = new();
-    private readonly string _clientId, _clientSecret, _refreshToken;
-    private readonly ConcurrentDictionary<string, bool> _tokens = new();
+    private readonly string _clientId, _clientSecret;
+    private readonly ConcurrentDictionary<string, bool> _tokens = new(), _refreshTokens = new();
+    private readonly ConcurrentDictionary<string, string> _codes = new();   // code → the redirect_uri it was sent to
     private readonly ConcurrentDictionary<string, (string Title, string[] Tags, string Privacy, long Length)> _sessions = new();
 
     public ConcurrentQueue<Video> Videos { get; } = new();
     public int Port { get; }
-    /// <summary>The value for MediaSettings.YtApiUrl: {0} is the first label of Google's host name (oauth2, www).</summary>
+    /// <summary>The value for MediaSettings.YtApiUrl: {0} is Google's host name.</summary>
     public string ApiUrl => $"http://127.0.0.1:{Port}/{{0}}";
 
     public YouTubeServer(string clientId, string clientSecret, string refreshToken)
     {
-        (_clientId, _clientSecret, _refreshToken) = (clientId, clientSecret, refreshToken);
+        (_clientId, _clientSecret) = (clientId, clientSecret);
+        _refreshTokens[refreshToken] = true;
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
         Port = ((IPEndPoint)probe.LocalEndpoint).Port;
@@ -54,7 +57,8 @@ public sealed class YouTubeServer : IDisposable
         req.InputStream.CopyTo(ms);
         var (status, body) = (req.HttpMethod, req.Url!.AbsolutePath) switch
         {
-            ("POST", "/oauth2/token") => Token(Encoding.UTF8.GetString(ms.ToArray())),
+            ("GET", "/accounts.google.com/o/oauth2/v2/auth") => Consent(req, ctx.Response),
+            ("POST", "/oauth2.googleapis.com/token") => Token(Encoding.UTF8.GetString(ms.ToArray())),
             (_, VideosPath) when !Authorized(req) => (401, Error(401, "Invalid Credentials")),
             ("POST", VideosPath) => StartUpload(req, Encoding.UTF8.GetString(ms.ToArray()), ctx.Response),
             ("PUT", VideosPath) => FinishUpload(req.QueryString["upload_id"] ?? "", ms.ToArray()),
@@ -70,6 +74,18 @@ public sealed class YouTubeServer : IDisposable
 
     private static string Error(int code, string message) => JsonSerializer.Serialize(new { error = new { code, message } });
 
+    // The user consents at once: the browser goes back to redirect_uri with a fresh code.
+    private (int, string) Consent(HttpListenerRequest req, HttpListenerResponse resp)
+    {
+        string redirect = req.QueryString["redirect_uri"] ?? "";
+        if (req.QueryString["client_id"] != _clientId || !Uri.TryCreate(redirect, UriKind.Absolute, out _))
+            return (400, JsonSerializer.Serialize(new { error = "invalid_client" }));
+        string code = "4/" + Guid.NewGuid().ToString("N");
+        _codes[code] = redirect;
+        resp.Headers["Location"] = redirect + "?code=" + Uri.EscapeDataString(code) + "&scope=" + Uri.EscapeDataString(req.QueryString["scope"] ?? "");
+        return (302, "");
+    }
+
     private (int, string) Token(string form)
     {
         var f = form.Split('&', StringSplitOptions.RemoveEmptyEntries).Select(p => p.Split('=', 2))
@@ -77,13 +93,25 @@ public sealed class YouTubeServer : IDisposable
         string Get(string k) => f.TryGetValue(k, out var v) ? v : "";
         if (Get("client_id") != _clientId || Get("client_secret") != _clientSecret)
             return (401, JsonSerializer.Serialize(new { error = "invalid_client" }));
-        if (Get("grant_type") != "refresh_token")
-            return (400, JsonSerializer.Serialize(new { error = "unsupported_grant_type" }));
-        if (Get("refresh_token") != _refreshToken)
-            return (400, JsonSerializer.Serialize(new { error = "invalid_grant", error_description = "Token has been expired or revoked." }));
         string token = "ya29." + Guid.NewGuid().ToString("N");
-        _tokens[token] = true;
-        return (200, JsonSerializer.Serialize(new { access_token = token, expires_in = 3599, token_type = "Bearer" }));
+        switch (Get("grant_type"))
+        {
+            case "authorization_code":
+                // a code is good once, and only with the redirect address it was sent to
+                if (!_codes.TryRemove(Get("code"), out var redirect) || redirect != Get("redirect_uri"))
+                    return (400, JsonSerializer.Serialize(new { error = "invalid_grant", error_description = "Bad Request" }));
+                string refresh = "1//" + Guid.NewGuid().ToString("N");
+                _refreshTokens[refresh] = true;
+                _tokens[token] = true;
+                return (200, JsonSerializer.Serialize(new { access_token = token, refresh_token = refresh, expires_in = 3599, token_type = "Bearer" }));
+            case "refresh_token":
+                if (!_refreshTokens.ContainsKey(Get("refresh_token")))
+                    return (400, JsonSerializer.Serialize(new { error = "invalid_grant", error_description = "Token has been expired or revoked." }));
+                _tokens[token] = true;
+                return (200, JsonSerializer.Serialize(new { access_token = token, expires_in = 3599, token_type = "Bearer" }));
+            default:
+                return (400, JsonSerializer.Serialize(new { error = "unsupported_grant_type" }));
+        }
     }
 
     private bool Authorized(HttpListenerRequest req)
