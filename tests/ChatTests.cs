@@ -71,6 +71,15 @@ public class ChatTests
         await Until(() => !joiner.IsJoined);
         Assert.Contains("HOST CERTIFICATE CHANGED", joiner.Status);
 
+        // a pinned host that offers no encryption is refused, not joined in clear text
+        int plainPort = FreePort();
+        using var plain = new DriverChatSession();
+        Assert.True(plain.Host(plainPort, "H", Plain()));
+        joiner.Join("127.0.0.1", plainPort, "J", sec);
+        await Until(() => !joiner.IsJoined);
+        Assert.Contains("offers no encryption", joiner.Status);
+        Assert.Equal(0, plain.PeerCount);
+
         // the certificate is kept on disk, so a restarted host keeps its pin
         using var again = new DriverChatSession();
         Assert.True(again.Host(0, "H", new ChatSettings()));

@@ -157,8 +157,8 @@ public class IrSdkTests
     private static string WriteIbt(string dir, int records, int countField, int trailing = 0)
     {
         (string Name, int Type, int Off, int Count)[] vars =
-            [("SessionTime", 5, 0, 1), ("Speed", 4, 8, 1), ("Gear", 2, 12, 1), ("IsOnTrack", 1, 16, 1), ("PlayerCarIdx", 2, 20, 1), ("CarIdxLapDistPct", 4, 24, 3)];
-        const int bufLen = 36, varHdr = 144;
+            [("SessionTime", 5, 0, 1), ("Speed", 4, 8, 1), ("Gear", 2, 12, 1), ("IsOnTrack", 1, 16, 1), ("PlayerCarIdx", 2, 20, 1), ("CarIdxLapDistPct", 4, 24, 3), ("SessionNum", 2, 36, 1)];
+        const int bufLen = 40, varHdr = 144;
         var yaml = Encoding.Latin1.GetBytes(Yaml);
         int yamlOff = varHdr + vars.Length * varHdr, recOff = yamlOff + yaml.Length + 1;
         var ms = new MemoryStream();
@@ -178,7 +178,7 @@ public class IrSdkTests
         for (int r = 0; r < records; r++)
         {
             w.Write(100 + r / 60.0); w.Write((float)r); w.Write(3); w.Write(1); w.Write(0);
-            w.Write(0.1f); w.Write(-1f); w.Write(0.5f);
+            w.Write(0.1f); w.Write(-1f); w.Write(0.5f); w.Write(0);
         }
         w.Write(new byte[trailing]);
         var path = Path.Combine(dir, $"t{countField}.ibt");
@@ -197,7 +197,7 @@ public class IrSdkTests
         Assert.Equal(3, s.Gear);
         Assert.True(s.IsOnTrack);
         Assert.Equal([0, 2], s.Cars.Select(c => c.Idx)); // car 1 is not in the world
-        Assert.Equal("Test Ring", src.GetSessionMeta().TrackName);
+        Assert.Equal(("Test Ring", "Practice"), (src.GetSessionMeta().TrackName, src.GetSessionMeta().SessionType)); // SessionNum 0 runs, not the last planned
         Assert.Equal(Yaml, src.RawSessionYaml);
         Assert.Equal("t120.ibt", src.ReplayName);
     }

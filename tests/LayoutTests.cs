@@ -54,6 +54,10 @@ public class LayoutTests
         LayoutStore.SaveSession(LayoutStore.SessionJson(new WidgetLayout()));
         Assert.DoesNotContain("Mega 07", LayoutStore.SavedNames());
         Assert.NotNull(LayoutStore.LoadSession());
+        // with fewer than 20 left, the user's own save stays and nothing comes back
+        LayoutStore.Save("Mine", new WidgetLayout());
+        foreach (var n in LayoutStore.SavedNames().Where(n => n is not ("Mine" or "Layout 01"))) LayoutStore.Delete(n);
+        Assert.Equal(["Layout 01", "Mine"], LayoutStore.SavedNames());
 
         LayoutStore.ResetToDefaults();
         Assert.Contains("Mega 07", LayoutStore.SavedNames());

@@ -31,8 +31,10 @@ public class SettingsTests
         File.Delete(file);
         Assert.Equal(defaults, Json(KeyboardConfig.Load()));
         Assert.True(File.Exists(file));                          // written out for hand editing
+        Assert.Equal(("Ctrl+S", "Ctrl+N"), (KeyboardConfig.Describe(new KeyboardConfig().SaveLayout), KeyboardConfig.Describe(new KeyboardConfig().LoadLayout)));
         File.WriteAllText(file, "{ not json");
         Assert.Equal(defaults, Json(KeyboardConfig.Load()));
+        Assert.Equal("{ not json", File.ReadAllText(file));      // left for the user to mend, not overwritten
         File.WriteAllText(file, """{"ToggleClickthrough":{"Vk":0}}""");   // no way back to click-through
         Assert.Equal(defaults, Json(KeyboardConfig.Load()));
     }

@@ -103,6 +103,7 @@ public sealed partial class AudioControl
         // per-app sessions on the current default output, one row per app
         // name; expired sessions are skipped.
         var procNames = _procNames;
+        var livePids = new HashSet<uint>();            // names of pids no longer playing are dropped: a pid can be reused
         try
         {
             var sessions = _enum.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia).AudioSessionManager.Sessions;
@@ -115,6 +116,7 @@ public sealed partial class AudioControl
                 try
                 {
                     uint pid = s.GetProcessID;
+                    livePids.Add(pid);
                     if (pid == 0 || s.IsSystemSoundsSession) name = "System sounds";
                     else if (!procNames.TryGetValue(pid, out name!))
                     {
@@ -132,6 +134,7 @@ public sealed partial class AudioControl
             }
         }
         catch { }
+        foreach (var pid in procNames.Keys.Where(k => !livePids.Contains(k)).ToList()) procNames.Remove(pid);
 
         // sensible order: output devices, input devices, apps
         var ordered =
@@ -140,7 +143,9 @@ public sealed partial class AudioControl
             .Concat(rows.Where(r => r.Kind == RowKind.App).OrderBy(r => r.Name == "System sounds").ThenBy(r => r.Name))
             .ToList();
         ReadVolumes(ordered);   // initial fill before the swap
+        var old = Rows;
         Rows = ordered;
+        foreach (var r in old) { r.Device?.Dispose(); r.Session?.Dispose(); }   // release the replaced rows' COM objects and callbacks
     }
 
     private static string Short(string friendly)

@@ -11,7 +11,7 @@ public sealed partial class DashRenderer : IDisposable
     private readonly Dictionary<uint, ID2D1SolidColorBrush> _brushes = new();
     private readonly Dictionary<string, IDWriteTextFormat> _formats = new();
     private readonly Dictionary<(string s, IDWriteTextFormat fmt, float w, float h), IDWriteTextLayout> _layouts = new();
-    private readonly Dictionary<(string s, int w, int h, uint color), (ID2D1BitmapRenderTarget target, ID2D1Bitmap bmp)> _glyphBitmaps = new();
+    private readonly Dictionary<(string s, IDWriteTextFormat fmt, int w, int h, uint color), (ID2D1BitmapRenderTarget target, ID2D1Bitmap bmp)> _glyphBitmaps = new();
     private readonly Queue<(float throttle, float brake, float clutch)> _trace = new();
 
     public readonly AudioControl Audio = new();
@@ -116,7 +116,7 @@ public sealed partial class DashRenderer : IDisposable
     private readonly GPeak _pkSgLatP = new(), _pkSgLatN = new();
 
     private readonly Dictionary<IDWriteTextLayout, ID2D1PathGeometry> _outlines = new();
-    private readonly Dictionary<int, ID2D1LinearGradientBrush> _textGrads = new();
+    private readonly Dictionary<long, ID2D1LinearGradientBrush> _textGrads = new();
 
     private readonly Dictionary<string, (ID2D1Bitmap Bitmap, long Version)> _webcamBitmaps =
         new(StringComparer.OrdinalIgnoreCase);
@@ -229,7 +229,7 @@ public sealed partial class DashRenderer : IDisposable
 
     private ID2D1Bitmap? GlyphBitmap(string s, IDWriteTextFormat fmt, float w, float h, uint color)
     {
-        var key = (s, (int)MathF.Round(w), (int)MathF.Round(h), color);
+        var key = (s, fmt, (int)MathF.Round(w), (int)MathF.Round(h), color);
         if (_glyphBitmaps.TryGetValue(key, out var cached)) return cached.bmp;
 
         try

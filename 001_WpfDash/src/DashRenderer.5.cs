@@ -344,7 +344,7 @@ public sealed partial class DashRenderer : IDisposable
                 lane += (targetLane - lane) * 0.12f;
                 _radarLane[c.Idx] = lane;
 
-                float px = pcx - lane * markerW * sidesSign;
+                float px = pcx + lane * markerW * sidesSign;
                 float py = pcy - signedM * pxPerMeter;
 
                 bool isTarget = c.Idx == SelectedOpponentIdx;

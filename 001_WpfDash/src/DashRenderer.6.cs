@@ -424,12 +424,15 @@ public sealed partial class DashRenderer : IDisposable
         return (to(r) << 16) | (to(g) << 8) | to(b);
     }
 
-    /// <summary>Tracked RPM peak: a new max is stored with the wall-clock time it was reached.</summary>
+    /// <summary>Tracked RPM peak: a new max is stored with the wall-clock time it was reached. Once every
+    /// widget that shows it holds it only for a time and that time is up, the peak starts over.</summary>
     private void UpdateRpmPeak(TelemetrySnapshot? tel)
     {
         if (tel == null)
             return;
-        if (tel.Rpm > _rpmPeak)
+        bool expired = CurrentLayout.Widgets.Where(w => w.RpmPeak != RpmPeakMode.Off)
+            .All(w => w.RpmPeak == RpmPeakMode.Timed && NowSec - _rpmPeakT > Math.Clamp(w.RpmPeakHoldSec, 0.5, 10.0));
+        if (tel.Rpm > _rpmPeak || expired)
         {
             _rpmPeak = tel.Rpm; // a new max
             _rpmPeakT = NowSec; // hold it from now (wall time only paces how long a new max is displayed)

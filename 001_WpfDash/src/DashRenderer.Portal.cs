@@ -131,6 +131,7 @@ public sealed partial class DashRenderer
     // shrinking = catching; the rate is smoothed.
     private float RadarClosing(int carIdx, float distM, double now)
     {
+        if (_radarHist.TryGetValue(carIdx, out var last) && now - last.Nt <= 0.05) return last.Rate; // keep the older sample until 50 ms have passed
         float rate = 0f;
         if (_radarHist.TryGetValue(carIdx, out var h) && now - h.Nt > 0.05 && now - h.Nt < 2.0)
         {

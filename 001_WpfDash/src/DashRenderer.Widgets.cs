@@ -26,7 +26,7 @@ public sealed partial class DashRenderer
     {
         frac = Math.Clamp(frac, 0f, 1f);
         brake = Math.Clamp(brake, 0f, 1f);
-        int key = (int)MathF.Round(frac * 100) * 32 + (int)MathF.Round(brake * 20) ^ (int)baseCol << 12;
+        long key = (int)MathF.Round(frac * 100) * 32 + (int)MathF.Round(brake * 20) ^ (long)baseCol << 12;
         if (!_textGrads.TryGetValue(key, out var g))
         {
             if (_textGrads.Count > 512) { foreach (var v in _textGrads.Values) v.Dispose(); _textGrads.Clear(); }

@@ -81,6 +81,7 @@ public sealed partial class DashRenderer : IDisposable
     private float _gPkBrk;
     private float _gAutoPeak;
     private float _gAutoRange;
+    private readonly float[] _gBarAutoPeak = new float[2], _gBarAutoRange = new float[2]; // g bars, per axis: [0] long, [1] lateral
 
     public const float PropsW = 300f;
     public const float PropsH = 214f;
@@ -356,14 +357,15 @@ public sealed partial class DashRenderer : IDisposable
         var range = (float)Math.Clamp(wg.GRange, 1d, 5d);
         if (wg.GAutoScale)
         {
-            _gAutoPeak = MathF.Max(MathF.Abs(g), _gAutoPeak * 0.998f);
-            var target = Math.Clamp(MathF.Ceiling(_gAutoPeak * 2f) / 2f, 1f, 5f);
-            if (_gAutoRange <= 0f)
+            var axis = lateral ? 1 : 0;
+            _gBarAutoPeak[axis] = MathF.Max(MathF.Abs(g), _gBarAutoPeak[axis] * 0.998f);
+            var target = Math.Clamp(MathF.Ceiling(_gBarAutoPeak[axis] * 2f) / 2f, 1f, 5f);
+            if (_gBarAutoRange[axis] <= 0f)
             {
-                _gAutoRange = target;
+                _gBarAutoRange[axis] = target;
             }
-            _gAutoRange += (target - _gAutoRange) * 0.05f;
-            range = _gAutoRange;
+            _gBarAutoRange[axis] += (target - _gBarAutoRange[axis]) * 0.05f;
+            range = _gBarAutoRange[axis];
         }
 
         var horizontal = wg.Orientation switch

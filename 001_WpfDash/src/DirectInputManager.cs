@@ -33,7 +33,8 @@ public class DirectInputManager : IDisposable
             try
             {
                 // Non-exclusive background access, so input is read even when the dash window isn't focused.
-                var hwnd = System.Diagnostics.Process.GetCurrentProcess().MainWindowHandle;
+                using var self = System.Diagnostics.Process.GetCurrentProcess();
+                var hwnd = self.MainWindowHandle;
                 device.SetCooperativeLevel(hwnd, CooperativeLevel.NonExclusive | CooperativeLevel.Background);
             }
             catch { }
@@ -59,10 +60,10 @@ public class DirectInputManager : IDisposable
             }
             catch { anyFailed = true; }
         }
-        _failStreak = anyFailed ? _failStreak + 1 : 0;
+        _failStreak = anyFailed || _devices.Count == 0 ? _failStreak + 1 : 0;
         if (_failStreak >= 10 && (DateTime.UtcNow - _lastRefresh).TotalSeconds > 3)
         {
-            // Pad unplugged long-term: one cheap re-enumeration, rate-limited so a
+            // Pad unplugged long-term, or none attached: one cheap re-enumeration, rate-limited so a
             // grid full of joystick bindings without a device can't hammer DInput.
             _lastRefresh = DateTime.UtcNow;
             _failStreak = 0;

@@ -403,6 +403,7 @@ public sealed class DriverChatSession : IDisposable
         }
         catch (Exception ex)
         {
+            tcp.Dispose();
             if (ct.IsCancellationRequested) return; // Leave() already reset the state; a new Join may own it
             IsJoined = false;
             SetStatus($"join failed: {ex.Message}");
@@ -453,6 +454,8 @@ public sealed class DriverChatSession : IDisposable
                 link.Stream = ssl;
                 summary.Add("encrypted");
             }
+            else if (sec.PinnedHosts.TryGetValue(host.ToLowerInvariant(), out var pin) && pin.Length > 0)
+                throw new InvalidDataException($"{host} has a pinned certificate but now offers no encryption. If the host turned encryption off, clear pinned hosts in settings; otherwise do not connect.");
             else summary.Add("NOT encrypted");
 
             if ((flags & FlagPassword) != 0)

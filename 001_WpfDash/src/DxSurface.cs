@@ -172,9 +172,12 @@ public sealed class DxSurface : IDisposable
                 try
                 {
                     ImageSource.Lock();
-                    ImageSource.SetBackBuffer(D3DResourceType.IDirect3DSurface9, _surface9.NativePointer);
-                    ImageSource.AddDirtyRect(new Int32Rect(0, 0, Width, Height));
-                    ImageSource.Unlock();
+                    try
+                    {
+                        ImageSource.SetBackBuffer(D3DResourceType.IDirect3DSurface9, _surface9.NativePointer);
+                        ImageSource.AddDirtyRect(new Int32Rect(0, 0, Width, Height));
+                    }
+                    finally { ImageSource.Unlock(); }
                 }
                 catch { }
             }
@@ -232,6 +235,7 @@ public sealed class DxSurface : IDisposable
 
     public void Dispose()
     {
+        _drawDoneQuery?.Dispose();
         _surface9.Dispose();
         _texture9.Dispose();
         _device9.Dispose();

@@ -161,6 +161,9 @@ public partial class HotkeyEditor : Window
     
     private void CancelCapture()
     {
+        // a capture that is given up shows its binding again, not the orange prompt
+        if (_capturingKb != null && _tempBind != null) { _capturingKb.Content = _tempBind.Vk == 0 ? "None" : KeyboardConfig.Describe(_tempBind); _capturingKb.Foreground = new SolidColorBrush(Color.FromRgb(56, 182, 255)); }
+        if (_capturingDi != null && _tempBind != null) { _capturingDi.Content = _tempBind.Controller.Button == -1 ? "None" : $"Btn {_tempBind.Controller.Button}"; _capturingDi.Foreground = new SolidColorBrush(Color.FromRgb(61, 220, 132)); }
         _capturingKb = null;
         _capturingDi = null;
         _apply = null;
@@ -192,6 +195,7 @@ public partial class HotkeyEditor : Window
         if (key is Key.LeftCtrl or Key.RightCtrl or Key.LeftShift or Key.RightShift or Key.LeftAlt or Key.RightAlt
             or Key.LWin or Key.RWin) return;
 
+        e.Handled = true;   // the key is the binding; the focused button must not take it too (Enter or Space would click it again)
         var vk = KeyInterop.VirtualKeyFromKey(key);
         var ctrl = (Keyboard.Modifiers & ModifierKeys.Control) != 0;
 

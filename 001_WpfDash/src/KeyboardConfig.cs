@@ -46,7 +46,7 @@ public sealed class KeyboardConfig
                 if (o != null && o.ToggleClickthrough.Vk != 0) return o;
             }
         }
-        catch { }
+        catch { return new KeyboardConfig(); }   // unreadable: run on defaults, but leave the user's file for them to fix
         var def = new KeyboardConfig();
         def.Save();  // materialise the file so it's discoverable / editable
         return def;
@@ -132,8 +132,8 @@ public sealed class KeyboardConfig
     public KeyBinding LayoutRacing { get; set; } = new(51, true);      // Ctrl+3
     public KeyBinding LayoutAnalysis { get; set; } = new(52, true);    // Ctrl+4
     public KeyBinding OpenLayoutEditor { get; set; } = new(0xC0, true);      // Ctrl+`
-    public KeyBinding SaveLayout { get; set; } = new(78, true);        // Ctrl+N
-    public KeyBinding LoadLayout { get; set; } = new(83, true);        // Ctrl+S
+    public KeyBinding SaveLayout { get; set; } = new(83, true);        // Ctrl+S
+    public KeyBinding LoadLayout { get; set; } = new(78, true);        // Ctrl+N
     public KeyBinding PrevLayout { get; set; } = new(0, false);        // unset
     public KeyBinding Undo { get; set; } = new(90, true);              // Ctrl+Z
     public KeyBinding ResetDefaults { get; set; } = new(48, true);     // Ctrl+0

@@ -32,7 +32,7 @@ public sealed class KneeboardPanelControl : UserControl
     private bool _loading;
     private ToggleButton _vertBtn;
     private bool _programmatic;   // our own Value changes must not read as manual edits
-    private double _baseHeadY;     // head height at the moment follow was switched on
+    private double? _baseHeadY;    // head height at the moment follow was switched on; null until a pose is seen
     private double _baseEyeY;      // eye height at that same moment
     private double _lastWrittenEyeY;
     private ToggleButton _snapBtn;
@@ -248,7 +248,7 @@ public sealed class KneeboardPanelControl : UserControl
 
     private void CaptureVerticalBase()
     {
-        _baseHeadY = VrPose.HeadY ?? 0;
+        _baseHeadY = VrPose.HeadY;
         _baseEyeY = _y.Value;
         _lastWrittenEyeY = _y.Value;
     }
@@ -256,7 +256,8 @@ public sealed class KneeboardPanelControl : UserControl
     private void FollowVertical()
     {
         if (VrPose.HeadY is not { } headY) return;   // no headset pose (Meta runtime) - leave it alone
-        double eyeY = Math.Clamp(_baseEyeY + (headY - _baseHeadY), _y.Minimum, _y.Maximum);
+        _baseHeadY ??= headY;                        // the pose came later: its first height is the base
+        double eyeY = Math.Clamp(_baseEyeY + (headY - _baseHeadY.Value), _y.Minimum, _y.Maximum);
         if (Math.Abs(eyeY - _lastWrittenEyeY) < 0.01) return;   // 1 cm deadband
         _lastWrittenEyeY = eyeY;
         _programmatic = true;            // the slider move is code, not a manual nudge
@@ -279,18 +280,18 @@ public sealed class KneeboardPanelControl : UserControl
         finally { _loading = false; }
     }
 
-    private void Apply(bool explicitApply)
+    private bool Apply(bool explicitApply)
     {
         bool ok = OkbSettings.Write(new OkbSettings.Pose(
             _x.Value, _y.Value, _z.Value,
             _rx.Value * Math.PI / 180, _ry.Value * Math.PI / 180, _rz.Value * Math.PI / 180,
             _w.Value, _h.Value));
-        if (!ok) { Status("could not write OpenKneeboard settings"); return; }
+        if (!ok) { Status("could not write OpenKneeboard settings"); return false; }
         if (explicitApply && _restart.IsChecked == true)
         {
             Status(OkbSettings.Restart() ? "written - OpenKneeboard restarting (kneeboard back in a few seconds)" : "written - could not restart OpenKneeboard");
             _flash("kneeboard pose applied, OpenKneeboard restarting");
-            return;
+            return true;
         }
         if (_recenterAfter.IsChecked == true)
         {
@@ -300,6 +301,7 @@ public sealed class KneeboardPanelControl : UserControl
             t.Start();
         }
         Status((explicitApply ? "written to OpenKneeboard settings" : "written (auto)") + (_recenterAfter.IsChecked == true ? " + recenter" : ""));
+        return true;
     }
 
     // Every slider back to OpenKneeboard's default kneeboard pose, including its 40 x 75 cm size,
@@ -319,7 +321,7 @@ public sealed class KneeboardPanelControl : UserControl
             _w.Value = DefW; _h.Value = DefH;
         }
         finally { _programmatic = false; }
-        Apply(true);
+        if (!Apply(true)) return;   // keep the write failure on show
         Status("sliders reset to OpenKneeboard's default pose");
         _flash("kneeboard sliders reset");
     }
@@ -328,7 +330,7 @@ public sealed class KneeboardPanelControl : UserControl
     {
         double cm = Math.Abs(metres) * 100;
         double inches = Math.Abs(metres) * 39.3700787;
-        string ft = inches < 12 ? $"{inches:0.#} in" : $"{Math.Floor(inches / 12):0} ft {inches % 12:0} in";
+        string ft = inches < 12 ? $"{inches:0.#} in" : $"{Math.Floor(Math.Round(inches) / 12):0} ft {Math.Round(inches) % 12:0} in";
         return $"{cm:0} cm / {ft}";
     }
 

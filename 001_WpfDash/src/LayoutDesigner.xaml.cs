@@ -44,6 +44,7 @@ namespace WpfDash
             {
                 _currentLayout = _undoStack.Pop();
                 _selectedWidget = null;
+                OverlayOpacitySlider.Value = _currentLayout.OverlayOpacity;
                 RefreshCanvas();
             }
         }
@@ -1400,11 +1401,12 @@ namespace WpfDash
         private void OnOverlayOpacityChanged(object sender, System.Windows.RoutedPropertyChangedEventArgs<double> e)
         {
             OverlayOpacityLabel.Text = $"Background opacity: {e.NewValue * 100:0}%";
+            // the canvas follows the slider even when a loaded layout already holds this value
+            LayoutCanvas.Background = new SolidColorBrush(
+                Color.FromArgb((byte)(e.NewValue * 255), 11, 14, 19));
             if (_currentLayout != null && Math.Abs(_currentLayout.OverlayOpacity - e.NewValue) > 0.001)
             {
                 _currentLayout.OverlayOpacity = e.NewValue;
-                LayoutCanvas.Background = new SolidColorBrush(
-                    Color.FromArgb((byte)(e.NewValue * 255), 11, 14, 19));
                 RefreshCanvas();
             }
         }

@@ -92,8 +92,8 @@ public static class LayoutStore
                 File.WriteAllText(megaMarker, DateTime.UtcNow.ToString("o"));
             }
             var marker = Path.Combine(Dir, ".defaults_created");
-            // Skip once the defaults were created and the catalogue is still populated.
-            if (!force && File.Exists(marker) && Directory.GetFiles(Dir, "*.json").Length >= 20) return;
+            // Skip once the defaults were created: what the user deletes or saves since then stays as it is.
+            if (!force && File.Exists(marker)) return;
             // Replace the curated catalogue wholesale. The 20 numbered sets were authored
             // together, so stale/custom entries from an older install must not linger with
             // the same names and overlap or stack over the new numbered sets.

@@ -108,9 +108,10 @@ namespace WpfDash
             foreach (var ci in controls)
             {
                 var ctl = ci;
+                bool auto = ctl.Auto;   // the menu stays open, so each click flips the state it last set
                 if (ctl.AutoSupported)
-                    kids.Add(new SurfaceMenuItem { Label = (ctl.Name == "Focus" ? "Autofocus" : "Auto " + ctl.Label.ToLowerInvariant()), Checkable = true, Checked = ctl.Auto, StaysOpen = true,
-                        Click = _ => { feed.Engine.SetAuto(ctl.Name, !ctl.Auto); Flash(ctl.Label + " auto: " + (!ctl.Auto ? "on" : "off")); } });
+                    kids.Add(new SurfaceMenuItem { Label = (ctl.Name == "Focus" ? "Autofocus" : "Auto " + ctl.Label.ToLowerInvariant()), Checkable = true, Checked = auto, StaysOpen = true,
+                        Click = it => { auto = !auto; feed.Engine.SetAuto(ctl.Name, auto); it.Checked = auto; Flash(ctl.Label + " auto: " + (auto ? "on" : "off")); } });
                 double step = Math.Max(ctl.Step, Math.Round((ctl.Max - ctl.Min) / 10.0 / ctl.Step) * ctl.Step);
                 foreach ((int dir, string sym) in new[] { (-1, "−"), (1, "+") })
                     kids.Add(new SurfaceMenuItem { Label = ctl.Label + " " + sym, StaysOpen = true,

@@ -183,13 +183,14 @@ public partial class MainWindow : Window
                     s.Demo = !_source.IsLive && !_source.IsReplaying;
                     _latest = s;
                     if (_recorder.IsRecording) _recorder.Write(s);
-                    // Re-read the session-derived metadata only when SessionVersion changes.
-                    if (_source.SessionVersion != _metaVersion)
+                    // Re-read the session-derived metadata only when SessionVersion changes; a failed read is retried.
+                    var version = _source.SessionVersion;
+                    if (version != _metaVersion)
                     {
-                        _metaVersion = _source.SessionVersion;
                         var meta = _source.GetSessionMeta();
                         meta.Demo = s.Demo;
                         _meta = meta;
+                        _metaVersion = version;
                     }
                 }
             }

@@ -108,7 +108,7 @@ public partial class MainWindow
         string? cur = _presets.Count > 0 ? _presets[Math.Clamp(_presetIndex, 0, _presets.Count - 1)].Item1 : null;
         RefreshPresets();
         int i = cur == null ? -1 : _presets.FindIndex(p => p.Item1 == cur);
-        _presetIndex = i >= 0 ? i : Math.Clamp(_presetIndex, 0, _presets.Count - 1);
+        _presetIndex = i >= 0 ? i : Math.Clamp(_presetIndex, 0, Math.Max(0, _presets.Count - 1));
     }
 
     /// <summary>Opens a preset by its index in the list.</summary>

@@ -283,6 +283,7 @@ public partial class MainWindow : System.Windows.Window
         if (_renderer != null && _undoStack.Count > 0)
         {
             _renderer.CurrentLayout = _undoStack.Pop();
+            ApplyOverlayOpacity(_renderer.CurrentLayout.OverlayOpacity);
             Flash($"undo — {_undoStack.Count} more step(s) available");
         }
         else Flash("nothing to undo");

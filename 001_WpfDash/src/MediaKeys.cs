@@ -61,9 +61,11 @@ public static class MediaKeys
     private static string Scan()
     {
         var best = "";
+        Process[] procs = [];
         try
         {
-            foreach (var p in Process.GetProcesses())
+            procs = Process.GetProcesses();
+            foreach (var p in procs)
             {
                 string title;
                 try { title = p.MainWindowTitle; } catch { continue; }
@@ -100,11 +102,12 @@ public static class MediaKeys
                 else if (name is "vlc" or "wmplayer" or "musicbee" or "foobar2000" or "applemusic" or "itunes"
                               or "deezer" or "tidal")
                 {
-                    if (best.Length == 0) best = $"{title}  ({p.ProcessName})";
+                    if (best.Length == 0 || best.EndsWith("(paused)")) best = $"{title}  ({p.ProcessName})";
                 }
             }
         }
         catch { /* best-effort; caller shows a fallback */ }
+        finally { foreach (var p in procs) p.Dispose(); }
         return best;
     }
 

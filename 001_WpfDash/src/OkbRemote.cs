@@ -107,7 +107,7 @@ public static class OkbRemote
             if (set == null) return;
             var exe = Path.Combine(Path.GetDirectoryName(set)!, $"OpenKneeboard-RemoteControl-{action}.exe");
             if (!File.Exists(exe)) return;
-            Process.Start(new ProcessStartInfo(exe) { UseShellExecute = false, CreateNoWindow = true });
+            Process.Start(new ProcessStartInfo(exe) { UseShellExecute = false, CreateNoWindow = true })?.Dispose();
         }
         catch { }
     }
@@ -137,7 +137,7 @@ public static class OkbRemote
             var psi = new ProcessStartInfo(exe) { UseShellExecute = false, CreateNoWindow = true };
             psi.ArgumentList.Add("name");
             psi.ArgumentList.Add(tabTitle);
-            Process.Start(psi);
+            Process.Start(psi)?.Dispose();
         }
         catch { }
     }

@@ -142,8 +142,15 @@ public static class OkbSettings
         @"C:\Program Files (x86)\OpenKneeboard\bin\OpenKneeboardApp.exe",
     }.FirstOrDefault(File.Exists);
 
-    public static bool IsRunning =>
-        System.Diagnostics.Process.GetProcessesByName("OpenKneeboardApp").Length > 0;
+    public static bool IsRunning
+    {
+        get
+        {
+            var found = System.Diagnostics.Process.GetProcessesByName("OpenKneeboardApp");
+            foreach (var p in found) p.Dispose();
+            return found.Length > 0;
+        }
+    }
 
     /// <summary>Close OKB and start it again. Used after writing a setting, because OKB holds
     /// its settings in memory from startup and would otherwise rewrite over the file on exit.</summary>
@@ -161,7 +168,8 @@ public static class OkbSettings
                     if (!p.HasExited) p.Kill();
                 }
                 catch { }
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(exe) { UseShellExecute = true });
+                finally { p.Dispose(); }
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(exe) { UseShellExecute = true })?.Dispose();
             return true;
         }
         catch { return false; }

@@ -112,7 +112,7 @@ public sealed class VoiceEngine : IDisposable
             _out.Init(_volume);
             _out.Play();
         }
-        catch (Exception e) { problems += "playback: " + e.Message + ' '; _out = null; }
+        catch (Exception e) { problems += "playback: " + e.Message + ' '; _out?.Dispose(); _out = null; }
 
         try
         {
@@ -120,7 +120,7 @@ public sealed class VoiceEngine : IDisposable
             _in.DataAvailable += OnData;
             _in.StartRecording();
         }
-        catch (Exception e) { problems += "mic: " + e.Message; _in = null; }
+        catch (Exception e) { problems += "mic: " + e.Message; _in?.Dispose(); _in = null; }
 
         // Report which side failed, if any.
         Running = _in != null || _out != null;
@@ -185,12 +185,17 @@ public sealed class VoiceEngine : IDisposable
     {
         if (_muted || _mixer == null) return;
         if (IsPeerMuted?.Invoke(peerId) ?? false) return;   // muted peer
-        var buf = _buffers.GetOrAdd(peerId, _ =>
+        BufferedWaveProvider buf;
+        lock (_audioLock)   // checked again under the lock: a buffer kept while Stop ran would be in no mixer
         {
-            var b = new BufferedWaveProvider(PcmFormat) { DiscardOnBufferOverflow = true, BufferDuration = TimeSpan.FromSeconds(2), ReadFully = true };
-            lock (_audioLock) _mixer?.AddMixerInput(b.ToSampleProvider());
-            return b;
-        });
+            if (_mixer == null) return;
+            buf = _buffers.GetOrAdd(peerId, _ =>
+            {
+                var b = new BufferedWaveProvider(PcmFormat) { DiscardOnBufferOverflow = true, BufferDuration = TimeSpan.FromSeconds(2), ReadFully = true };
+                lock (_audioLock) _mixer?.AddMixerInput(b.ToSampleProvider());
+                return b;
+            });
+        }
         var pcm = new byte[mulaw.Length * 2];
         for (int i = 0; i < mulaw.Length; i++)
         {

@@ -26,6 +26,7 @@ public static class VrPose
 
     // Background application: reads poses and timings, never presents.
     const int VRApplication_Background = 3;
+    const int TrackingUniverseSeated = 0;
     const int TrackingUniverseStanding = 1;
     const string IVRSystemVersion = "FnTable:IVRSystem_022";
 
@@ -152,7 +153,7 @@ public static class VrPose
             if (cp == IntPtr.Zero || error != 0) return false;
             nint reset = Marshal.ReadIntPtr(cp, 8 * IntPtr.Size);
             if (reset == IntPtr.Zero) return false;
-            Marshal.GetDelegateForFunctionPointer<ResetZeroPoseFn>(reset)(TrackingUniverseStanding);
+            Marshal.GetDelegateForFunctionPointer<ResetZeroPoseFn>(reset)(TrackingUniverseSeated);
             return true;
         }
         catch { return false; }

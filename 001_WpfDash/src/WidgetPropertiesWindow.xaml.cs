@@ -830,6 +830,7 @@ public partial class WidgetPropertiesWindow : Window
 
     protected override void OnClosed(EventArgs e)
     {
+        _dropTimer?.Stop();   // an eyedropper still picking must not write the accent colour after the restore below
         base.OnClosed(e);
         if (_saved || DeleteRequested) return;
         // cancelled / closed → restore the widget exactly as it was when we opened

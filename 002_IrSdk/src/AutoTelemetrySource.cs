@@ -37,6 +37,8 @@ public sealed class AutoTelemetrySource : ITelemetrySource
     public string RawSessionYaml => _replay != null ? _replay.RawSessionYaml
         : _usingLive ? _live.RawSessionYaml
         : _usingAc ? "" // AC has no YAML session description
+        : _usingRf2 ? _rf2.RawSessionYaml
+        : _usingAms2 ? _ams2.RawSessionYaml
         : _demo.RawSessionYaml;
 
     /// <summary>Switch to replay from a .ibt file or a recorded stream.</summary>
@@ -143,6 +145,7 @@ public sealed class AutoTelemetrySource : ITelemetrySource
 
     public void Dispose()
     {
+        StopReplay();
         _live.Dispose();
         _ac.Dispose();
         _rf2.Dispose();

@@ -95,7 +95,7 @@ public sealed class DifferentialEngine
             RelativeGear = oppCar.Gear - current.Gear,
             RelativeSteerRad = oppCar.SteerRad - current.SteeringAngleRad,
             ReferenceLapTime = refLap,
-            GapHistory = _gapHistory
+            GapHistory = new List<float>(_gapHistory)
         };
     }
 }

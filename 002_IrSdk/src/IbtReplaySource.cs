@@ -21,7 +21,8 @@ namespace IrSdk
         {
             Name = Path.GetFileName(path);
             if (!_reader.OpenFile(path)) throw new InvalidDataException("not an iRacing .ibt telemetry file");
-            Meta = LiveTelemetrySource.ParseSessionYaml(_reader.SessionInfoYaml);
+            _reader.SeekRecord(0); // record 0's SessionNum tells which planned session the file holds
+            Meta = LiveTelemetrySource.ParseSessionYaml(_reader.SessionInfoYaml, _reader.GetInt("SessionNum"));
             Meta.Demo = false;
             // _t0 comes from the first record and the end time from the last one.
             _reader.SeekRecord(0); _t0 = _reader.GetDouble("SessionTime", 0);

@@ -126,15 +126,16 @@ public sealed class LiveTelemetrySource : ITelemetrySource
         // The version is saved before parsing, so YAML that fails to parse is not retried until
         // the version changes again.
         _parsedSessionVersion = _reader.SessionInfoVersion;
-        _meta = ParseSessionYaml(_reader.SessionInfoYaml);
+        _meta = ParseSessionYaml(_reader.SessionInfoYaml, _reader.GetInt("SessionNum"));
         return _meta;
     }
 
     /// <summary>
     /// Missing sections and fields leave SessionMeta defaults in place, and any parse error returns
-    /// whatever was filled in before the failure.
+    /// whatever was filled in before the failure. <paramref name="sessionNum"/> is the running
+    /// session (the SessionNum channel); -1 when it is not known.
     /// </summary>
-    public static SessionMeta ParseSessionYaml(string yamlText)
+    public static SessionMeta ParseSessionYaml(string yamlText, int sessionNum = -1)
     {
         var meta = new SessionMeta();
         if (string.IsNullOrWhiteSpace(yamlText)) return meta;
@@ -155,10 +156,11 @@ public sealed class LiveTelemetrySource : ITelemetrySource
                 // A non-numeric or missing TrackID gives 0.
                 meta.TrackId = int.TryParse(Scalar(wk, "TrackID"), out var tid) ? tid : 0;
             }
-            // Sessions is a sequence (practice 1, practice 2, qualify, race...) — take the latest entry, which is the current one
+            // Sessions is a sequence (practice 1, practice 2, qualify, race...) — take the running one by its SessionNum, else the latest entry
             if (TryMap(root, "SessionInfo", out var si) && si.Children.TryGetValue(new YamlScalarNode("Sessions"), out var secNode)
                 && secNode is YamlSequenceNode secs && secs.Children.Count > 0
-                && secs.Children[secs.Children.Count - 1] is YamlMappingNode sess)
+                && (secs.Children.OfType<YamlMappingNode>().FirstOrDefault(x => int.TryParse(Scalar(x, "SessionNum"), out var n) && n == sessionNum)
+                    ?? secs.Children[secs.Children.Count - 1]) is YamlMappingNode sess)
                 meta.SessionType = Scalar(sess, "SessionType");
             // Nested setup groups become slash-joined keys such as "Chassis/Front/..." in document
             // order.

@@ -49,9 +49,9 @@ public sealed class Rf2TelemetrySource : ITelemetrySource
     private const int WheelSize = 260;
     // within rF2Wheel:
     private const int WBrakeTemp = 24;       // double (K)
-    private const int WPressure = 128;       // double, KPa
-    private const int WTemperature = 136;    // double[3] (K)
-    private const int WWear = 160;           // double Wear 0..1
+    private const int WPressure = 120;       // double, KPa
+    private const int WTemperature = 128;    // double[3] (K)
+    private const int WWear = 152;           // double Wear 0..1
 
     // rF2Scoring layout:
     private const int STrackName = 12;       // char[64]
