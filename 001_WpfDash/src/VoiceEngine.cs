@@ -192,7 +192,7 @@ public sealed class VoiceEngine : IDisposable
             buf = _buffers.GetOrAdd(peerId, _ =>
             {
                 var b = new BufferedWaveProvider(PcmFormat) { DiscardOnBufferOverflow = true, BufferDuration = TimeSpan.FromSeconds(2), ReadFully = true };
-                lock (_audioLock) _mixer?.AddMixerInput(b.ToSampleProvider());
+                _mixer?.AddMixerInput(b.ToSampleProvider());   // the audio lock is already held
                 return b;
             });
         }
