@@ -69,19 +69,19 @@ public sealed class DemoTelemetrySource : ITelemetrySource
         if (_t > 40 && _incidents == 0) _incidents = 1; // a little scripted drama
 
         // Nearby R/R
-        bool ahead = false, behind = false;
+        bool carLeft = false, carRight = false;
         for (int i = 1; i < Names.Length; i++)
         {
             double d = _carPct[i] - pct;
             if (d > 0.5) d -= 1; else if (d < -0.5) d += 1;
             if (Math.Abs(d) < 0.0018)
             {
-                if (i % 2 == 0) ahead = true; else behind = true;
+                if (i % 2 == 0) carLeft = true; else carRight = true;
             }
         }
-        int carLeftRight = ahead && behind ? 4
-            : ahead ? 2
-            : behind ? 3
+        int carLeftRight = carLeft && carRight ? 4
+            : carLeft ? 2
+            : carRight ? 3
             : 1;
 
         var order = Enumerable.Range(0, Names.Length)
@@ -190,7 +190,7 @@ public sealed class DemoTelemetrySource : ITelemetrySource
                 Rpm = r,
                 Gear = g,
                 SteerRad = (float)(Math.Sin(p * Math.PI * 6) * 0.9 * c),
-                TrackSurface = 3
+                TrackSurface = TrkLoc.OnTrack
             };
         }).ToArray();
 

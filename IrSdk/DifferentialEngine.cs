@@ -30,7 +30,7 @@ public sealed class DifferentialEngine
             return null;
 
         var oppCar = current.Cars.FirstOrDefault(c => c.Idx == _selectedOpponentIdx);
-        if (oppCar == null || oppCar.TrackSurface == -1)
+        if (oppCar == null || oppCar.TrackSurface == TrkLoc.NotInWorld)
             return null;
 
         var playerCar = current.Cars.FirstOrDefault(c => c.Idx == current.PlayerCarIdx);

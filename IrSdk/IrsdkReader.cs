@@ -77,10 +77,10 @@ public sealed class IrsdkReader : IDisposable
             SessionInfoVersion++;
             // disk sub-header follows the main header
             var unix = _view.ReadInt64(HeaderSize);
-            var fracson = _view.ReadDouble(HeaderSize + 8);
+            var fracSeconds = _view.ReadDouble(HeaderSize + 8);
             // The whole seconds and the fractional part are added before conversion, so a start
             // time of 1,700,000,000 s plus 0.25 s lands a quarter second past the whole second.
-            SessionStartUtc = DateTime.UnixEpoch.AddSeconds(unix + fracson);
+            SessionStartUtc = DateTime.UnixEpoch.AddSeconds(unix + fracSeconds);
             SessionLapCount = ReadInt(HeaderSize + 24);
             RecordCount = ReadInt(HeaderSize + 28);
             // In a file only the first buffer descriptor is used; its data offset marks where
@@ -217,7 +217,7 @@ public sealed class IrsdkReader : IDisposable
 
             // Capped at 4, matching MaxBufs, so a larger header value never reads past the
             // descriptor table.
-            int numBufs = Math.Min(HdrNumBuf, 4);
+            int numBufs = Math.Min(HdrNumBuf, MaxBufs);
             int bufLen = HdrBufLen;
             int bestTick = -1, bestOff = 0;
             for (int b = 0; b < numBufs; b++)

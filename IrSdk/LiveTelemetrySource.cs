@@ -24,50 +24,50 @@ public sealed class LiveTelemetrySource : ITelemetrySource
     /// <summary>
     /// Builds a snapshot from the current state of an IRSDK reader.
     /// </summary>
-    public static TelemetrySnapshot BuildSnapshot(IrsdkReader _reader)
+    public static TelemetrySnapshot BuildSnapshot(IrsdkReader reader)
     {
         // Static and fed only by the reader, so the same mapping can be reused on any IrsdkReader,
         // not just the one this source owns.
         var s = new TelemetrySnapshot
         {
-            SpeedMs = _reader.GetFloat("Speed"), Rpm = _reader.GetFloat("RPM"),
-            Gear = _reader.GetInt("Gear"), Throttle = _reader.GetFloat("Throttle"),
-            Brake = _reader.GetFloat("Brake"),
+            SpeedMs = reader.GetFloat("Speed"), Rpm = reader.GetFloat("RPM"),
+            Gear = reader.GetInt("Gear"), Throttle = reader.GetFloat("Throttle"),
+            Brake = reader.GetFloat("Brake"),
             // iRacing's Clutch channel is inverted: 0 = fully engaged, 1 = pedal fully in. Flip to our 0 = out, 1 = in.
-            Clutch = 1f - _reader.GetFloat("Clutch"),
-            SteeringAngleRad = _reader.GetFloat("SteeringWheelAngle"),
+            Clutch = 1f - reader.GetFloat("Clutch"),
+            SteeringAngleRad = reader.GetFloat("SteeringWheelAngle"),
             // iRacing's shift-light point, smoothed — the steering wheel's LEDs follow this (0..1 scale)
-            ShiftIndicatorPct = _reader.GetFloat("ShiftIndicatorPct"),
-            Lap = _reader.GetInt("Lap"), LapDistPct = _reader.GetFloat("LapDistPct"),
-            CurrentLapTime = _reader.GetFloat("LapCurrentLapTime"), LastLapTime = _reader.GetFloat("LapLastLapTime"), BestLapTime = _reader.GetFloat("LapBestLapTime"),
-            DeltaToSessionBest = _reader.GetFloat("LapDeltaToSessionBestLap"), DeltaValid = _reader.GetBool("LapDeltaToSessionBestLap_OK"),
-            FuelLevel = _reader.GetFloat("FuelLevel"), FuelLevelPct = _reader.GetFloat("FuelLevelPct"), FuelUsePerHour = _reader.GetFloat("FuelUsePerHour"),
-            WaterTemp = _reader.GetFloat("WaterTemp"), OilTemp = _reader.GetFloat("OilTemp"), OilPress = _reader.GetFloat("OilPress"), Voltage = _reader.GetFloat("Voltage"),
-            Lat = _reader.GetDouble("Lat"), Lon = _reader.GetDouble("Lon"),
-            LatAccel = _reader.GetFloat("LatAccel"), LongAccel = _reader.GetFloat("LongAccel"),
-            VelocityX = _reader.GetFloat("VelocityX"), VelocityY = _reader.GetFloat("VelocityY"), YawNorth = _reader.GetFloat("YawNorth"),
-            VertAccel = _reader.GetFloat("VertAccel"),
-            AirTemp = _reader.GetFloat("AirTemp"), TrackTemp = _reader.GetFloat("TrackTempCrew"),
-            WindVel = _reader.GetFloat("WindVel"), WindDir = _reader.GetFloat("WindDir"), Skies = _reader.GetInt("Skies"),
-            Precipitation = _reader.GetFloat("Precipitation"), TrackWetness = _reader.GetInt("TrackWetness"),
-            RelativeHumidity = _reader.GetFloat("RelativeHumidity"), FogLevel = _reader.GetFloat("FogLevel"),
-            SessionTime = _reader.GetDouble("SessionTime"), SessionTimeRemain = _reader.GetDouble("SessionTimeRemain"),
-            SessionLapsRemain = _reader.GetInt("SessionLapsRemainEx"), SessionLapsTotal = _reader.GetInt("SessionLapsTotal"),
-            SessionTimeOfDay = _reader.GetDouble("SessionTimeOfDay"), SessionState = _reader.GetInt("SessionState"),
-            SessionFlags = _reader.GetInt("SessionFlags"), Incidents = _reader.GetInt("PlayerCarMyIncidentCount"),
-            OnPitRoad = _reader.GetBool("OnPitRoad"), IsOnTrack = _reader.GetBool("IsOnTrack"), PlayerCarIdx = _reader.GetInt("PlayerCarIdx"),
-            CarLeftRight = _reader.GetInt("CarLeftRight"),
-            PitSvFlags = _reader.GetInt("PitSvFlags"), PitSvFuel = _reader.GetFloat("PitSvFuel"),
-            PitRepairLeft = _reader.GetFloat("PitRepairLeft"), PitOptRepairLeft = _reader.GetFloat("PitOptRepairLeft"),
-            FastRepairAvailable = _reader.GetInt("FastRepairAvailable"), FastRepairUsed = _reader.GetInt("FastRepairUsed"),
-            PitstopActive = _reader.GetBool("PitstopActive"),
-            BrakeBias = _reader.GetFloat("dcBrakeBias"), DcTractionControl = _reader.GetFloat("dcTractionControl"),
-            DcAbs = _reader.GetFloat("dcABS"),
-            DiskLoggingActive = _reader.GetBool("IsDiskLoggingActive"),
+            ShiftIndicatorPct = reader.GetFloat("ShiftIndicatorPct"),
+            Lap = reader.GetInt("Lap"), LapDistPct = reader.GetFloat("LapDistPct"),
+            CurrentLapTime = reader.GetFloat("LapCurrentLapTime"), LastLapTime = reader.GetFloat("LapLastLapTime"), BestLapTime = reader.GetFloat("LapBestLapTime"),
+            DeltaToSessionBest = reader.GetFloat("LapDeltaToSessionBestLap"), DeltaValid = reader.GetBool("LapDeltaToSessionBestLap_OK"),
+            FuelLevel = reader.GetFloat("FuelLevel"), FuelLevelPct = reader.GetFloat("FuelLevelPct"), FuelUsePerHour = reader.GetFloat("FuelUsePerHour"),
+            WaterTemp = reader.GetFloat("WaterTemp"), OilTemp = reader.GetFloat("OilTemp"), OilPress = reader.GetFloat("OilPress"), Voltage = reader.GetFloat("Voltage"),
+            Lat = reader.GetDouble("Lat"), Lon = reader.GetDouble("Lon"),
+            LatAccel = reader.GetFloat("LatAccel"), LongAccel = reader.GetFloat("LongAccel"),
+            VelocityX = reader.GetFloat("VelocityX"), VelocityY = reader.GetFloat("VelocityY"), YawNorth = reader.GetFloat("YawNorth"),
+            VertAccel = reader.GetFloat("VertAccel"),
+            AirTemp = reader.GetFloat("AirTemp"), TrackTemp = reader.GetFloat("TrackTempCrew"),
+            WindVel = reader.GetFloat("WindVel"), WindDir = reader.GetFloat("WindDir"), Skies = reader.GetInt("Skies"),
+            Precipitation = reader.GetFloat("Precipitation"), TrackWetness = reader.GetInt("TrackWetness"),
+            RelativeHumidity = reader.GetFloat("RelativeHumidity"), FogLevel = reader.GetFloat("FogLevel"),
+            SessionTime = reader.GetDouble("SessionTime"), SessionTimeRemain = reader.GetDouble("SessionTimeRemain"),
+            SessionLapsRemain = reader.GetInt("SessionLapsRemainEx"), SessionLapsTotal = reader.GetInt("SessionLapsTotal"),
+            SessionTimeOfDay = reader.GetDouble("SessionTimeOfDay"), SessionState = reader.GetInt("SessionState"),
+            SessionFlags = reader.GetInt("SessionFlags"), Incidents = reader.GetInt("PlayerCarMyIncidentCount"),
+            OnPitRoad = reader.GetBool("OnPitRoad"), IsOnTrack = reader.GetBool("IsOnTrack"), PlayerCarIdx = reader.GetInt("PlayerCarIdx"),
+            CarLeftRight = reader.GetInt("CarLeftRight"),
+            PitSvFlags = reader.GetInt("PitSvFlags"), PitSvFuel = reader.GetFloat("PitSvFuel"),
+            PitRepairLeft = reader.GetFloat("PitRepairLeft"), PitOptRepairLeft = reader.GetFloat("PitOptRepairLeft"),
+            FastRepairAvailable = reader.GetInt("FastRepairAvailable"), FastRepairUsed = reader.GetInt("FastRepairUsed"),
+            PitstopActive = reader.GetBool("PitstopActive"),
+            BrakeBias = reader.GetFloat("dcBrakeBias"), DcTractionControl = reader.GetFloat("dcTractionControl"),
+            DcAbs = reader.GetFloat("dcABS"),
+            DiskLoggingActive = reader.GetBool("IsDiskLoggingActive"),
         };
         // Pit-service pressures are stored in the same LF, RF, LR, RR order as the Tires array.
-        s.PitSvPressures[0] = _reader.GetFloat("PitSvLFP"); s.PitSvPressures[1] = _reader.GetFloat("PitSvRFP");
-        s.PitSvPressures[2] = _reader.GetFloat("PitSvLRP"); s.PitSvPressures[3] = _reader.GetFloat("PitSvRRP");
+        s.PitSvPressures[0] = reader.GetFloat("PitSvLFP"); s.PitSvPressures[1] = reader.GetFloat("PitSvRFP");
+        s.PitSvPressures[2] = reader.GetFloat("PitSvLRP"); s.PitSvPressures[3] = reader.GetFloat("PitSvRRP");
         // The order here fixes Tires[0..3] as LF, RF, LR, RR, and the prefixes are joined onto
         // channel names such as "LFtempCL".
         var wheels = new[] { "LF", "RF", "LR", "RR" };
@@ -76,21 +76,21 @@ public sealed class LiveTelemetrySource : ITelemetrySource
             var p = wheels[w];
             s.Tires[w] = new TelemetrySnapshot.TireInfo
             {
-                ColdPressure = _reader.GetFloat(p + "coldPressure"),
-                TempL = _reader.GetFloat(p + "tempCL"), TempM = _reader.GetFloat(p + "tempCM"), TempR = _reader.GetFloat(p + "tempCR"),
-                WearL = _reader.GetFloat(p + "wearL"), WearM = _reader.GetFloat(p + "wearM"), WearR = _reader.GetFloat(p + "wearR"),
+                ColdPressure = reader.GetFloat(p + "coldPressure"),
+                TempL = reader.GetFloat(p + "tempCL"), TempM = reader.GetFloat(p + "tempCM"), TempR = reader.GetFloat(p + "tempCR"),
+                WearL = reader.GetFloat(p + "wearL"), WearM = reader.GetFloat(p + "wearM"), WearR = reader.GetFloat(p + "wearR"),
             };
         }
 
         // Proximity — only cars that are on track (LapDistPct >= 0)
-        var pos = _reader.GetIntArray("CarIdxPosition"); var cpos = _reader.GetIntArray("CarIdxClassPosition");
+        var pos = reader.GetIntArray("CarIdxPosition"); var cpos = reader.GetIntArray("CarIdxClassPosition");
         // These per-car arrays may differ in length from CarIdxLapDistPct, so every read below is
         // bounds-checked with a default.
-        var carLap = _reader.GetIntArray("CarIdxLap"); var lapPct = _reader.GetFloatArray("CarIdxLapDistPct");
-        var onPit = _reader.GetBoolArray("CarIdxOnPitRoad"); var lastLap = _reader.GetFloatArray("CarIdxLastLapTime");
-        var best = _reader.GetFloatArray("CarIdxBestLapTime"); var f2 = _reader.GetFloatArray("CarIdxF2Time");
-        var estTime = _reader.GetFloatArray("CarIdxEstTime"); var rpm = _reader.GetFloatArray("CarIdxRPM");
-        var gear = _reader.GetIntArray("CarIdxGear"); var steer = _reader.GetFloatArray("CarIdxSteer"); var surface = _reader.GetIntArray("CarIdxTrackSurface");
+        var carLap = reader.GetIntArray("CarIdxLap"); var lapPct = reader.GetFloatArray("CarIdxLapDistPct");
+        var onPit = reader.GetBoolArray("CarIdxOnPitRoad"); var lastLap = reader.GetFloatArray("CarIdxLastLapTime");
+        var best = reader.GetFloatArray("CarIdxBestLapTime"); var f2 = reader.GetFloatArray("CarIdxF2Time");
+        var estTime = reader.GetFloatArray("CarIdxEstTime"); var rpm = reader.GetFloatArray("CarIdxRPM");
+        var gear = reader.GetIntArray("CarIdxGear"); var steer = reader.GetFloatArray("CarIdxSteer"); var surface = reader.GetIntArray("CarIdxTrackSurface");
         var cars = new List<TelemetrySnapshot.CarState>();
         // LapDistPct drives the loop, so a car missing from that array is never reported, even if
         // other arrays list it.
@@ -106,7 +106,7 @@ public sealed class LiveTelemetrySource : ITelemetrySource
                 LastLapTime = i < lastLap.Length ? lastLap[i] : -1, BestLapTime = i < best.Length ? best[i] : -1,
                 GapToLeader = i < f2.Length ? f2[i] : 0, EstTime = i < estTime.Length ? estTime[i] : 0,
                 Rpm = i < rpm.Length ? rpm[i] : 0, Gear = i < gear.Length ? gear[i] : 0,
-                SteerRad = i < steer.Length ? steer[i] : 0, TrackSurface = i < surface.Length ? surface[i] : -1,
+                SteerRad = i < steer.Length ? steer[i] : 0, TrackSurface = i < surface.Length ? surface[i] : TrkLoc.NotInWorld,
             });
         }
         // Idx keeps the car's slot number, so after filtering, Cars[n].Idx can differ from n.

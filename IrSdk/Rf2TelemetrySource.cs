@@ -308,7 +308,7 @@ public sealed class Rf2TelemetrySource : ITelemetrySource
                 float pct = trackLen > 1 ? (float)Math.Clamp(d / trackLen, 0, 1) : 0f;
                 bool pit = sAcc.ReadByte(b + SVInPits) != 0;
                 // no track surface in rF2 scoring — every car is reported as on track (3)
-                cars.Add(new TelemetrySnapshot.CarState { Idx = i, Position = sAcc.ReadByte(b + SVPlace), Lap = sAcc.ReadInt16(b + SVTotalLaps), LapDistPct = pct, OnPitRoad = pit, LastLapTime = Safe(sAcc.ReadDouble(b + SVLastLap)), BestLapTime = Safe(sAcc.ReadDouble(b + SVBestLap)), TrackSurface = 3 });
+                cars.Add(new TelemetrySnapshot.CarState { Idx = i, Position = sAcc.ReadByte(b + SVPlace), Lap = sAcc.ReadInt16(b + SVTotalLaps), LapDistPct = pct, OnPitRoad = pit, LastLapTime = Safe(sAcc.ReadDouble(b + SVLastLap)), BestLapTime = Safe(sAcc.ReadDouble(b + SVBestLap)), TrackSurface = TrkLoc.OnTrack });
                 if (i == playerIdx)
                 {
                     s.LapDistPct = pct; s.OnPitRoad = pit; s.IsOnTrack = !pit;
