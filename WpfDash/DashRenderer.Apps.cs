@@ -18,7 +18,7 @@ public sealed partial class DashRenderer : IDisposable
 
         // status line: always visible so the user knows what's going on
         Text(state, x + 14, y + 28, w - 28, 16, 11,
-            ready ? ColGood : running ? 0xFFB020u : ColDim, FontWeight.SemiBold);
+            ready ? ColGood : running ? ColWarn : ColDim, FontWeight.SemiBold);
 
         // start / stop button - the most prominent thing in the panel
         float bx = x + 14, by = y + 48, bw = w - 28, bh = MenuHeadH;
@@ -33,22 +33,22 @@ public sealed partial class DashRenderer : IDisposable
 
         int cols = w >= 420 ? 3 : 2;
         float gap = 6;
-        float bliw = (w - 28 - gap * (cols - 1)) / cols;
-        float bliH = 26;
+        float actionW = (w - 28 - gap * (cols - 1)) / cols;
+        float actionH = 26;
         float yy = by + bh + 8;
-        int availableRows = Math.Max(0, (int)((y + h - 8 - yy + gap) / (bliH + gap)));
+        int availableRows = Math.Max(0, (int)((y + h - 8 - yy + gap) / (actionH + gap)));
         int show = Math.Min(actions.Count, availableRows * cols);
         for (int i = 0; i < show; i++)
         {
             var a = actions[i];
-            float bxx = x + 14 + (i % cols) * (bliw + gap), byy = yy + (i / cols) * (bliH + gap);
-            FillRounded(bxx, byy, bliw, bliH, 5, ColSlot, ready ? 1f : 0.45f);
-            Text(a.Name, bxx + 6, byy + 6, bliw - 12, bliH - 8, 11, ready ? ColText : ColDim, FontWeight.SemiBold);
-            _fdZones.Add((ox + bxx * sx, oy + byy * sy, bliw * sx, bliH * sy, a.Id));
+            float bxx = x + 14 + (i % cols) * (actionW + gap), byy = yy + (i / cols) * (actionH + gap);
+            FillRounded(bxx, byy, actionW, actionH, 5, ColSlot, ready ? 1f : 0.45f);
+            Text(a.Name, bxx + 6, byy + 6, actionW - 12, actionH - 8, 11, ready ? ColText : ColDim, FontWeight.SemiBold);
+            _fdZones.Add((ox + bxx * sx, oy + byy * sy, actionW * sx, actionH * sy, a.Id));
         }
         if (!ready && actions.Count > 0)
         {
-            float hy = yy + (Math.Min(availableRows, (show + cols - 1) / cols)) * (bliH + gap);
+            float hy = yy + (Math.Min(availableRows, (show + cols - 1) / cols)) * (actionH + gap);
             if (hy + 14 < y + h)
                 Text(running ? "actions need FloDee's remote control (1.0.510+)" : "actions need FloDee running",
                     x + 14, hy, w - 28, 14, 10, ColDim);
@@ -116,8 +116,7 @@ public sealed partial class DashRenderer : IDisposable
 
     // ---------------- notes ----------------
 
-    /// Which notebook key is open for editing (null = not editing). Made public so
-    /// EdgeLayout can defer window-title updates while a notebook is unsaved.
+    /// Which notebook key is open for editing (null = not editing).
     public string? NotesEditKey { get; private set; }
 
     public string? HitTestNotes(float sx, float sy)
@@ -296,7 +295,7 @@ public sealed partial class DashRenderer : IDisposable
             {
                 var a = Px(MaskDrawPts[i]);
                 if (i > 0) _rt.DrawLine(Px(MaskDrawPts[i - 1]), a, Brush(ColGood), 2);
-                _rt.FillEllipse(new Ellipse(a, 4, 4), Brush(i == 0 ? 0xFFB020u : ColGood));
+                _rt.FillEllipse(new Ellipse(a, 4, 4), Brush(i == 0 ? ColWarn : ColGood));
             }
             if (MaskDrawPts.Count >= 3) _rt.DrawLine(Px(MaskDrawPts[^1]), Px(MaskDrawPts[0]), Brush(ColGood, 0.4f), 1);
             FillRounded(ix + 4, iy + 4, MathF.Min(iw - 8, 520), 20, 4, 0x101820, 0.8f);
@@ -314,7 +313,7 @@ public sealed partial class DashRenderer : IDisposable
                 ? $"{mask.Count}-corner hole - the headset cameras show through it"
                 : "whole box - right-click → Draw mask for any shape",
             ix + 8, iy + ih - 34, iw - 16, 16, 10, ColText);
-        Text(warn, ix + 8, iy + ih - 18, iw - 16, 16, 10, PassthroughConfig.Installed ? ColDim : 0xFFB020u);
+        Text(warn, ix + 8, iy + ih - 18, iw - 16, 16, 10, PassthroughConfig.Installed ? ColDim : ColWarn);
     }
 
     /// A passthrough widget being drawn point-by-point (click = add corner,
@@ -355,7 +354,7 @@ public sealed partial class DashRenderer : IDisposable
                  && w.Type != WidgetType.Webcam) || !PortalImageRects.ContainsKey(w)) continue;
             var pts = w.PortalMaskPoints();
             for (int i = 0; i < pts.Count; i++)
-                if (Vector2.Distance(MaskNodeSurface(w, pts[i]), new Vector2(sx, sy)) <= 9f)
+                if (Vector2.Distance(MaskNodeSurface(w, pts[i]), new Vector2(sx, sy)) <= MaskNodeHitPx)
                     return (w, i);
         }
         return null;

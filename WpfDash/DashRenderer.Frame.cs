@@ -90,12 +90,12 @@ public sealed partial class DashRenderer : IDisposable
                 var of = MathF.Max(1.6f, r * 0.26f); // outline thickness
                 var tick = r * 0.85f;
                 var gap = r * 0.3f;
-                void Cross(uint col, float x)
+                void Cross(uint col, float width)
                 {
                     for (var i = 0; i < 4; i++)
                     {
                         var d = i switch { 0 => new Vector2(1, 0), 1 => new Vector2(-1, 0), 2 => new Vector2(0, 1), _ => new Vector2(0, -1) };
-                        _rt.DrawLine(cp + d * (r + gap), cp + d * (r + tick), Brush(col, 1f), x);
+                        _rt.DrawLine(cp + d * (r + gap), cp + d * (r + tick), Brush(col, 1f), width);
                     }
                 }
                 // Black outline - never disappears on light themes - then the theme-accent ring.
@@ -386,8 +386,8 @@ public sealed partial class DashRenderer : IDisposable
         if (tel == null)
             return 0f;
         float rpm = Math.Clamp((tel.Rpm - _slFirst) / MathF.Max(1, _slLast - _slFirst), 0, 1);
-        float csp = Math.Clamp(tel.ShiftIndicatorPct, 0, 1);
-        return MathF.Max(rpm, csp);
+        float simPct = Math.Clamp(tel.ShiftIndicatorPct, 0, 1);
+        return MathF.Max(rpm, simPct);
     }
 
     /// <summary>Blink state: on once RPM reaches the blink point; when the car flashes its lights, strobed on the

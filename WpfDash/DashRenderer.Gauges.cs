@@ -68,17 +68,16 @@ public sealed partial class DashRenderer : IDisposable {
     void DrawDifferential(float x, float y, float w, float h, DifferentialTelemetry diff, TelemetrySnapshot tel) {
         Panel(x, y, w, h, "vs " + diff.OpponentName + (diff.GapIsReal ? "" : "  (est.)"));
         if (tel == null) { return; }
-        const uint colGood = 0x3DDC84u;
 
         float top = y + 50f;
         float gap = diff.GapToOpponent;
         bool theyLead = gap > 0f;
-        uint gapCol = theyLead ? ColWarn : colGood;
+        uint gapCol = theyLead ? ColWarn : ColGood;
         Text($"{MathF.Abs(gap):0.00}s", x + 14f, top, 150f, 40f, 28f, gapCol, FontWeight.Bold, TextAlignment.Leading, false);
         Text(theyLead ? "they lead" : "you lead", x + 14f, top + 32f, 90f, 16f, 12f, ColDim, FontWeight.Normal, TextAlignment.Leading, false);
 
         float closing = -diff.GapClosingSpeed;
-        uint closingCol = closing > 0.01f ? colGood : closing < -0.01f ? ColBad : ColDim;
+        uint closingCol = closing > 0.01f ? ColGood : closing < -0.01f ? ColBad : ColDim;
         Text($"{(closing >= 0f ? "+" : "")}{closing:0.00}s/s", x + 150f, top, 150f, 40f, 20f, closingCol, FontWeight.SemiBold, TextAlignment.Leading, false);
         Text("closing rate", x + 150f, top + 32f, 90f, 16f, 12f, ColDim, FontWeight.Normal, TextAlignment.Leading, false);
 
@@ -91,9 +90,9 @@ public sealed partial class DashRenderer : IDisposable {
         float cellW = (w - 28f - 14f) / 3f;
         float cellH = 42f;
         DrawCompareCell(x + 14f, cellY, cellW, cellH, "RPM", $"{diff.OpponentRpm:0}", $"{tel.Rpm:0}",
-            MathF.Abs(diff.RelativeRpm) < 150f ? ColDim : diff.RelativeRpm > 0f ? ColWarn : colGood);
+            MathF.Abs(diff.RelativeRpm) < 150f ? ColDim : diff.RelativeRpm > 0f ? ColWarn : ColGood);
         DrawCompareCell(x + 14f + cellW + 7f, cellY, cellW, cellH, "GEAR", FmtGear(diff.OpponentGear), FmtGear(tel.Gear),
-            diff.RelativeGear == 0 ? ColDim : diff.RelativeGear > 0 ? ColWarn : colGood);
+            diff.RelativeGear == 0 ? ColDim : diff.RelativeGear > 0 ? ColWarn : ColGood);
         DrawCompareCell(x + 14f + (cellW + 7f) * 2f, cellY, cellW, cellH, "STEER", $"{diff.OpponentSteerRad * 57.3f:0}°", $"{tel.SteeringAngleRad * 57.3f:0}°",
             MathF.Abs(diff.RelativeSteerRad) < 0.1f ? ColDim : ColSteer);
 
@@ -242,11 +241,11 @@ public sealed partial class DashRenderer : IDisposable {
         foreach (var car in tel.Cars) {
             if (car.TrackSurface != -1 && car.Idx != tel.PlayerCarIdx) {
                 bool selected = car.Idx == SelectedOpponentIdx;
-                DrawTrackMarker(sx, sy, sw, sh, vertical, (float)car.LapDistPct, car.OnPitRoad ? ColDim : ColText, car.OnPitRoad ? 0.45f : 0.9f, 3f, selected);
+                DrawTrackMarker(sx, sy, sw, sh, vertical, car.LapDistPct, car.OnPitRoad ? ColDim : ColText, car.OnPitRoad ? 0.45f : 0.9f, 3f, selected);
             }
         }
 
-        float myPct = (float)(tel.Cars.FirstOrDefault(c => c.Idx == tel.PlayerCarIdx)?.LapDistPct ?? tel.LapDistPct);
+        float myPct = tel.Cars.FirstOrDefault(c => c.Idx == tel.PlayerCarIdx)?.LapDistPct ?? tel.LapDistPct;
         DrawTrackMarker(sx, sy, sw, sh, vertical, myPct, ColAccent, 1f, 5f, false);
         string pctText = $"{myPct * 100f:0}%";
         if (vertical) {
@@ -353,8 +352,8 @@ public sealed partial class DashRenderer : IDisposable {
         foreach (var layout in _layouts.Values) { layout.Dispose(); }
         _layouts.Clear();
         foreach (var glyph in _glyphBitmaps.Values) {
-            glyph.Item2.Dispose();
-            glyph.Item1.Dispose();
+            glyph.bmp.Dispose();
+            glyph.target.Dispose();
         }
         _glyphBitmaps.Clear();
         _tmapGeo?.Dispose();

@@ -271,7 +271,7 @@ public sealed partial class DashRenderer : IDisposable
         float barW = bw - 90f - 56f;
         FillRounded(x0, by, barW, bh, 3f, ColSlot);
         float frac = Math.Clamp(ms / MathF.Max(1f, budget), 0f, 1.25f);
-        uint col = frac < 0.75f ? 0x3DDC84u : frac < 0.95f ? ColWarn : ColBad;
+        uint col = frac < 0.75f ? ColGood : frac < 0.95f ? ColWarn : ColBad;
         if (frac > 0.01f)
             FillRounded(x0, by, MathF.Min(barW, barW * frac), bh, 3f, col);
         _rt.DrawLine(new Vector2(x0 + barW, by - 3f), new Vector2(x0 + barW, by + bh + 3f), Brush(ColText, 0.7f), 1.5f);

@@ -96,12 +96,12 @@ public sealed partial class DashRenderer : IDisposable
         }
     }
 
-    private void DrawIconBar(float x, float y, float w, float h, Widget w2, float sx, float sy, float ox, float oy)
+    private void DrawIconBar(float x, float y, float w, float h, Widget wg, float sx, float sy, float ox, float oy)
     {
         Panel(x, y, w, h, null);
         // element order as saved (icon ids + "run:N" + optional trailing "cfg")
-        var els = (w2.IconSet ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();
-        var laun = Widget.ParseLaunchers(w2.Launchers);
+        var els = (wg.IconSet ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();
+        var laun = Widget.ParseLaunchers(wg.Launchers);
         for (int i = 0; i < laun.Count; i++) els.Add("run:" + i);
         if (InteractiveMode) els.Add("cfg");
         if (els.Count == 0) return;
@@ -121,7 +121,7 @@ public sealed partial class DashRenderer : IDisposable
             FillRounded(bx, by, btn, btn, 6, ColSlot);
             Text(icon, bx, by + btn * 0.10f, btn, btn * 0.8f, btn * 0.5f, color, FontWeight.Bold, TextAlignment.Center, true);
 
-            _iconZones.Add((ox + bx * sx, oy + by * sy, btn * sx, btn * sy, el, w2));
+            _iconZones.Add((ox + bx * sx, oy + by * sy, btn * sx, btn * sy, el, wg));
             bx += btn + pad;
         }
     }
@@ -232,21 +232,21 @@ public sealed partial class DashRenderer : IDisposable
         if (tel == null) return;
         int s = tel.CarLeftRight;
         bool left = s is 2 or 4 or 5, right = s is 3 or 4 or 6;
-        bool far = s == 5, blind = s == 6, three = s == 4;
+        bool twoLeft = s == 5, twoRight = s == 6, three = s == 4;
         float top = y + MenuHeadH, bh = h - 48;
         float side = w * 0.30f, mid = w - 2 * side - 42;
 
         var lCol = left ? three ? ColBad : ColWarn : ColSlot;
         FillRounded(x + 14, top, side, bh, 6, lCol, left ? 0.95f : 1f);
-        if (left) Text(far ? "2 LEFT" : "CAR\nLEFT", x + 14, top, side, bh, 20, 0, FontWeight.Bold, TextAlignment.Center);
+        if (left) Text(twoLeft ? "2 LEFT" : "CAR\nLEFT", x + 14, top, side, bh, 20, 0, FontWeight.Bold, TextAlignment.Center);
 
         var rCol = right ? three ? ColBad : ColWarn : ColSlot;
         FillRounded(x + w - 14 - side, top, side, bh, 6, rCol, right ? 0.95f : 1f);
-        if (right) Text(blind ? "2 RIGHT" : "CAR\nRIGHT", x + w - 14 - side, top, side, bh, 20, 0, FontWeight.Bold, TextAlignment.Center);
+        if (right) Text(twoRight ? "2 RIGHT" : "CAR\nRIGHT", x + w - 14 - side, top, side, bh, 20, 0, FontWeight.Bold, TextAlignment.Center);
 
-        string mid2 = three ? "3-WIDE" : (left || right) ? "HOLD" : s == 1 ? "CLEAR" : "—";
+        string midText = three ? "3-WIDE" : (left || right) ? "HOLD" : s == 1 ? "CLEAR" : "—";
         uint midCol = three ? ColBad : (left || right) ? ColWarn : s == 1 ? ColGood : ColDim;
-        Text(mid2, x + 14 + side + 7, top, mid, bh, 26, midCol, FontWeight.Bold, TextAlignment.Center);
+        Text(midText, x + 14 + side + 7, top, mid, bh, 26, midCol, FontWeight.Bold, TextAlignment.Center);
     }
 
     private static double NowSec => System.Diagnostics.Stopwatch.GetTimestamp() / (double)System.Diagnostics.Stopwatch.Frequency;
@@ -287,22 +287,22 @@ public sealed partial class DashRenderer : IDisposable
         double seen = isLeft ? _spotLeftSeen : _spotRightSeen;
         bool live = isLeft ? _spotSignal is 2 or 4 or 5 : _spotSignal is 3 or 4 or 6;
         bool active = tel != null && (live || NowSec - seen < Math.Clamp(wg.SpotterHoldSec, 0, 2));
-        bool far = isLeft ? _spotSignal == 5 : _spotSignal == 6;
+        bool twoCars = isLeft ? _spotSignal == 5 : _spotSignal == 6;
         bool three = _spotSignal == 4;
 
         // inner inset: use every pixel for the lamp
         float inset = MathF.Max(6f, MathF.Min(w, h) * 0.08f);
         float lx = x + inset, ly = y + inset, lw = w - inset * 2, lh = h - inset * 2;
         if (lw < 8 || lh < 8) return;
-        uint col = !active ? ColSlot : (far || three) ? (uint)ColBad : (uint)ColWarn;
+        uint col = !active ? ColSlot : (twoCars || three) ? ColBad : ColWarn;
         FillRounded(lx, ly, lw, lh, 8, col, active ? 0.95f : 1f);
         if (wg.SpotterNoText) return;
         float fs = MathF.Min(lh * 0.42f, lw * 0.22f);
         string t = !active ? label
                  : three ? "3-WIDE"
-                 : far ? "2 " + label
+                 : twoCars ? "2 " + label
                  : (isLeft ? "◀ " : "") + label + (isLeft ? "" : " ▶");
-        Text(t, lx, ly + (lh - fs * 1.3f) / 2, lw, fs * 1.4f, fs, active ? 0u : (uint)ColDim, FontWeight.Bold, TextAlignment.Center);
+        Text(t, lx, ly + (lh - fs * 1.3f) / 2, lw, fs * 1.4f, fs, active ? 0u : ColDim, FontWeight.Bold, TextAlignment.Center);
     }
 
     /// <summary>Status lamp: CLEAR (green) · HOLD (amber, fades after delay) ·
@@ -337,6 +337,6 @@ public sealed partial class DashRenderer : IDisposable
         if (wg.SpotterNoText) return;
         float fs = MathF.Min(lh * 0.42f, lw * 0.22f);
         Text(t, lx, ly + (lh - fs * 1.3f) / 2, lw, fs * 1.4f, fs,
-             col == ColSlot ? (uint)ColDim : 0u, FontWeight.Bold, TextAlignment.Center);
+             col == ColSlot ? ColDim : 0u, FontWeight.Bold, TextAlignment.Center);
     }
 }

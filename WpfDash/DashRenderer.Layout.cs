@@ -191,8 +191,7 @@ public sealed partial class DashRenderer : IDisposable
             _curFont = w.FontFamily ?? "";
             _curBlink = w.RpmOverRevPct > 0 ? _rlRedline * (float)Math.Clamp(w.RpmOverRevPct, 30, 120) / 100f : _slBlink;
             _curTextOutline = w.TextOutline;
-            uint oc = ParseHex(w.TextOutlineColor);
-            _curOutlineCol = oc == 0 ? 0 : oc;
+            _curOutlineCol = ParseHex(w.TextOutlineColor);
             _curOutlineW = (float)Math.Clamp(w.TextOutlineWidth, 0.02, 0.14);
             try
             {
@@ -339,7 +338,7 @@ public sealed partial class DashRenderer : IDisposable
             var barW = 100f;
             FillRounded(x + 60, y0 + 5, barW, rh - 10, 3, ColSlot);
             var remaining = Math.Max(0, Math.Min(1, avgWear));
-            var col = remaining < 0.3f ? 0xFF4D4Du : remaining < 0.6f ? 0xFFB020u : 0x3DDC84u;
+            var col = remaining < 0.3f ? ColBad : remaining < 0.6f ? ColWarn : ColGood;
             FillRounded(x + 60, y0 + 5, barW * remaining, rh - 10, 3, col);
             Text($"{avgWear * 100:0}%", x + 165, y0, 50, rh, 13, ColDim, FontWeight.Normal, TextAlignment.Trailing);
         }
@@ -356,7 +355,7 @@ public sealed partial class DashRenderer : IDisposable
         {
             ("Current", $"{f:0.0} L", ColText),
             ("Use/Lap", $"{useLap:0.00} L", ColText),
-            ("Laps Left", f > 0 && useLap > 0 ? $"{f / useLap:0.0}" : "-", f > 0 && useLap > 0 && f / useLap < 2 ? 0xFF4D4Du : 0xD7E3EFu),
+            ("Laps Left", f > 0 && useLap > 0 ? $"{f / useLap:0.0}" : "-", f > 0 && useLap > 0 && f / useLap < 2 ? ColBad : ColText),
             ("Use/Hour", $"{tel.FuelUsePerHour:0.0} L/h", ColDim),
         };
         var rh = (h - 48) / rows.Length;

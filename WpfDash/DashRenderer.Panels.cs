@@ -109,10 +109,10 @@ public sealed partial class DashRenderer
         // Symmetric Round Steering Wheel on the right
         var c = new Vector2(x + w - 95f, y + h / 2 - 6);
         float r = MathF.Min(58f, h / 2 - 30);
-        float deg = tel.SteeringAngleRad * (wgt.SteerInvert ? -1f : 1f);
-        DrawWheelFace(c, r, deg, uniform: true);
+        float steerRad = tel.SteeringAngleRad * (wgt.SteerInvert ? -1f : 1f);
+        DrawWheelFace(c, r, steerRad, uniform: true);
 
-        Text($"{MathF.Round(deg * 180f / MathF.PI)}°", c.X - 50, c.Y + r + 4, 100, 20, 13, ColDim, FontWeight.Normal, TextAlignment.Center);
+        Text($"{MathF.Round(steerRad * 180f / MathF.PI)}°", c.X - 50, c.Y + r + 4, 100, 20, 13, ColDim, FontWeight.Normal, TextAlignment.Center);
     }
 
     // --- single generic pedal bar (any width/height, optional label) --------
@@ -141,27 +141,27 @@ public sealed partial class DashRenderer
         }
 
         float pad = MathF.Max(8f, MathF.Min(w, h) * 0.08f);
-        float bx = x + pad, byy = y + 30;
+        float bx = x + pad, by = y + 30;
         float bw = w - pad * 2, bh = h - 30 - pad;
         if (bw < 8f || bh < 8f) return;
 
-        FillRounded(bx, byy, bw, bh, 6, ColSlot);
+        FillRounded(bx, by, bw, bh, 6, ColSlot);
 
         if (horizontal)
         {
             float fill = bw * pct;
-            if (fill > 1f) FillBar(wg, wg.ReverseFill ? bx + bw - fill : bx, byy, fill, bh, 6, color, horizontal: true, fromFarEnd: wg.ReverseFill, bx, byy, bw, bh);
-            DrawBarTicks(wg, bx, byy, bw, bh, horizontal: true);
+            if (fill > 1f) FillBar(wg, wg.ReverseFill ? bx + bw - fill : bx, by, fill, bh, 6, color, horizontal: true, fromFarEnd: wg.ReverseFill, bx, by, bw, bh);
+            DrawBarTicks(wg, bx, by, bw, bh, horizontal: true);
             float ts = MathF.Min(bh * 0.6f, 40f);
-            Text(txt, bx, byy + (bh - ts * 1.3f) / 2, bw, ts * 1.4f, ts, ColText, FontWeight.Bold, TextAlignment.Center);
+            Text(txt, bx, by + (bh - ts * 1.3f) / 2, bw, ts * 1.4f, ts, ColText, FontWeight.Bold, TextAlignment.Center);
         }
         else
         {
             float fill = bh * pct;
-            if (fill > 1f) FillBar(wg, bx, wg.ReverseFill ? byy : byy + bh - fill, bw, fill, 6, color, horizontal: false, fromFarEnd: !wg.ReverseFill, bx, byy, bw, bh);
-            DrawBarTicks(wg, bx, byy, bw, bh, horizontal: false);
+            if (fill > 1f) FillBar(wg, bx, wg.ReverseFill ? by : by + bh - fill, bw, fill, 6, color, horizontal: false, fromFarEnd: !wg.ReverseFill, bx, by, bw, bh);
+            DrawBarTicks(wg, bx, by, bw, bh, horizontal: false);
             float ts = MathF.Min(bw * 0.32f, 34f);
-            Text(txt, bx, byy + 6, bw, ts * 1.4f, ts, ColText, FontWeight.Bold, TextAlignment.Center);
+            Text(txt, bx, by + 6, bw, ts * 1.4f, ts, ColText, FontWeight.Bold, TextAlignment.Center);
         }
     }
 
@@ -344,7 +344,7 @@ public sealed partial class DashRenderer
             Text(Clip(dm?.Name ?? "Car " + car.Idx, 22), x + 106, yy, 230, rowH, 16,
                  me ? ColAccent : selected ? ColGood : ColText, FontWeight.Normal, TextAlignment.Leading);
             Text(car.OnPitRoad ? "PIT" : FmtGap(car.GapToLeader), x + w - 210, yy, 100, rowH, 15,
-                 car.OnPitRoad ? 0xFFB020 : ColDim, FontWeight.Normal, TextAlignment.Trailing);
+                 car.OnPitRoad ? ColWarn : ColDim, FontWeight.Normal, TextAlignment.Trailing);
             Text(car.LastLapTime > 0 ? FmtLap(car.LastLapTime) : "-", x + w - 104, yy, 90, rowH, 15, ColDim, FontWeight.Normal, TextAlignment.Trailing);
         }
     }

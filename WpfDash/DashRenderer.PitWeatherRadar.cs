@@ -38,7 +38,7 @@ public sealed partial class DashRenderer : IDisposable
         {
             bool use = (f & 1 << i) != 0;
             float cx = gx + (i % 2) * (tw + 8f), cy = gy + (i / 2) * (th + 8f);
-            FillRounded(cx, cy, tw, th, 5f, use ? 0x3DDC84 : ColSlot, use ? 0.85f : 1f);
+            FillRounded(cx, cy, tw, th, 5f, use ? ColGood : ColSlot, use ? 0.85f : 1f);
             Text(names[i], cx + 8f, cy + 3f, MenuItemH, 16f, 12f,
                  use ? 0x000000u : ColDim, FontWeight.Bold);
             Text(use ? $"{tel.PitSvPressures[i]:0} kPa" : "keep",
@@ -109,7 +109,7 @@ public sealed partial class DashRenderer : IDisposable
              FontWeight.SemiBold, TextAlignment.Center);
 
         int wet = Math.Clamp(tel.TrackWetness, 0, 7);
-        uint wetCol = wet <= 2 ? 0x3DDC84 : wet <= 4 ? ColWarn : ColBad;
+        uint wetCol = wet <= 2 ? ColGood : wet <= 4 ? ColWarn : ColBad;
         var rows = new (string k, string val, uint col)[]
         {
             ("Skies", SkiesNames[Math.Clamp(tel.Skies, 0, 3)], ColText),
@@ -119,12 +119,12 @@ public sealed partial class DashRenderer : IDisposable
             ("Rain", tel.Precipitation > 0.005f ? $"{tel.Precipitation * 100:0}%" : "none",
                      tel.Precipitation > 0.005f ? ColBad : ColDim),
         };
-        float rx2 = w - r * 2 - 56f, rh = (h - 48f) / rows.Length;
+        float rowsW = w - r * 2 - 56f, rh = (h - 48f) / rows.Length;
         for (int i = 0; i < rows.Length; i++)
         {
             float ry = y + 40f + i * rh;
-            Text(rows[i].k, x + 14f, ry, rx2 * 0.45f, rh, 13f, ColDim);
-            Text(rows[i].val, x + 14f + rx2 * 0.42f, ry, rx2 * 0.58f, rh, 13f, rows[i].col, FontWeight.SemiBold);
+            Text(rows[i].k, x + 14f, ry, rowsW * 0.45f, rh, 13f, ColDim);
+            Text(rows[i].val, x + 14f + rowsW * 0.42f, ry, rowsW * 0.58f, rh, 13f, rows[i].col, FontWeight.SemiBold);
         }
         if (tel.FogLevel > 0.02f)
             Text($"FOG {tel.FogLevel * 100:0}%", x + w - 90f, y + 6f, 80f, 20f, 12f, ColWarn,
@@ -225,7 +225,7 @@ public sealed partial class DashRenderer : IDisposable
         float dx = cx + Math.Clamp(lat / maxG, -1f, 1f) * r;
         float dy = cy - Math.Clamp(lon / maxG, -1f, 1f) * r;
         float mag = MathF.Sqrt(latG * latG + lonG * lonG);
-        uint col = mag > maxG * .83f ? ColBad : mag > maxG * .5f ? ColWarn : 0x3DDC84;
+        uint col = mag > maxG * .83f ? ColBad : mag > maxG * .5f ? ColWarn : ColGood;
         float dotSize = 6f * (float)Math.Clamp(wg.GDotSize, 0.25, 6.0);
         _rt.FillEllipse(new Ellipse(new Vector2(dx, dy), dotSize, dotSize), Brush(col));
         _rt.DrawEllipse(new Ellipse(new Vector2(dx, dy), dotSize, dotSize), Brush(ColText), 1.5f);
@@ -282,11 +282,11 @@ public sealed partial class DashRenderer : IDisposable
         // Reference gridlines every 10 m; bold center line
         for (int m = -40; m <= 40; m += 10)
         {
-            float py2 = pcy - m * pxPerMeter;
-            _rt.DrawLine(new Vector2(bx, py2), new Vector2(bx + bw, py2),
+            float gridY = pcy - m * pxPerMeter;
+            _rt.DrawLine(new Vector2(bx, gridY), new Vector2(bx + bw, gridY),
                                 Brush(ColLine, m == 0 ? 0.9f : 0.35f), 1f);
             if (m != 0 && m % 20 == 0)
-                Text($"{Math.Abs(m)}", bx + 4, py2 - 14f, MenuItemH, 12f, 9f, ColDim);
+                Text($"{Math.Abs(m)}", bx + 4, gridY - 14f, MenuItemH, 12f, 9f, ColDim);
         }
         float markerW = MathF.Min(bw / 3.4f, 56f), markerH = MathF.Max(4.8f * pxPerMeter, 14f);
 
@@ -298,7 +298,7 @@ public sealed partial class DashRenderer : IDisposable
         {
             foreach (var c in tel.Cars)
             {
-                if (c.Idx == tel.PlayerCarIdx || (int)c.TrackSurface == -1) continue;
+                if (c.Idx == tel.PlayerCarIdx || c.TrackSurface == TrkLoc.NotInWorld) continue;
 
                 double diff = c.LapDistPct - player.LapDistPct;
                 if (diff > 0.5) diff -= 1.0; else if (diff < -0.5) diff += 1.0;
@@ -311,11 +311,11 @@ public sealed partial class DashRenderer : IDisposable
                 // Store the side AND a smoothed lane offset so cars change lanes
                 // with a visible slide rather than snapping sideways.
                 bool was = _radarSide.ContainsKey(c.Idx);
-                float thr = MathF.Abs(signedM);
+                float distM = MathF.Abs(signedM);
                 float wantSide = 0f; // -1 = left column, +1 = right column, 0 = same lane
-                if (thr < EnterM || (was && thr < LeaveM))
+                if (distM < EnterM || (was && distM < LeaveM))
                 {
-                    blocked |= thr < EnterM;
+                    blocked |= distM < EnterM;
                     if (!was)
                     {
                         if (leftBlocked && !rightBlocked)
@@ -350,7 +350,7 @@ public sealed partial class DashRenderer : IDisposable
                 bool isTarget = c.Idx == SelectedOpponentIdx;
                 float closing = RadarClosing(c.Idx, signedM, now);
                 bool danger = signedM < 0 && closing > 1.5f && !c.OnPitRoad;
-                uint col = isTarget ? 0x3DDC84 : c.OnPitRoad ? ColDim : danger ? ColWarn : ColText;
+                uint col = isTarget ? ColGood : c.OnPitRoad ? ColDim : danger ? ColWarn : ColText;
 
                 FillRounded(px - 9f * scaleX, py - markerH * scaleY / 2f, 18f * scaleX, markerH * scaleY, 3f, col, 0.92f);
 

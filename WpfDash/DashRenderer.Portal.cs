@@ -79,14 +79,14 @@ public sealed partial class DashRenderer
         // a mask point (fractions of the whole window) onto the drawn picture, as MaskNodeSurface does on screen
         Vector2 PortalPt((float X, float Y) p) => new(dx + (p.X - l) / (r - l) * dw, dy + (p.Y - t) / (b - t) * dh);
 
-        var ptsOr = wgt.PortalMaskPoints();
+        var maskPts = wgt.PortalMaskPoints();
         ID2D1PathGeometry geom = null;
-        if (ptsOr.Count >= 3)
+        if (maskPts.Count >= 3)
         {
             geom = _factory.CreatePathGeometry();
             using var sink = geom.Open();
-            sink.BeginFigure(PortalPt(ptsOr[0]), FigureBegin.Filled);
-            for (int i = 1; i < ptsOr.Count; i++) sink.AddLine(PortalPt(ptsOr[i]));
+            sink.BeginFigure(PortalPt(maskPts[0]), FigureBegin.Filled);
+            for (int i = 1; i < maskPts.Count; i++) sink.AddLine(PortalPt(maskPts[i]));
             sink.EndFigure(FigureEnd.Closed);
             sink.Close();
             _rt.PushLayer(new LayerParameters { ContentBounds = new Rect(dx, dy, dw, dh), GeometricMask = geom, MaskAntialiasMode = AntialiasMode.PerPrimitive, MaskTransform = Matrix3x2.Identity, Opacity = 1f, LayerOptions = LayerOptions.None }, null);
@@ -98,7 +98,7 @@ public sealed partial class DashRenderer
             if (InteractiveMode)
             {
                 _rt.DrawGeometry(geom, Brush(ColAccent, 0.6f), 1.2f);
-                DrawMaskNodes(ptsOr, PortalPt);
+                DrawMaskNodes(maskPts, PortalPt);
             }
             geom.Dispose();
         }
@@ -183,7 +183,7 @@ public sealed partial class DashRenderer
         if (tel.SessionLapsRemain > 0 && tel.SessionLapsRemain < 30000) { laps = tel.SessionLapsRemain; src = "laps"; }
         else if (tel.SessionTimeRemain > 0 && tel.SessionTimeRemain < 1_000_000 && lap > 0)
         { laps = (float)(tel.SessionTimeRemain / lap) + 1f - tel.LapDistPct; src = "timed"; }
-        float reserve = (float)Math.Clamp((double)wg.PitReserveLaps, 0.0, 5.0);
+        float reserve = (float)Math.Clamp(wg.PitReserveLaps, 0.0, 5.0);
         float? lapsLeft = perLap > 0 ? tel.FuelLevel / perLap : null;
         float? need = perLap > 0 && laps is { } lr ? (lr + reserve) * perLap : null;
         float? deficit = need is { } nd ? MathF.Max(0f, nd - tel.FuelLevel) : null;
@@ -200,9 +200,9 @@ public sealed partial class DashRenderer
         else if (lapsLeft is { } ld && ld - reserve <= 1f) { verdict = "PIT THIS LAP"; verdictCol = ColBad; }
         else if (lapsLeft is { } ldw && ldw - reserve <= 3f) { verdict = $"PIT WINDOW OPEN · {MathF.Floor(ldw - reserve):0} laps left"; verdictCol = ColWarn; }
         else { verdict = $"stop in {MathF.Floor(lapsLeft!.Value - reserve):0} laps"; verdictCol = ColText; }
-        float hv = MathF.Max(22f, MathF.Min(h * 0.16f, 40f));
-        FillRounded(x + 10f, y + 32f, w - 20f, hv, 6f, verdictCol, verdictCol == ColDim ? 0.15f : 0.22f);
-        Text(verdict, x + 10f, y + 32f + hv * 0.12f, w - 20f, hv * 0.8f, hv * 0.50f, verdictCol, FontWeight.Bold, align: TextAlignment.Center);
+        float verdictH = MathF.Max(22f, MathF.Min(h * 0.16f, 40f));
+        FillRounded(x + 10f, y + 32f, w - 20f, verdictH, 6f, verdictCol, verdictCol == ColDim ? 0.15f : 0.22f);
+        Text(verdict, x + 10f, y + 32f + verdictH * 0.12f, w - 20f, verdictH * 0.8f, verdictH * 0.50f, verdictCol, FontWeight.Bold, align: TextAlignment.Center);
         var rows = new[] {
             ("Fuel now", $"{tel.FuelLevel:0.0} L", tel.FuelLevelPct < 0.1f ? ColBad : ColText),
             ("Use / lap", perLap > 0 ? $"{perLap:0.00} L {(measured ? $"(last {_ppPerLap.Count})" : "(est)")}" : "-", ColText),
@@ -213,15 +213,15 @@ public sealed partial class DashRenderer
                 deficit is { } dd3 && tel.PitSvFuel > 0 && tel.PitSvFuel < dd3 - 0.5f ? ColWarn : ColText),
             ("Worst tyre", tyresOk ? $"{worstTyre * 100f:0}% left" : "-", worstTyre < 0.3f ? ColBad : worstTyre < 0.5f ? ColWarn : ColText),
         };
-        float rowTop = y + 32f + hv + 8f;
+        float rowTop = y + 32f + verdictH + 8f;
         float rowH = MathF.Max(14f, (y + h - 8f - rowTop) / rows.Length);
-        float txt = MathF.Max(9f, MathF.Min(rowH * 0.6f, 15f));
+        float fontSize = MathF.Max(9f, MathF.Min(rowH * 0.6f, 15f));
         for (int i = 0; i < rows.Length; i++)
         {
             float ry = rowTop + i * rowH;
             if (ry + rowH > y + h) break;
-            Text(rows[i].Item1, x + 14f, ry, w * 0.42f, rowH, txt, ColDim, align: TextAlignment.Leading);
-            Text(rows[i].Item2, x + w * 0.42f, ry, w * 0.58f - 14f, rowH, txt, rows[i].Item3, FontWeight.SemiBold, align: TextAlignment.Trailing);
+            Text(rows[i].Item1, x + 14f, ry, w * 0.42f, rowH, fontSize, ColDim, align: TextAlignment.Leading);
+            Text(rows[i].Item2, x + w * 0.42f, ry, w * 0.58f - 14f, rowH, fontSize, rows[i].Item3, FontWeight.SemiBold, align: TextAlignment.Trailing);
         }
     }
 

@@ -15,7 +15,7 @@ public sealed partial class DashRenderer : IDisposable
     private readonly Queue<(float throttle, float brake, float clutch)> _trace = new();
 
     public readonly AudioControl Audio = new();
-    private readonly List<(float x, float y, float w, float h, int bus, int part)> _audioZones = new();
+    private readonly List<(float x, float y, float w, float h, int row, int act)> _audioZones = new();
     public readonly List<Rect> AudioRects = new();
 
     private readonly GPeak _pkBarLatP = new(), _pkBarLatN = new(), _pkBarLonP = new(), _pkBarLonN = new();
@@ -54,7 +54,7 @@ public sealed partial class DashRenderer : IDisposable
     public string RecSaveLabel { get; set; } = "AUTO SAVE";
 
     public readonly List<Rect> IconBarRects = new();
-    private readonly List<(float x, float y, float w, float h, string key, Widget w2)> _iconZones = new();
+    private readonly List<(float x, float y, float w, float h, string key, Widget wg)> _iconZones = new();
 
     private float _mediaScaleX = 1f, _mediaScaleY = 1f;
     private float _mediaOffX = -9999f, _mediaOffY = -9999f;
@@ -137,7 +137,7 @@ public sealed partial class DashRenderer : IDisposable
 
         float bigSize = Math.Clamp(h * 0.26f, 20f, 64f);
         Text(FmtStopwatch(sw.Elapsed), x + 14f, y + 22f, w - 28f, bigSize + 8f, bigSize,
-            sw.Running ? 0x3DDC84u : 0xD7E3EFu, FontWeight.Bold);
+            sw.Running ? ColGood : ColText, FontWeight.Bold);
 
         float infoY = y + 22f + bigSize + 6f;
         Text($"LAP {sw.Laps.Count + 1}", x + 14f, infoY, w * 0.5f, 18f, 13f, ColAccent, FontWeight.SemiBold);
@@ -151,7 +151,7 @@ public sealed partial class DashRenderer : IDisposable
         float btnW = (w - 28f - 16f) / 3f;
         var buttons = new (string label, uint color, int kind)[]
         {
-            (sw.Running ? "STOP" : "START", sw.Running ? 0xFF4D4Du : 0x3DDC84u, 0),
+            (sw.Running ? "STOP" : "START", sw.Running ? ColBad : ColGood, 0),
             ("LAP", ColAccent, 1),
             ("RESET", ColWarn, 2),
         };
@@ -187,11 +187,11 @@ public sealed partial class DashRenderer : IDisposable
                 float rowY = listY + row * 17;
                 Text($"L{lap + 1}", x + 16f, rowY, 40f, 16f, 12f, ColDim);
                 Text(FmtStopwatch(lapTime), x + 56f, rowY, w * 0.45f, 16f, 13f,
-                    isBest ? 0x3DDC84u : 0xD7E3EFu, isBest ? FontWeight.Bold : FontWeight.Normal);
+                    isBest ? ColGood : ColText, isBest ? FontWeight.Bold : FontWeight.Normal);
                 if (lap > 0)
                 {
                     double delta = lapTime - sw.Laps[lap - 1];
-                    uint deltaColor = delta < 0d ? 0x3DDC84u : delta > 0d ? 0xFF4D4Du : ColDim;
+                    uint deltaColor = delta < 0d ? ColGood : delta > 0d ? ColBad : ColDim;
                     Text((delta >= 0d ? "+" : "−") + Math.Abs(delta).ToString("0.00"),
                         x + w * 0.55f, rowY, w * 0.45f - 16f, 16f, 12f, deltaColor,
                         FontWeight.Normal, TextAlignment.Trailing);

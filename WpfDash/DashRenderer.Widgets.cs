@@ -30,14 +30,14 @@ public sealed partial class DashRenderer
         if (!_textGrads.TryGetValue(key, out var g))
         {
             if (_textGrads.Count > 512) { foreach (var v in _textGrads.Values) v.Dispose(); _textGrads.Clear(); }
-            float w = 1f - frac;
+            float edgeStop = 1f - frac;
             uint gas = LerpCol(LerpCol(baseCol, 0x000000, 0.55f), 0xFF0000, brake);   // untouched top: darkened, reddened by the brake
             uint gasEdge = LerpCol(GradCol(frac), 0xFF0000, brake);   // the edge: brightest where the throttle is
             uint brk = LerpCol(GradCol(0f), 0xFF0000, brake);   // bottom: the gradient's start colour, reddened by the brake
             var stops = new[] {
                 new GradientStop(0f, ToColor4(gas)),
-                new GradientStop(MathF.Max(0f, w - 0.004f), ToColor4(gas)),
-                new GradientStop(w, ToColor4(gasEdge)),
+                new GradientStop(MathF.Max(0f, edgeStop - 0.004f), ToColor4(gas)),
+                new GradientStop(edgeStop, ToColor4(gasEdge)),
                 new GradientStop(1f, ToColor4(brk)),
             };
             using var stopCol = _rt.CreateGradientStopCollection(stops, Gamma.Gamma_2_2, ExtendMode.Clamp);
@@ -63,8 +63,8 @@ public sealed partial class DashRenderer
     {
         bool Hit((float X, float Y, float W, float H) z) => InZone(z, sx, sy);
 
-        foreach (var (l, t, r, b, row, kind) in _audioZones)
-            if (Hit((l, t, r, b)) && row < Audio.Rows.Count)
+        foreach (var (zx, zy, zw, zh, row, kind) in _audioZones)
+            if (Hit((zx, zy, zw, zh)) && row < Audio.Rows.Count)
             {
                 var ar = Audio.Rows[row];
                 var dev = ar.Kind == AudioControl.RowKind.Output ? "Output"
@@ -78,15 +78,15 @@ public sealed partial class DashRenderer
                     _ => ar.Muted ? $"{ar.Name} is muted - click to unmute" : $"Mute {ar.Name}",
                 };
             }
-        foreach (var (l, t, r, b, swk) in _swZones)
-            if (Hit((l, t, r, b))) return swk switch
+        foreach (var (zx, zy, zw, zh, swk) in _swZones)
+            if (Hit((zx, zy, zw, zh))) return swk switch
             {
                 0 => Stopwatch.Running ? "Stop the stopwatch" : "Start the stopwatch (also a hotkey and an Icon Bar icon)",
                 1 => "Lap: close the current lap and start the next (only while running)",
                 _ => "Reset to zero and clear the laps (only while stopped)",
             };
-        foreach (var (l, t, r, b, nk) in _notesZones)
-            if (Hit((l, t, r, b))) return nk switch
+        foreach (var (zx, zy, zw, zh, nk) in _notesZones)
+            if (Hit((zx, zy, zw, zh))) return nk switch
             {
                 "edit" => "Click to write notes for this track - a keyboard appears; a real keyboard works too",
                 "" => "Your notes - type with the keyboard below or a real one; Done / Esc saves",
@@ -98,8 +98,8 @@ public sealed partial class DashRenderer
                 "shift" => "Shift - one-shot capital",
                 var ch => $"Type \"{ch}\"",
             };
-        foreach (var (l, t, r, b, ndk) in _npZones)
-            if (Hit((l, t, r, b))) return ndk switch
+        foreach (var (zx, zy, zw, zh, ndk) in _npZones)
+            if (Hit((zx, zy, zw, zh))) return ndk switch
             {
                 0 => "Previous track (media key)",
                 1 => "Play / pause (media key)",
@@ -107,8 +107,8 @@ public sealed partial class DashRenderer
                 _ => "Stop (media key)",
             };
         // FloDee's per-action buttons
-        foreach (var (l, t, r, b, id) in _fdZones)
-            if (Hit((l, t, r, b)))
+        foreach (var (zx, zy, zw, zh, id) in _fdZones)
+            if (Hit((zx, zy, zw, zh)))
             {
                 var act = FloDeeLink.Actions.FirstOrDefault(x => x.Id == id);
                 if (id == "VizFloDee")
@@ -162,7 +162,7 @@ public sealed partial class DashRenderer
             ? "Click: show the full field"
             : "Click: show relative (you, ahead, behind, leader, last on lead lap)";
         if (HitTestTower(sx, sy) >= 0) return "Click: select this car as your opponent (Differential, Gap graph, Radar ring)";
-        if (HitTestTrackMapTitle(sx, sy)) return $"Click: next map mode ({TrackMapModeNames[(TrackMapMode + 1) % 4]})";
+        if (HitTestTrackMapTitle(sx, sy)) return $"Click: next map mode ({TrackMapModeNames[(TrackMapMode + 1) % TrackMapModeCount]})";
         if (HitTestSetup(sx, sy)) return "Click: capture the current setup as baseline A";
         return null;
     }
@@ -201,17 +201,17 @@ public sealed partial class DashRenderer
             return;
         }
         bool held = s.Dropped == 0 && s.Fps >= s.RefreshHz - 2;
-        uint bad = s.Dropped > 5 ? 0xFF4D4Du : (s.Dropped > 0 || s.Reprojected > s.Frames / 4) ? 0xFFB020u : 0x3DDC84u;
-        Text($"{s.Fps:0}", x + 14, y + 26, 110, 54, 44, bad, FontWeight.Bold);
+        uint fpsCol = s.Dropped > 5 ? ColBad : (s.Dropped > 0 || s.Reprojected > s.Frames / 4) ? ColWarn : ColGood;
+        Text($"{s.Fps:0}", x + 14, y + 26, 110, 54, 44, fpsCol, FontWeight.Bold);
         Text($"fps of {s.RefreshHz:0} Hz", x + 118, y + 44, w - 132, 20, 13, ColDim);
         Text(held ? "holding refresh" : s.Dropped > 0 ? $"{s.Dropped} dropped / s" : "reprojecting",
-            x + 118, y + 62, w - 132, 18, 12, bad, FontWeight.SemiBold);
+            x + 118, y + 62, w - 132, 18, 12, fpsCol, FontWeight.SemiBold);
         // GPU bars (ms of the frame budget)
         float bx = x + 14, bw = w - 28, by = y + 96, bh = 14;
         void Bar(string label, float ms)
         {
             float frac = Math.Min(1, ms / (budget * 1.5f));
-            uint col = ms > budget * 0.9f ? 0xFF4D4D : ms > budget * 0.7f ? 0xFFC850 : ColGood;
+            uint col = ms > budget * 0.9f ? ColBad : ms > budget * 0.7f ? 0xFFC850 : ColGood;
             Text(label, bx, by, 120, bh, 11, ColDim);
             float tx = bx + 120, tw = bw - 120;
             Fill(tx, by + 2, tw, bh - 4, 0x1B2330);
@@ -226,11 +226,11 @@ public sealed partial class DashRenderer
             : $"{100f * s.Reprojected / Math.Max(1, s.Frames):0}%" +
               (s.ReprojGpu ? " GPU-bound" : s.ReprojCpu ? " CPU-bound" : "") + (s.Motion ? " · motion smoothing" : "");
         Text("Reprojection", bx, by, 120, 16, 11, ColDim);
-        Text(why, bx + 100, by, bw - 100, 16, 11, s.Reprojected == 0 ? 0x3DDC84u : 0xFFB020u, FontWeight.SemiBold);
+        Text(why, bx + 100, by, bw - 100, 16, 11, s.Reprojected == 0 ? ColGood : ColWarn, FontWeight.SemiBold);
         by += 18;
         Text("Sim frame CPU", bx, by, 120, 16, 11, ColDim);
         Text($"{s.AppCpuMs:0.0} ms  (budget {budget:0.0})", bx + 100, by, bw - 100, 16, 11,
-            s.AppCpuMs > budget * 0.8f ? 0xFFB020u : 0xD7E3EFu);
+            s.AppCpuMs > budget * 0.8f ? ColWarn : ColText);
         by += 18;
         // RaceVisor's own per-frame paint cost on this thread
         Text("RaceVisor draw", bx, by, 120, 16, 11, ColDim);
@@ -283,7 +283,7 @@ public sealed partial class DashRenderer
         if (iw < 8 || ih < 8) return;
         if (!feed.Started)
         {
-            Text(feed.Status, ix + 8, iy + 8, iw - 16, 60, 12, feed.Status.StartsWith("starting") ? 0x7D8FA3u : 0xFFB020u);
+            Text(feed.Status, ix + 8, iy + 8, iw - 16, 60, 12, feed.Status.StartsWith("starting") ? ColDim : ColWarn);
             if (!feed.Status.StartsWith("starting"))
                 Text("Another app (OBS, Teams, FloDee) may have the camera. Close it there and this picks it up.",
                     ix + 8, iy + 64, iw - 16, 40, 11, ColDim);
@@ -347,7 +347,7 @@ public sealed partial class DashRenderer
                 s.EndFigure(FigureEnd.Closed);
                 s.Close();
             }
-            _rt.DrawGeometry(zg, Brush(feed.MotionActive ? 0xFF4D4Du : 0x3DDC84u, 0.7f), 1.5f);
+            _rt.DrawGeometry(zg, Brush(feed.MotionActive ? ColBad : ColGood, 0.7f), 1.5f);
             if (InteractiveMode) DrawMaskNodes(zone, P);   // the drag handles
         }
         // the mask editor's own outline (a plain polyline)
@@ -363,7 +363,7 @@ public sealed partial class DashRenderer
                     var prev = P(MaskDrawPts[i - 1]);
                     _rt.DrawLine(prev, pt, Brush(ColGood, 1f), 2);
                 }
-                _rt.FillEllipse(new Ellipse(pt, 4, 4), Brush(i == 0 ? 0xFFB020u : 0x3DDC84u, 1f));
+                _rt.FillEllipse(new Ellipse(pt, 4, 4), Brush(i == 0 ? ColWarn : ColGood, 1f));
             }
             if (MaskDrawPts.Count >= 3)
             {
@@ -377,32 +377,32 @@ public sealed partial class DashRenderer
             return;
         }
         // the control chips along the bottom of the picture
-        float bh2 = MathF.Max(18, MathF.Min(26, dh * 0.10f));
-        float bottomY = dy + dh - bh2 - 6;
-        float fs = bh2 * 0.48f;
+        float chipH = MathF.Max(18, MathF.Min(26, dh * 0.10f));
+        float bottomY = dy + dh - chipH - 6;
+        float fs = chipH * 0.48f;
         float bx = dx + 6;
         WebcamRects.Add(new Rect(ox + x * scX, oy + y * scY, w * scX, h * scY));   // the whole tile
         void Chip(string label, float cw, uint col, uint bg, float bgA, int kind)
         {
-            FillRounded(bx, bottomY, cw, bh2, bh2 / 2, bg, bgA);
-            Text(label, bx, bottomY + bh2 * 0.16f, cw, bh2 * 0.8f, fs, col, FontWeight.Bold, TextAlignment.Center);
-            _webcamZones.Add((ox + bx * scX, oy + bottomY * scY, cw * scX, bh2 * scY, wgt, kind));
+            FillRounded(bx, bottomY, cw, chipH, chipH / 2, bg, bgA);
+            Text(label, bx, bottomY + chipH * 0.16f, cw, chipH * 0.8f, fs, col, FontWeight.Bold, TextAlignment.Center);
+            _webcamZones.Add((ox + bx * scX, oy + bottomY * scY, cw * scX, chipH * scY, wgt, kind));
             bx += cw + 6;
         }
         bool rec = feed.IsRecording;
-        bool cnt = job?.CountdownLeft > 0;
-        Chip(rec ? "■ STOP" : cnt ? "✕ CANCEL" : "● REC", bh2 * 3.4f,
-            rec || cnt ? 0xFFFFFFu : 0xFF4D4Du, rec || cnt ? 0xFF4D4Du : 0u, rec || cnt ? 0.9f : 0.55f, 0);
+        bool countdown = job?.CountdownLeft > 0;
+        Chip(rec ? "■ STOP" : countdown ? "✕ CANCEL" : "● REC", chipH * 3.4f,
+            rec || countdown ? 0xFFFFFFu : ColBad, rec || countdown ? ColBad : 0u, rec || countdown ? 0.9f : 0.55f, 0);
         // the DELAY and DURATION pickers
-        Chip(RecDelayLabel, bh2 * 2.7f, ColText, 0, 0.55f, 1);
-        Chip(RecDurationLabel, bh2 * 2.7f, ColText, 0, 0.55f, 2);
+        Chip(RecDelayLabel, chipH * 2.7f, ColText, 0, 0.55f, 1);
+        Chip(RecDurationLabel, chipH * 2.7f, ColText, 0, 0.55f, 2);
         // where the clip is saved
-        Chip(RecSaveLabel, bh2 * 4.0f, RecSaveLabel == "SAVE AS" ? 0xFFB020u : 0x3DDC84u, 0, 0.55f, 3);
+        Chip(RecSaveLabel, chipH * 4.0f, RecSaveLabel == "SAVE AS" ? ColWarn : ColGood, 0, 0.55f, 3);
         string status = job?.Status() ?? "";
         if (status.Length > 0 && bx < dx + dw - 20)
         {
-            FillRounded(bx, bottomY, MathF.Min(dx + dw - 6 - bx, bh2 * 5), bh2, 4, 0, 0.55f);
-            Text(status, bx + 4, bottomY + bh2 * 0.16f, MathF.Min(dx + dw - 10 - bx, bh2 * 5), bh2 * 0.8f,
+            FillRounded(bx, bottomY, MathF.Min(dx + dw - 6 - bx, chipH * 5), chipH, 4, 0, 0.55f);
+            Text(status, bx + 4, bottomY + chipH * 0.16f, MathF.Min(dx + dw - 10 - bx, chipH * 5), chipH * 0.8f,
                 fs, ColBad, FontWeight.Bold);
         }
         // the live alert - a pulsing red border + banner

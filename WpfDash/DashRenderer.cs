@@ -115,10 +115,10 @@ public sealed partial class DashRenderer : IDisposable
     {
         foreach (var zone in _audioZones)
         {
-            if (sx >= zone.Item1 && sx < zone.Item1 + zone.Item3
-                && sy >= zone.Item2 && sy < zone.Item2 + zone.Item4)
+            if (sx >= zone.x && sx < zone.x + zone.w
+                && sy >= zone.y && sy < zone.y + zone.h)
             {
-                return (zone.Item5, zone.Item6, zone.Item3 > 0f ? (sx - zone.Item1) / zone.Item3 : 0f);
+                return (zone.row, zone.act, zone.w > 0f ? (sx - zone.x) / zone.w : 0f);
             }
         }
         return null;
@@ -509,10 +509,10 @@ public sealed partial class DashRenderer : IDisposable
     {
         foreach (var zone in _swZones)
         {
-            if (sx >= zone.Item1 && sx < zone.Item1 + zone.Item3
-                && sy >= zone.Item2 && sy < zone.Item2 + zone.Item4)
+            if (sx >= zone.x && sx < zone.x + zone.w
+                && sy >= zone.y && sy < zone.y + zone.h)
             {
-                return zone.Item5;
+                return zone.kind;
             }
         }
         return -1;
