@@ -105,9 +105,9 @@ public partial class MainWindow
     /// position when the list shifts under it (imports, deletes, new exports).</summary>
     private void RefreshPresetsKeepingCurrent()
     {
-        string? cur = _presets.Count > 0 ? _presets[Math.Clamp(_presetIndex, 0, _presets.Count - 1)].Item1 : null;
+        string? cur = _presets.Count > 0 ? _presets[Math.Clamp(_presetIndex, 0, _presets.Count - 1)].Label : null;
         RefreshPresets();
-        int i = cur == null ? -1 : _presets.FindIndex(p => p.Item1 == cur);
+        int i = cur == null ? -1 : _presets.FindIndex(p => p.Label == cur);
         _presetIndex = i >= 0 ? i : Math.Clamp(_presetIndex, 0, Math.Max(0, _presets.Count - 1));
     }
 
@@ -255,7 +255,7 @@ public partial class MainWindow
                         break;
                     }
                     RefreshPresetsKeepingCurrent();
-                    int j = _presets.FindIndex(p => p.Item1 == fav);
+                    int j = _presets.FindIndex(p => p.Label == fav);
                     if (j >= 0)
                         SelectPreset(j);
                     else

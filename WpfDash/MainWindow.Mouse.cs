@@ -43,7 +43,7 @@ public partial class MainWindow : Window
             if (_renderer.Menu is null && !_clickthrough)
             {
                 bool cornerRemove = Keyboard.Modifiers.HasFlag(ModifierKeys.Control);
-                var sk = Keyboard.Modifiers.HasFlag(ModifierKeys.Shift);
+                var cornerAdd = Keyboard.Modifiers.HasFlag(ModifierKeys.Shift);
                 var nodeHit = _renderer.MaskNodeHit((float)p.X, (float)p.Y);
                 if (nodeHit is not null)
                 {
@@ -69,7 +69,7 @@ public partial class MainWindow : Window
                     e.Handled = true;
                     return;
                 }
-                if (sk)
+                if (cornerAdd)
                 {
                     var edgeHit = _renderer.MaskEdgeHit((float)p.X, (float)p.Y);
                     if (edgeHit is not null)
@@ -157,11 +157,9 @@ public partial class MainWindow : Window
             }
 
             // The topmost widget under the click (Alt picks the one underneath).
-            var (grabbed, edge) = GrabTarget(widgets, p, (Keyboard.Modifiers & ModifierKeys.Alt) != 0);
-            if (grabbed is not null)
+            var (w, tedge) = GrabTarget(widgets, p, (Keyboard.Modifiers & ModifierKeys.Alt) != 0);
+            if (w is not null)
             {
-                var w = grabbed;
-                var tedge = edge;
                 if (tedge is not null)
                 {
                     PushUndo();
@@ -427,10 +425,10 @@ public partial class MainWindow : Window
             if (_renderer.HitTestIconBar((float)sp.X, (float)sp.Y) is var ic && ic is not null)
                 tip = ic.Value.Id == "cfg" ? "Widget properties"
                     : ic.Value.Id == "fav" ? "Favorite preset — right-click to set current as favorite"
-                    : ic.Value.Id.StartsWith("run:") && int.TryParse(ic.Value.Id.AsSpan(4), out var rl)
+                    : ic.Value.Id.StartsWith("run:") && int.TryParse(ic.Value.Id.AsSpan(4), out var launcherIndex)
                         // Per-button launcher - show exactly what this click will run (path from THIS widget).
-                        && Widget.ParseLaunchers(ic.Value.W.Launchers) is { } launchers && rl < launchers.Count
-                        ? $"Launch {launchers[rl].Label}  ({launchers[rl].Path})"
+                        && Widget.ParseLaunchers(ic.Value.W.Launchers) is { } launchers && launcherIndex < launchers.Count
+                        ? $"Launch {launchers[launcherIndex].Label}  ({launchers[launcherIndex].Path})"
                         : (DashRenderer.IconCatalog.FirstOrDefault(c => c.Tag == ic.Value.Id).Label ?? ic.Value.Id);
             else if (_renderer.ZoneTip((float)sp.X, (float)sp.Y) is { } zs) tip = zs;
             else

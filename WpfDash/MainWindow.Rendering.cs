@@ -63,7 +63,7 @@ public partial class MainWindow : Window
             {
                 float px = (float)p.X, py = (float)p.Y;
                 if (_renderer.HitTestIconBar(px, py) is var ib && ib != null)
-                    HandleIconClick(ib.Value.Item1, ib.Value.Item2);
+                    HandleIconClick(ib.Value.Id, ib.Value.W);
                 else if (_renderer.HitTestFloDee(px, py) is { } fd)
                     Flash("◉ " + FloDeeLink.Run(fd));
                 else if (_renderer.HitTestNowPlaying(px, py) is int npBtn && npBtn >= 0)
@@ -71,7 +71,7 @@ public partial class MainWindow : Window
                 else if (_renderer.HitTestNotes(px, py) is { } noteRow)
                 { var act = _renderer.NotesAction(noteRow); if (act.Length > 0) Flash("📝 " + act); }
                 else if (_renderer.HitTestAudio(px, py) is var auHit && auHit is { } au)
-                { var auAct = _renderer.AudioClick(au.Item1, au.Item2, au.Item3); if (auAct.Length > 0) Flash("🔊 " + auAct); }
+                { var auAct = _renderer.AudioClick(au.Row, au.Act, au.Frac); if (auAct.Length > 0) Flash("🔊 " + auAct); }
                 else if (_renderer.HitTestWebcam(px, py) is var wcHit && wcHit != null)
                 { var (wcW, wcBtn) = wcHit.Value; var feedW = WebcamFeed.Get((wcW.WebcamDevice ?? "").Trim());
                   switch (wcBtn) { case 0: RecToggle(WebcamJob(feedW)); break; case 1: RecCycleDelay(); break;

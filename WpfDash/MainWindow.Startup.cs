@@ -25,8 +25,7 @@ namespace WpfDash
                            return System.Threading.Tasks.Task.FromResult(_videoRecorder.LastError == null ? f : null); }
         });
         private RecJob WebcamJob(WebcamFeed feed) {
-            var f = feed;
-            return f.Job ?? (f.Job = new RecJob {
+            return feed.Job ?? (feed.Job = new RecJob {
                 Name = "webcam",
                 IsRunning = () => feed.IsRecording,
                 Start = async () => { System.IO.Directory.CreateDirectory(VideosDir); return await feed.StartRecordingAsync(VideosDir); },   // null = started, else error
@@ -122,9 +121,9 @@ namespace WpfDash
             if (pl.HasValue)
             {
                 var modes = new List<SurfaceMenuItem>();
-                foreach ((string label, int h) in new[] { ("Off", 0), ("50 Hz", 50), ("60 Hz (US)", 60), ("Auto", -1) })
-                    modes.Add(new SurfaceMenuItem { Label = label, Checkable = true, Checked = pl == h,
-                        Click = _ => { feed.Engine.SetPowerline(h); Flash("anti-flicker: " + label); } });
+                foreach ((string label, int hz) in new[] { ("Off", 0), ("50 Hz", 50), ("60 Hz (US)", 60), ("Auto", -1) })
+                    modes.Add(new SurfaceMenuItem { Label = label, Checkable = true, Checked = pl == hz,
+                        Click = _ => { feed.Engine.SetPowerline(hz); Flash("anti-flicker: " + label); } });
                 kids.Add(new SurfaceMenuItem { Label = "Anti-flicker", Children = modes });
             }
             if (controls.Count > 0)

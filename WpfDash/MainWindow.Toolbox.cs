@@ -120,7 +120,7 @@ namespace WpfDash
             {
                 var button = new Button
                 {
-                    Content = preset.Item1,
+                    Content = preset.Label,
                     Margin = new Thickness(0, 0, 0, 4),
                     Padding = new Thickness(6, 4, 6, 4),
                     Background = new SolidColorBrush(Color.FromRgb(29, 40, 53)),
@@ -129,10 +129,10 @@ namespace WpfDash
                     FontWeight = FontWeights.SemiBold,
                     HorizontalContentAlignment = HorizontalAlignment.Left,
                 };
-                string presetName = preset.Item1;
+                string presetName = preset.Label;
                 button.Click += (s, ev) =>
                 {
-                    int index = _presets.FindIndex(p => p.Item1 == presetName);
+                    int index = _presets.FindIndex(p => p.Label == presetName);
                     if (index < 0) return;
                     SelectPreset(index);
                     if (SaveLayoutNameInput != null)

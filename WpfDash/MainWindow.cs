@@ -325,7 +325,7 @@ public partial class MainWindow : System.Windows.Window
     public void RegisterSavedLayout(string name)
     {
         RefreshPresets();
-        int i = _presets.FindIndex(p => string.Equals(p.Item1, name, StringComparison.OrdinalIgnoreCase));
+        int i = _presets.FindIndex(p => string.Equals(p.Label, name, StringComparison.OrdinalIgnoreCase));
         if (i >= 0) _presetIndex = i;
         LayoutNameText.Text = name;
         LayoutStore.LastName = name;
@@ -375,7 +375,7 @@ public partial class MainWindow : System.Windows.Window
         }
         // Open on the last layout used, by name. A vanished name falls back to slot 1.
         string last = LayoutStore.LastName;
-        int found = string.IsNullOrEmpty(last) ? -1 : _presets!.FindIndex(p => p.Item1 == last);
+        int found = string.IsNullOrEmpty(last) ? -1 : _presets!.FindIndex(p => p.Label == last);
         _presetIndex = found >= 0 ? found : 0;
         if (_renderer != null)
         {
@@ -387,7 +387,7 @@ public partial class MainWindow : System.Windows.Window
                 _renderer.CurrentLayout = session;
                 FitLayout(session);
                 ApplyOverlayOpacity(session.OverlayOpacity);
-                LayoutNameText.Text = _presets!.Count > 0 ? _presets[_presetIndex].Item1 : "Layout 01";
+                LayoutNameText.Text = _presets!.Count > 0 ? _presets[_presetIndex].Label : "Layout 01";
                 _sessionJson = LayoutStore.SessionJson(session); // so a quiet next run doesn't rewrite it
                 return;
             }
