@@ -171,8 +171,7 @@ public sealed class DriverChatSession : IDisposable
         text = text.Trim();
         if (text.Length == 0 || !IsConnected) return;
         if (text.Length > 1000) text = text[..1000];
-        var msg = new ChatMessage { FromId = MyId, From = MyName, Text = text };
-        Deliver(msg);
+        Deliver(new ChatMessage { FromId = MyId, From = MyName, Text = text });
         var payload = TextPayload(MyId, MyName, text);
         Broadcast(Frame(Msg.Text, payload), except: null);
     }
@@ -280,7 +279,7 @@ public sealed class DriverChatSession : IDisposable
                     bool banned = _lockout.Fail(ip);
                     await Deny(link, "wrong room password");
                     AddSystem(banned
-                        ? $"Wrong password from {ip} - {5} failures, banned for {ChatLockout.Ban.TotalMinutes:0} minutes."
+                        ? $"Wrong password from {ip} - {ChatLockout.MaxFails} failures, banned for {ChatLockout.Ban.TotalMinutes:0} minutes."
                         : $"Wrong password from {ip}.");
                     return;
                 }
@@ -356,8 +355,7 @@ public sealed class DriverChatSession : IDisposable
             {
                 if (!link.Ready) break;
                 var (_, _, text) = ParseText(payload); // ignore whatever id the peer claims; cap length again
-                var m = new ChatMessage { FromId = link.Id, From = link.Name, Text = text };
-                Deliver(m);
+                Deliver(new ChatMessage { FromId = link.Id, From = link.Name, Text = text });
                 Broadcast(Frame(Msg.Text, TextPayload(link.Id, link.Name, text)), except: link);
                 break;
             }

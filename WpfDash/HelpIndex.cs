@@ -11,16 +11,16 @@ namespace WpfDash;
 /// <summary>State file for the help window: recent topics (%Documents%\iRacing\irDash_help.json).</summary>
 public sealed class HelpState
 {
-    private static string Path_ => System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "iRacing", "irDash_help.json");
+    private static string FilePath => System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "iRacing", "irDash_help.json");
     public List<string> Recent { get; set; } = new();
 
     public static HelpState Load()
     {
-        try { if (File.Exists(Path_)) return System.Text.Json.JsonSerializer.Deserialize<HelpState>(File.ReadAllText(Path_)) ?? new HelpState(); }
+        try { if (File.Exists(FilePath)) return System.Text.Json.JsonSerializer.Deserialize<HelpState>(File.ReadAllText(FilePath)) ?? new HelpState(); }
         catch { }
         return new HelpState();
     }
-    public void Save() { try { Directory.CreateDirectory(System.IO.Path.GetDirectoryName(Path_)!); File.WriteAllText(Path_, System.Text.Json.JsonSerializer.Serialize(this, new System.Text.Json.JsonSerializerOptions { WriteIndented = true })); } catch { } }
+    public void Save() { try { Directory.CreateDirectory(System.IO.Path.GetDirectoryName(FilePath)!); File.WriteAllText(FilePath, System.Text.Json.JsonSerializer.Serialize(this, new System.Text.Json.JsonSerializerOptions { WriteIndented = true })); } catch { } }
 }
 
 /// <summary>

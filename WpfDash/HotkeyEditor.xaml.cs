@@ -175,11 +175,11 @@ public partial class HotkeyEditor : Window
         if (_capturingDi == null || _apply == null || _tempBind == null) return;
         if (Owner is MainWindow mw)
         {
-             var activePresses = mw.DiManager.GetPressedButtons().FirstOrDefault(p => !_ignoredButtons.Any(i => i.Device == p.DeviceName && i.Btn == p.ButtonIndex));
-            if (activePresses.DeviceName != null || activePresses.ButtonIndex != 0)
+             var newPress = mw.DiManager.GetPressedButtons().FirstOrDefault(p => !_ignoredButtons.Any(i => i.Device == p.DeviceName && i.Btn == p.ButtonIndex));
+            if (newPress.DeviceName != null || newPress.ButtonIndex != 0)
             {
-                _tempBind.Controller.DeviceName = activePresses.DeviceName;
-                _tempBind.Controller.Button = activePresses.ButtonIndex;
+                _tempBind.Controller.DeviceName = newPress.DeviceName;
+                _tempBind.Controller.Button = newPress.ButtonIndex;
                 _apply(_tempBind);
                 CancelCapture();
                 BuildRows();

@@ -315,8 +315,8 @@ public sealed class KneeboardPanelControl : UserControl
             _y.Value = DefY;
             _z.Value = DefZ;
             _rx.Value = DefRX;
-            _ry.Value = 0;
-            _rz.Value = 1;
+            _ry.Value = DefRY;
+            _rz.Value = DefRZ;
             // OpenKneeboard's own default kneeboard size (40 x 75 cm).
             _w.Value = DefW; _h.Value = DefH;
         }

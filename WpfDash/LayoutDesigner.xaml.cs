@@ -211,15 +211,13 @@ namespace WpfDash
                             : widgetType is WidgetType.SpotterLeft or WidgetType.SpotterRight or WidgetType.SpotterStatus ? (200, 90)
                             : (280, 140),
                     };
-                    int defaultW = defW;
-                    int defaultH = defH;
 
                     var widget = new Widget(
                         widgetType,
                         pos.X,
                         pos.Y,
-                        defaultW,
-                        defaultH,
+                        defW,
+                        defH,
                         widgetType.ToString()) { Orientation = orientation };
 
                     _currentLayout.Add(widget);
@@ -601,14 +599,14 @@ namespace WpfDash
                 }
                 case WidgetType.TireWearTrends:
                 {
-                    string[] temps = { "LF", "RF", "LR", "RR" };
+                    string[] wheels = { "LF", "RF", "LR", "RR" };
                     double[] frac = { 0.94, 0.88, 0.96, 0.91 };
                     double rowH = (h - pad - 6) / 4;
                     for (int i = 0; i < 4; i++)
                     {
                         double y = pad + i * rowH;
                         double fs = Math.Clamp(rowH * 0.45, 7, 12);
-                        AddText(temps[i], 10, y + rowH * 0.2, fs, ColText, true);
+                        AddText(wheels[i], 10, y + rowH * 0.2, fs, ColText, true);
                         double barX = 38, barW = w - barX - 46;
                         AddRect(barX, y + rowH * 0.25, barW, rowH * 0.5, ColSlot, 1, 2);
                         AddRect(barX, y + rowH * 0.25, barW * frac[i], rowH * 0.5, frac[i] > 0.9 ? ColGood : ColWarn, 1, 2);
@@ -816,10 +814,10 @@ namespace WpfDash
                     // Track background
                     AddRect(barX, barY, barW, barH, ColSlot, 1, 3);
                     // Car markers with colour coding
-                    (double frac, Color col, double dot)[] line = {
+                    (double frac, Color col, double dot)[] markers = {
                         (0.18, ColText, 3), (0.42, ColText, 3), (0.63, ColAccent, 5), (0.85, ColDim, 3)
                     };
-                    foreach (var (frac, col, dot) in line)
+                    foreach (var (frac, col, dot) in markers)
                     {
                         if (vertical)
                             AddRect(barX, barY + barH - barH * frac - dot, barW, dot * 2, col, 1, 2);
@@ -907,9 +905,9 @@ namespace WpfDash
                     // 12 ticks
                     for (int k = 0; k < 12; k++)
                     {
-                        double a2 = k * Math.PI / 6;
-                        var tick = new Line { X1 = cxF + Math.Sin(a2) * cr * 0.86, Y1 = cyF - Math.Cos(a2) * cr * 0.86,
-                            X2 = cxF + Math.Sin(a2) * cr * 0.96, Y2 = cyF - Math.Cos(a2) * cr * 0.96,
+                        double tickAngle = k * Math.PI / 6;
+                        var tick = new Line { X1 = cxF + Math.Sin(tickAngle) * cr * 0.86, Y1 = cyF - Math.Cos(tickAngle) * cr * 0.86,
+                            X2 = cxF + Math.Sin(tickAngle) * cr * 0.96, Y2 = cyF - Math.Cos(tickAngle) * cr * 0.96,
                             Stroke = new SolidColorBrush(ColText), StrokeThickness = 1.5 };
                         c.Children.Add(tick);
                     }
@@ -1102,14 +1100,14 @@ namespace WpfDash
                 case WidgetType.VrPerf:
                 {
                     AddText("VR PERFORMANCE", 8, pad + 4, 9, ColAccent, true);
-                    var fps = Math.Clamp(h * 0.22, 12, 30);
-                    AddText("90", 10, pad + 16, fps, ColGood, true);
-                    AddText("fps of 90 Hz", 10 + fps * 1.4, pad + 24, 8, ColDim, false);
+                    var fpsFontSize = Math.Clamp(h * 0.22, 12, 30);
+                    AddText("90", 10, pad + 16, fpsFontSize, ColGood, true);
+                    AddText("fps of 90 Hz", 10 + fpsFontSize * 1.4, pad + 24, 8, ColDim, false);
                     string[] names = { "App GPU", "Compositor" };
                     var fracs = new[] { 0.7, 0.15 };
                     for (int i = 0; i < 2; i++)
                     {
-                        var yy = pad + 24 + fps + 8 + i * 16;
+                        var yy = pad + 24 + fpsFontSize + 8 + i * 16;
                         if (yy + 12 > h - 4) break;
                         AddText(names[i], 10, yy, 7, ColDim, false);
                         var bx = 70; var bw = w - bx - 12;
@@ -1206,7 +1204,7 @@ namespace WpfDash
                     bool status = widget.Type == WidgetType.SpotterStatus;
                     Color col = status ? ColGood : ColWarn;
                     string label = status ? "CLEAR" : widget.Type == WidgetType.SpotterLeft ? "◀ LEFT" : "RIGHT ▶";
-                    var bx = 6; var by = (double)(pad + 2); var bw = w - 12; var bh = h - pad - 8;
+                    var bx = 6; var by = pad + 2; var bw = w - 12; var bh = h - pad - 8;
                     if (bw > 8 && bh > 8)
                     {
                         AddRect(bx, by, bw, bh, col, 0.9, 2);
@@ -1224,7 +1222,7 @@ namespace WpfDash
                             : widget.Type == WidgetType.Brake ? ColBad : ColGood;
                     var amt = widget.Type == WidgetType.Clutch ? 0.15
                             : widget.Type == WidgetType.Brake ? 0.4 : 0.75;
-                    var bx = 8; var by = (double)(pad + 4); var bw = w - 16; var bh = h - pad - 12;
+                    var bx = 8; var by = pad + 4; var bw = w - 16; var bh = h - pad - 12;
                     if (bw > 8 && bh > 8)
                     {
                         AddRect(bx, by, bw, bh, ColSlot, 1, 2);
@@ -1634,16 +1632,16 @@ namespace WpfDash
         private void OnLoad(object sender, RoutedEventArgs e)
         {
             var picked = LayoutFileDialogs.AskOpen(this);
-            if (picked != null) LoadLayout(picked.Value.Item1);
+            if (picked != null) LoadLayout(picked.Value.Layout);
         }
 
         private void OnRandomLayout(object sender, RoutedEventArgs e)
         {
             PushUndo();
-            _currentLayout = RandomLayouts.Build(out _activePreset, out var keepList);
+            _currentLayout = RandomLayouts.Build(out _activePreset, out var summary);
             _selectedWidget = null;
             RefreshCanvas();
-            WidgetCount.Text = $"{_currentLayout.Widgets.Count} widgets · {keepList}";
+            WidgetCount.Text = $"{_currentLayout.Widgets.Count} widgets · {summary}";
         }
 
         private void OnClear(object sender, RoutedEventArgs e)
@@ -1657,8 +1655,7 @@ namespace WpfDash
         protected override void OnClosed(EventArgs e)
         {
             base.OnClosed(e);
-            var main = Owner as MainWindow;
-            main?.ApplyLayout(_currentLayout);
+            (Owner as MainWindow)?.ApplyLayout(_currentLayout);
         }
 
         /// <summary>

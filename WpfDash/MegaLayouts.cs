@@ -31,8 +31,8 @@ public static class MegaLayouts
             order.Insert(0, pick);
         }
 
-        int cols = 3 + (variant / 5) % 4;                       // 3..6 rows
-        double rowH = 880.0 / cols;                              // vertical slot per row
+        int rows = 3 + (variant / 5) % 4;                       // 3..6 rows
+        double rowH = 880.0 / rows;                              // vertical slot per row
         var layout = new WidgetLayout();
         const double pad = 8;
         double x = pad, yTop = pad, rowMaxH = 0;

@@ -50,10 +50,10 @@ public static class PassthroughConfig
                 const double aspect = 1280.0 / 720.0;
                 var w = pose.Width; var h = pose.Height;
                 if (w / h > aspect) w = h * aspect; else h = w / aspect;
-                foreach (var w2 in layout.Widgets)
-                    if (w2.Type == WidgetType.Passthrough)
+                foreach (var wg in layout.Widgets)
+                    if (wg.Type == WidgetType.Passthrough)
                     {
-                        var pv = w2.PortalMaskPoints();
+                        var pv = wg.PortalMaskPoints();
                         if (pv.Count < 3)
                             pv = new() { (0, 0), (1, 0), (1, 1), (0, 1) };
                         var sb = new StringBuilder("{\"pose\":{");
@@ -63,8 +63,8 @@ public static class PassthroughConfig
                         sb.Append("},\"polygon\":[");
                         for (int i = 0; i < pv.Count; i++)
                         {
-                            var px = w2.X + pv[i].X * w2.Width;
-                            var py = w2.Y + pv[i].Y * w2.Height;
+                            var px = wg.X + pv[i].X * wg.Width;
+                            var py = wg.Y + pv[i].Y * wg.Height;
                             var x = (px / 1600.0 - 0.5) * w;
                             var y = (0.5 - py / 900.0) * h;
                             if (i > 0) sb.Append(',');

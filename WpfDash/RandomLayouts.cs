@@ -71,7 +71,7 @@ public static class RandomLayouts
         // different one next time, never a mix of styles.
         double bg = Rng.Next(3) switch { 0 => 1.0, 1 => 0.6, _ => 0.0 };
         bool gradient = Rng.Next(2) == 0;
-        var off = (double)Rng.Next(3) switch { 0 => 0, 1 => 25, _ => 20 };
+        var ticks = (double)Rng.Next(3) switch { 0 => 0, 1 => 25, _ => 20 };
 
         const double margin = 14;
         double x = margin, y = margin, rowH = 0;
@@ -127,7 +127,7 @@ public static class RandomLayouts
                        or WidgetType.GForceLatBar or WidgetType.GForceLongBar)
             {
                 w.BarGradient = gradient;
-                w.BarTicks = off;
+                w.BarTicks = ticks;
             }
             if (w.Type is WidgetType.GForce or WidgetType.BrakeGForceBar or WidgetType.ThrottleGForceBar
                        or WidgetType.GForceLatBar or WidgetType.GForceLongBar or WidgetType.SteerGForceBar)

@@ -123,9 +123,9 @@ public sealed class TrackMapLearner
         if (dt > 0)
         {
             // World velocity rotated back into track axes, integrated over the lap.
-            float c = MathF.Sin(s.YawNorth), sn = MathF.Cos(s.YawNorth);
-            double fwd = s.VelocityX * c - s.VelocityY * sn;
-            double side = s.VelocityX * sn + s.VelocityY * c;
+            float sinYaw = MathF.Sin(s.YawNorth), cosYaw = MathF.Cos(s.YawNorth);
+            double fwd = s.VelocityX * sinYaw - s.VelocityY * cosYaw;
+            double side = s.VelocityX * cosYaw + s.VelocityY * sinYaw;
             _px += fwd * dt; _py += side * dt;
         }
 

@@ -87,7 +87,7 @@ public static class TrackPioneers
         return DateTime.TryParse(s, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AdjustToUniversal | System.Globalization.DateTimeStyles.AssumeUniversal, out var d) ? d : DateTime.MinValue;
     }
 
-    private static string ServerUrl(MediaSettings a) => Server;
+    private static string ServerUrl(MediaSettings settings) => Server;
 
     // ==================================================================
     // SYNC

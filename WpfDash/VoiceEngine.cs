@@ -164,19 +164,19 @@ public sealed class VoiceEngine : IDisposable
 
         // PCM16 → μ-law, applying mic gain with clipping
         float gain = _micGain, peak = 0f;
-        var pcm = new byte[n];
+        var mulaw = new byte[n];
         for (int i = 0; i < n; i++)
         {
             int s = BitConverter.ToInt16(e.Buffer, i * 2);
             if (gain != 1f) s = Math.Clamp((int)(s * gain), short.MinValue, short.MaxValue);
             float a = Math.Abs(s) / 32768f;
             if (a > peak) peak = a;
-            pcm[i] = NAudio.Codecs.MuLawEncoder.LinearToMuLawSample((short)s);
+            mulaw[i] = NAudio.Codecs.MuLawEncoder.LinearToMuLawSample((short)s);
         }
         _level = peak;
         if (!_transmit) return;          // meter still shows the mic, just no broadcast
         _lastSentUtc = DateTime.UtcNow;
-        FrameReady?.Invoke(pcm);
+        FrameReady?.Invoke(mulaw);
     }
 
     /// <summary>Decode and mix a peer's frame. Each sender id gets its own buffer so two people's

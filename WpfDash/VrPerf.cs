@@ -120,7 +120,7 @@ public static class VrPerf
             }
 
             int count = _window.Count;
-            float gpu = 0, gpuApp = 0, cpu = 0, waitCpu = 0;
+            float gpu = 0, compositorGpu = 0, cpu = 0, waitCpu = 0;
             int dropped = 0, reprojected = 0, throttleMax = 0;
             bool reprojCpu = false, reprojGpu = false, motion = false;
             for (int i = 0; i < count; i++)
@@ -134,7 +134,7 @@ public static class VrPerf
                 motion |= (f.ReprojectionFlags & ReprojectionMotion) != 0;
                 throttleMax = Math.Max(throttleMax, (int)(f.ReprojectionFlags & ThrottleMask) >> 8);
                 gpu += f.TotalRenderGpuMs;
-                gpuApp += f.CompositorRenderGpuMs;
+                compositorGpu += f.CompositorRenderGpuMs;
                 cpu += f.PresentCallCpuMs;
                 waitCpu += f.NewFrameReadyMs - f.WaitGetPosesCalledMs;
             }
@@ -164,7 +164,7 @@ public static class VrPerf
                 Fps: fps,
                 RefreshHz: refreshHz,
                 AppGpuMs: gpu / count,
-                CompositorGpuMs: gpuApp / count,
+                CompositorGpuMs: compositorGpu / count,
                 FrameIntervalMs: frameIntervalMs,
                 Dropped: dropped,
                 Reprojected: reprojected,

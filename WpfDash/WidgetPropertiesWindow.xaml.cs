@@ -26,8 +26,7 @@ public partial class WidgetPropertiesWindow : Window
     {
         InitializeComponent();
         // never taller than the screen (small laptops / tiny @2x UI)
-        var wa = SystemParameters.WorkArea;
-        MaxHeight = wa.Height - 24;
+        MaxHeight = SystemParameters.WorkArea.Height - 24;
         _w = w;
         _layout = layout;
         _before = w.Clone();
